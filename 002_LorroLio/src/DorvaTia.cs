@@ -55,6 +55,9 @@ namespace LorroLio
             Heartbeat = 1,
             DongleActivity = 2,
             FraudMessage = 3,
+            Hello = 4,
+            SetEventMessage = 5,
+            BreadCrumbLocalNotification = 6,
         }
 
         private int retryCount = 0;

@@ -221,7 +221,7 @@ namespace LorroLio
             // The new orientation is accepted only if the calculation succeeds and its quality is
             // above TARGET_QUALITY. Otherwise the previous orientation stays in use.
             if (orientationManager.FindDirection(this.allAccel, this.straightLineAccel) ==
-                DirectionFromAcceleration.CalculationResult.OK &&
+                DirectionFromAcceleration.Result.DIRECTION_FROM_ACCEL_SUCCESS &&
                 orientationManager.GetCalculatedOrientation().m_quality > NorderioExternalDeviceManager.TARGET_QUALITY)
             {
                 this.currentOrientation = orientationManager.GetCalculatedOrientation();

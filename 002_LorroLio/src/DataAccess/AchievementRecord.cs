@@ -1,4 +1,3 @@
-using LorroLio.Api;
 using SQLite;
 using Newtonsoft.Json;
 using System;

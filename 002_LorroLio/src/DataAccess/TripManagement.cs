@@ -165,7 +165,7 @@ namespace LorroLio.DataAccess
                 var service = DorvaTia.Instance;
                 // Without authentication nothing is requested and false is returned.
                 if (!service.IsAuthenticated) return false;
-                var res = await service.CallWebserviceJson(DorvaTia.ServiceEndPoint.IxnoFen, "ServerData",
+                var res = await service.CallWebserviceJson(DorvaTia.ServiceEndPoint.LantaTraMobileApi, "ServerData",
                     dataParameters);
                 if (res != null && (string)res["Result"] == "Ok")
                 {

@@ -8,7 +8,6 @@ using Xamarin.Forms;
 using Newtonsoft.Json;
 
 using LorroLio.Helpers;
-using LorroLio.Api;
 using LorroLio.DataAccess;
 
 using Polly;

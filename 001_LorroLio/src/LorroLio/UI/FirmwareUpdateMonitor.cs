@@ -91,7 +91,7 @@ namespace LorroLio.UI
         void ProgressHandler(object sender, NordicDFU.DfuProgressEventArgs e)
         {
             Device.BeginInvokeOnMainThread(() => {
-                if (e.Status != NordicDFU.DfuStatus.Uploading)
+                if (e.Status != NordicDFU.DfuStatus.TransmitApplication)
                 {
                     logTextLabel.Text += "\r\n" + System.DateTime.UtcNow + " " + e.Status;
                 }

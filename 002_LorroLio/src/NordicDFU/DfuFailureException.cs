@@ -1,0 +1,14 @@
+using System;
+
+namespace NordicDFU
+{
+    public class DfuFailureException : Exception
+    {
+        public DfuFailure Failure { get; }
+
+        public DfuFailureException(DfuFailure failure) : base(failure.ToString())
+        {
+            Failure = failure;
+        }
+    }
+}
