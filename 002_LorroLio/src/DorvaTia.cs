@@ -132,7 +132,7 @@ namespace LorroLio
             bool result = RegisterClient(true, fname, lname, emailAddress, activationCode, out errorMessage);
             if (result)
             {
-                Helpers.Settings.IsAnonymousClient = true;
+                this.IsAnonymousClient = true;
                 SaveSettings();
             }
 
@@ -401,6 +401,7 @@ namespace LorroLio
             this.RefreshToken = "";
             this.AccessToken = "";
             this.AccessTokenExpire = DateTime.MinValue;
+            IsAuthenticated = false;
             SaveSettings();
         }
 
@@ -477,7 +478,7 @@ namespace LorroLio
                     var jsonObj = JObject.Parse(responseDataAsString);
                     try
                     {
-                        Settings.IsAnonymousClient = false;
+                        this.IsAnonymousClient = false;
                         this.Username = username;
                         this.AccessToken = jsonObj["access_token"].ToString();
                         this.AccessTokenExpire = DateTime.UtcNow.AddSeconds((int)jsonObj["expires_in"]);
@@ -674,6 +675,9 @@ namespace LorroLio
             {
                 try
                 {
+                    // The retry after a 401 starts again from what the caller gave.
+                    var callerPayload = new Dictionary<string, object>(payload);
+                    var callerMethod = method;
                     if (this.AccessTokenExpire < DateTime.UtcNow && this.IsAnonymousClient == false)
                     {
                         RefreshAccessToken();
@@ -768,7 +772,7 @@ namespace LorroLio
                                     RefreshAccessToken();
                                 }
                                 retryCount++;
-                                response = await CallWebservice(endpoint, method, payload);
+                                response = await CallWebservice(endpoint, callerMethod, callerPayload);
                             }
                             else
                             {

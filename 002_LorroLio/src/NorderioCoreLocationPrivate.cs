@@ -191,6 +191,7 @@ namespace LorroLio
                             // Flushes buffered trip data before reporting, so the crash times fall
                             // inside data already saved.
                             CommitTripData();
+                            trackingDb.SetCrashIdForTime(CurrentCrashId, FirstCrashSampleTime, LastCrashSampleTime);
 
 
                             Dictionary<string, string> jsonObject = new Dictionary<string, string>();
@@ -203,10 +204,13 @@ namespace LorroLio
                             jsonObject.Add("CrashId", CurrentCrashId.ToString());
 
                             LorroLio.DorvaTia.SendUdpMessageToBackend(DorvaTia.UdpMessageType.DongleActivity, jsonObject);
-                            // Runs on a pool thread but reads the static crash fields and
-                            // CurrentTrip when it executes. The finally block below clears the
-                            // crash fields, so the task can see MinValue or a null id.
-                            Task.Run(() => LorroLio.DorvaTia.SendCrashData(CurrentTrip.TripId, CurrentCrashId, this.startedAt, FirstCrashSampleTime, LastCrashSampleTime));
+                            // Runs on a pool thread after the finally block below has cleared the
+                            // crash fields, so it is handed their values.
+                            var crashTripId = CurrentTrip.TripId;
+                            var crashId = CurrentCrashId;
+                            var firstCrashSampleTime = FirstCrashSampleTime;
+                            var lastCrashSampleTime = LastCrashSampleTime;
+                            Task.Run(() => LorroLio.DorvaTia.SendCrashData(crashTripId, crashId, this.startedAt, firstCrashSampleTime, lastCrashSampleTime));
 
                         }
                         catch (Exception tasksEx)
@@ -546,6 +550,7 @@ namespace LorroLio
                     autostartReason = AutoStartReason.None;
                 }
 
+                data = _filterService.Apply(data);
                 TripData.Add(data);
                 CommitTripData();
 
@@ -637,9 +642,7 @@ namespace LorroLio
 
                         if (!lastAccel.IgnOn)
                         {
-                            // Compares TimeLeft against 30 here but against 30000 in the sensor
-                            // handler.
-                            if (SignificantLocationChangeTimer.TimeLeft > 30f)
+                            if (SignificantLocationChangeTimer.TimeLeft > 30000f)
                             {
                                 interval = 30000;
                                 Serilog.Log.Debug("ResetLastSignificantMovementTimer-BeaconSensorIgnOff: " + interval);
@@ -715,7 +718,7 @@ namespace LorroLio
                 }
             }
 
-            var sensibleTimeInterval = locationChangeTimeout;
+            var sensibleTimeInterval = locationChangeTimeout * 1000;
             if (stopReason == AutoStopReason.NorderioBeaconDetected|| stopReason == AutoStopReason.GenericBeaconDetected || stopReason == AutoStopReason.BeaconDisconnect)
             {
                 Serilog.Log.Debug("AttemptStop-BeaconEvent");

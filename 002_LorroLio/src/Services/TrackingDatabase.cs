@@ -68,6 +68,7 @@ namespace LorroLio.Services
                 // so this runs on every start.
                 database.CreateTable<TripOverview>();
                 database.CreateTable<GpsPosition>();
+                CheckConsistancy();
            
 
             }
