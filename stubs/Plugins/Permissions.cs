@@ -1,0 +1,30 @@
+// Stands in for Plugin.Permissions: every permission counts as granted.
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Plugin.Permissions.Abstractions;
+
+namespace Plugin.Permissions.Abstractions
+{
+    public enum Permission { Location }
+
+    public enum PermissionStatus { Unknown, Granted }
+}
+
+namespace Plugin.Permissions
+{
+    public static class CrossPermissions
+    {
+        public static PermissionsImplementation Current { get; } = new PermissionsImplementation();
+    }
+
+    public class PermissionsImplementation
+    {
+        public Task<PermissionStatus> CheckPermissionStatusAsync(Permission permission) => Task.FromResult(PermissionStatus.Granted);
+
+        public Task<bool> ShouldShowRequestPermissionRationaleAsync(Permission permission) => Task.FromResult(false);
+
+        public Task<Dictionary<Permission, PermissionStatus>> RequestPermissionsAsync(params Permission[] permissions) =>
+            Task.FromResult(permissions.Distinct().ToDictionary(p => p, p => PermissionStatus.Granted));
+    }
+}
