@@ -10,13 +10,13 @@ namespace LorroLio.Tests
 {
     static class AssemblySetup
     {
-        /// <summary>The app's data folder (HOME) for this test run: fresh each time.</summary>
+        /// <summary>HOME for this test run, fresh each time; the app keeps its data in its Documents folder.</summary>
         public static readonly string Home = Path.Combine(Path.GetTempPath(), "lorrolio-tests-" + Guid.NewGuid().ToString("N"));
 
         [ModuleInitializer]
         internal static void Init()
         {
-            Directory.CreateDirectory(Home);
+            Directory.CreateDirectory(Path.Combine(Home, "Documents"));
             Environment.SetEnvironmentVariable("HOME", Home);
         }
     }
