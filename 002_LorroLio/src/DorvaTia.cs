@@ -149,7 +149,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
                     var defaultGuid = Guid.NewGuid();
@@ -198,7 +198,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
                     var defaultGuid = Guid.NewGuid();
@@ -249,7 +249,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
                     var defaultGuid = Guid.NewGuid();
@@ -324,7 +324,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
                     var defaultGuid = Guid.NewGuid();
@@ -454,7 +454,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{ClientId}:{ClientSecret}")));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
@@ -502,7 +502,7 @@ namespace LorroLio
         {
             using (var request = new HttpRequestMessage())
             {
-                request.RequestUri = new Uri("https://portal.tripservice.example/oauth/token");
+                request.RequestUri = new Uri(Settings.ServerUrl("https://portal.tripservice.example/oauth/token"));
                 request.Method = HttpMethod.Post;
 
                 var content = new FormUrlEncodedContent(new[]
@@ -567,7 +567,7 @@ namespace LorroLio
             try
             {
                 int port = 8800;
-                string address = "mobile-udp.tripservice.example";
+                string address = Settings.ServerHost("mobile-udp.tripservice.example");
 
                 var loc = NorderioCoreLocation.Instance;
 
@@ -680,10 +680,10 @@ namespace LorroLio
                     {
                         switch (endpoint) {
                             case ServiceEndPoint.DalvoLorApi:
-                                client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                                client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                                 break;
                             case ServiceEndPoint.LantaTraMobileApi:
-                                client.BaseAddress = new Uri("https://www.vehicleservice.example/");
+                                client.BaseAddress = new Uri(Settings.ServerUrl("https://www.vehicleservice.example/"));
                                 break;
                         }
                         

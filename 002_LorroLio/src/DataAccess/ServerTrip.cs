@@ -48,7 +48,7 @@ namespace LorroLio.DataAccess
             {
                 // The image address holds the client id and the trip id, so it changes when the
                 // signed-in client changes.
-                return "https://portal.example/mobileapi/GetImageForTrip/" + Settings.AuthClientId + "/" + TripId.ToString();
+                return Settings.ServerUrl("https://portal.example/mobileapi/GetImageForTrip/" + Settings.AuthClientId + "/" + TripId.ToString());
             }
         }
 

@@ -76,6 +76,31 @@ namespace LorroLio.Helpers
             get => AppSettings.GetValueOrDefault(nameof(LatestDongleFirmware), "");
             set => AppSettings.AddOrUpdateValue(nameof(LatestDongleFirmware), value);
         }
+        /// <summary>
+        /// Empty by default: the server addresses stay as the code writes them.
+        /// </summary>
+        public static string ServerAddress
+        {
+            get => AppSettings.GetValueOrDefault(nameof(ServerAddress), "");
+            set => AppSettings.AddOrUpdateValue(nameof(ServerAddress), value);
+        }
+        /// <summary>
+        /// Gives a written server URL the scheme, host and port of ServerAddress, when that is set.
+        /// </summary>
+        public static string ServerUrl(string url)
+        {
+            if (string.IsNullOrEmpty(ServerAddress))
+                return url;
+            var server = new Uri(ServerAddress);
+            return new UriBuilder(url) { Scheme = server.Scheme, Host = server.Host, Port = server.Port }.Uri.AbsoluteUri;
+        }
+        /// <summary>
+        /// Gives a written server host name the host of ServerAddress, when that is set.
+        /// </summary>
+        public static string ServerHost(string host)
+        {
+            return string.IsNullOrEmpty(ServerAddress) ? host : new Uri(ServerAddress).Host;
+        }
         public static string NorderioDongleFirmwareVersion
         {
             get => AppSettings.GetValueOrDefault(nameof(NorderioDongleFirmwareVersion), "");

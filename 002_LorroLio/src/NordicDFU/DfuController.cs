@@ -208,7 +208,7 @@ namespace NordicDFU
             {
                 Progress.Invoke(this, new DfuProgressEventArgs(DfuStatus.DownloadingFirmware));
             }
-            string url = "https://portal.example/MobileApi/DownloadDongleFirmware";
+            string url = Settings.ServerUrl("https://portal.example/MobileApi/DownloadDongleFirmware");
             try
             {
                 Log.Debug("DfuController StartFirmwareUpload  Start FW download");

@@ -140,7 +140,7 @@ namespace LorroLio.UI
             {
                 CachingEnabled = true,
                 CacheValidity = TimeSpan.FromMinutes(10),
-                Uri = new Uri("https://portal.fleet-app.example/mobile_content/achievements/" + ach.AchievementType + "/" + ach.Value + "_" + offOn + ".png"),
+                Uri = new Uri(Settings.ServerUrl("https://portal.fleet-app.example/mobile_content/achievements/" + ach.AchievementType + "/" + ach.Value + "_" + offOn + ".png")),
             };
 
             var image = new Image

@@ -35,7 +35,7 @@ namespace LorroLio.UI {
 					WebView wv = new WebView {
 						VerticalOptions = LayoutOptions.FillAndExpand,
 						HorizontalOptions = LayoutOptions.FillAndExpand,
-						Source = new UrlWebViewSource { Url = "https://portal.example/MobileApi/GetDriverFeedback/" + magicKey }
+						Source = new UrlWebViewSource { Url = LorroLio.Helpers.Settings.ServerUrl ("https://portal.example/MobileApi/GetDriverFeedback/" + magicKey) }
 
 					};
 

@@ -61,7 +61,7 @@ namespace LorroLio.UI
                     {
                         VerticalOptions = LayoutOptions.FillAndExpand,
                         HorizontalOptions = LayoutOptions.FillAndExpand,
-                        Source = "https://portal.trips.example/MobileApi/GetTripScoreAndPoints/" + magicKey,
+                        Source = LorroLio.Helpers.Settings.ServerUrl("https://portal.trips.example/MobileApi/GetTripScoreAndPoints/" + magicKey),
                         BackgroundColor = Color.Red
                     };
 
