@@ -8,7 +8,6 @@ using Xamarin.Forms;
 using Newtonsoft.Json;
 
 using LorroLio.Helpers;
-using LorroLio.Api;
 using LorroLio.DataAccess;
 
 using Polly;
@@ -69,6 +68,7 @@ namespace LorroLio.Services
                 // so this runs on every start.
                 database.CreateTable<TripOverview>();
                 database.CreateTable<GpsPosition>();
+                CheckConsistancy();
            
 
             }
