@@ -278,8 +278,10 @@ namespace PortalServer
         {
             if (!Guid.TryParse((string)payload["TripId"], out var tripId))
                 return new { Result = "NOk", Reason = "NoTripId" };
-            if (trips.TryGetValue(tripId, out var known) && known.ClientId == client.ClientId)
+            if (trips.TryGetValue(tripId, out var known))
             {
+                if (known.ClientId != client.ClientId)
+                    return new { Result = "NOk", Reason = "TripOfAnotherClient" };
                 // A re-upload (the user changed driver/passenger or mode) carries no fixes any more.
                 known.Type = (string)payload["Type"];
                 known.Mode = (string)payload["Mode"];
@@ -338,7 +340,7 @@ namespace PortalServer
             {
                 Result = "Ok",
                 DeviceEvents = new object[0],
-                Data = asked.Select(t => new { TripId = t.TripId.ToString(), StartRevGeo = t.StartPlace, EndRevGeo = t.EndPlace, TripStatus = t.Status, TripScore = t.Score.ToString(CultureInfo.InvariantCulture) }).ToList(),
+                Data = asked.Select(t => new { TripId = t.TripId.ToString(), StartRevGeo = t.StartPlace, EndRevGeo = t.EndPlace, TripStatus = t.Status, TripScore = t.Score }).ToList(),
                 Policy = client.PolicyReference == null ? null : new
                 {
                     PolicyId = TripRules.NameGuid("policy:" + client.PolicyReference),
