@@ -152,7 +152,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
                     var defaultGuid = Guid.NewGuid();
@@ -201,7 +201,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
                     var defaultGuid = Guid.NewGuid();
@@ -252,7 +252,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
                     var defaultGuid = Guid.NewGuid();
@@ -327,7 +327,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
                     var defaultGuid = Guid.NewGuid();
@@ -458,7 +458,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{ClientId}:{ClientSecret}")));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
@@ -506,7 +506,7 @@ namespace LorroLio
         {
             using (var request = new HttpRequestMessage())
             {
-                request.RequestUri = new Uri("https://portal.tripservice.example/oauth/token");
+                request.RequestUri = new Uri(Settings.ServerUrl("https://portal.tripservice.example/oauth/token"));
                 request.Method = HttpMethod.Post;
 
                 var content = new FormUrlEncodedContent(new[]
@@ -571,7 +571,7 @@ namespace LorroLio
             try
             {
                 int port = 8800;
-                string address = "mobile-udp.tripservice.example";
+                string address = Settings.ServerHost("mobile-udp.tripservice.example");
 
                 var loc = NorderioCoreLocation.Instance;
 
@@ -687,10 +687,10 @@ namespace LorroLio
                     {
                         switch (endpoint) {
                             case ServiceEndPoint.DalvoLorApi:
-                                client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                                client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                                 break;
                             case ServiceEndPoint.LantaTraMobileApi:
-                                client.BaseAddress = new Uri("https://www.vehicleservice.example/");
+                                client.BaseAddress = new Uri(Settings.ServerUrl("https://www.vehicleservice.example/"));
                                 break;
                         }
                         
