@@ -1,4 +1,4 @@
-// Stand-in for Firebase (Firebase.Iid): the app's push registration token for a sender id. There is
+// Stand-in for Firebase on Android (Firebase.Iid): the app's push registration token for a sender id. There is
 // no push service here, so the token is made on the phone, plainly marked as the stand-in's, and
 // stays the same for this install (the instance id is kept in the app's data folder).
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for Google Play services (Android.Gms.Common, .Common.Apis, .Location): the API client
+// Stand-in for Google Play services on Android (Android.Gms.Common, .Common.Apis, .Location): the API client
 // connects on the main thread; activity updates, geofences and fused location requests are kept,
 // and the host sends their results (Phone.SendActivity, Phone.SendGeofenceTransition,
 // Phone.FeedLocation) as Play services does: activity and geofence results as extras of the app's
