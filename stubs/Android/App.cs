@@ -51,11 +51,7 @@ namespace Android.App
         public abstract IBinder OnBind(Intent intent);
 
         /// <summary>Shows the notification for as long as the service is in the foreground.</summary>
-        public void StartForeground(int id, Notification notification)
-        {
-            ForegroundId = id;
-            Phone.PostNotification(id, notification);
-        }
+        public void StartForeground(int id, Notification notification) { ForegroundId = id; Phone.PostNotification(id, notification); }
 
         public void StopForeground(bool removeNotification)
         {
@@ -240,17 +236,8 @@ namespace Android.App
 
             public Builder(Context context) { }
 
-            public Builder SetTitle(string title)
-            {
-                this.title = title;
-                return this;
-            }
-
-            public Builder SetMessage(string message)
-            {
-                this.message = message;
-                return this;
-            }
+            public Builder SetTitle(string title) { this.title = title; return this; }
+            public Builder SetMessage(string message) { this.message = message; return this; }
 
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler)
             {
@@ -288,41 +275,12 @@ namespace Android.App
 
             public Builder(Context context) { }
 
-            public Builder SetContentTitle(string title)
-            {
-                n.Title = title;
-                return this;
-            }
-
-            public Builder SetContentText(string text)
-            {
-                n.Text = text;
-                return this;
-            }
-
-            public Builder SetContentIntent(PendingIntent intent)
-            {
-                n.ContentIntent = intent;
-                return this;
-            }
-
-            public Builder SetSmallIcon(int icon)
-            {
-                n.SmallIcon = icon;
-                return this;
-            }
-
-            public Builder SetOngoing(bool ongoing)
-            {
-                n.Ongoing = ongoing;
-                return this;
-            }
-
-            public Builder AddAction(Action action)
-            {
-                actions.Add(action);
-                return this;
-            }
+            public Builder SetContentTitle(string title) { n.Title = title; return this; }
+            public Builder SetContentText(string text) { n.Text = text; return this; }
+            public Builder SetContentIntent(PendingIntent intent) { n.ContentIntent = intent; return this; }
+            public Builder SetSmallIcon(int icon) { n.SmallIcon = icon; return this; }
+            public Builder SetOngoing(bool ongoing) { n.Ongoing = ongoing; return this; }
+            public Builder AddAction(Action action) { actions.Add(action); return this; }
 
             public Notification Build() => new Notification
             {

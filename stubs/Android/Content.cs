@@ -67,7 +67,6 @@ namespace Android.Content
         internal Intent() { }
 
         public Intent(string action) { Action = action; }
-
         public Intent(Context packageContext, System.Type type) { Component = new ComponentName(type); }
 
         internal Intent(Intent o)
@@ -82,17 +81,8 @@ namespace Android.Content
         public string Type { get; }
         public ComponentName Component { get; private set; }
 
-        public Intent SetAction(string action)
-        {
-            Action = action;
-            return this;
-        }
-
-        public Intent PutExtra(string name, string value)
-        {
-            Extras[name] = value;
-            return this;
-        }
+        public Intent SetAction(string action) { Action = action; return this; }
+        public Intent PutExtra(string name, string value) { Extras[name] = value; return this; }
 
         public string GetStringExtra(string name) => Extras.TryGetValue(name, out var v) ? v as string : null;
 

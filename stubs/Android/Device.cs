@@ -28,11 +28,7 @@ namespace Android.Bluetooth
         public State State { get; internal set; } = State.On;
 
         /// <summary>Switches Bluetooth on (Phone.BluetoothChanged tells the host).</summary>
-        public bool Enable()
-        {
-            Phone.SetBluetooth(true);
-            return true;
-        }
+        public bool Enable() { Phone.SetBluetooth(true); return true; }
     }
 
     public sealed class BluetoothManager : Java.Lang.Object

@@ -124,11 +124,7 @@ namespace Android.Gms.Common.Apis
                 failed = connectionFailedListener;
             }
 
-            public Builder AddApi(Api api)
-            {
-                apis.Add(api);
-                return this;
-            }
+            public Builder AddApi(Api api) { apis.Add(api); return this; }
 
             public GoogleApiClient Build() => new GoogleApiClient(callbacks, failed, new List<Api>(apis));
         }
@@ -150,35 +146,11 @@ namespace Android.Gms.Location
         public float SmallestDisplacement { get; private set; }
         public long MaxWaitTime { get; private set; }
 
-        public LocationRequest SetPriority(int priority)
-        {
-            Priority = priority;
-            return this;
-        }
-
-        public LocationRequest SetInterval(long millis)
-        {
-            Interval = millis;
-            return this;
-        }
-
-        public LocationRequest SetFastestInterval(long millis)
-        {
-            FastestInterval = millis;
-            return this;
-        }
-
-        public LocationRequest SetSmallestDisplacement(float meters)
-        {
-            SmallestDisplacement = meters;
-            return this;
-        }
-
-        public LocationRequest SetMaxWaitTime(long millis)
-        {
-            MaxWaitTime = millis;
-            return this;
-        }
+        public LocationRequest SetPriority(int priority) { Priority = priority; return this; }
+        public LocationRequest SetInterval(long millis) { Interval = millis; return this; }
+        public LocationRequest SetFastestInterval(long millis) { FastestInterval = millis; return this; }
+        public LocationRequest SetSmallestDisplacement(float meters) { SmallestDisplacement = meters; return this; }
+        public LocationRequest SetMaxWaitTime(long millis) { MaxWaitTime = millis; return this; }
     }
 
     public sealed class FusedLocationProviderApi
@@ -317,11 +289,7 @@ namespace Android.Gms.Location
         long expiration;
         int transitions;
 
-        public GeofenceBuilder SetRequestId(string requestId)
-        {
-            this.requestId = requestId;
-            return this;
-        }
+        public GeofenceBuilder SetRequestId(string requestId) { this.requestId = requestId; return this; }
 
         public GeofenceBuilder SetCircularRegion(double latitude, double longitude, float radius)
         {
@@ -331,17 +299,8 @@ namespace Android.Gms.Location
             return this;
         }
 
-        public GeofenceBuilder SetExpirationDuration(long durationMillis)
-        {
-            expiration = durationMillis;
-            return this;
-        }
-
-        public GeofenceBuilder SetTransitionTypes(int transitionTypes)
-        {
-            transitions = transitionTypes;
-            return this;
-        }
+        public GeofenceBuilder SetExpirationDuration(long durationMillis) { expiration = durationMillis; return this; }
+        public GeofenceBuilder SetTransitionTypes(int transitionTypes) { transitions = transitionTypes; return this; }
 
         public IGeofence Build() => new Fence(requestId, latitude, longitude, radius, expiration, transitions);
 
@@ -361,17 +320,8 @@ namespace Android.Gms.Location
             readonly List<IGeofence> fences = new List<IGeofence>();
             int initialTrigger = InitialTriggerEnter;
 
-            public Builder SetInitialTrigger(int initialTrigger)
-            {
-                this.initialTrigger = initialTrigger;
-                return this;
-            }
-
-            public Builder AddGeofences(IList<IGeofence> geofences)
-            {
-                fences.AddRange(geofences);
-                return this;
-            }
+            public Builder SetInitialTrigger(int initialTrigger) { this.initialTrigger = initialTrigger; return this; }
+            public Builder AddGeofences(IList<IGeofence> geofences) { fences.AddRange(geofences); return this; }
 
             public GeofencingRequest Build() => new GeofencingRequest { Geofences = fences.ToArray(), InitialTrigger = initialTrigger };
         }

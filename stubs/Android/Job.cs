@@ -58,23 +58,9 @@ namespace Android.App.Job
                 j.Service = jobService;
             }
 
-            public Builder SetRequiredNetworkType(NetworkType networkType)
-            {
-                j.NetworkType = networkType;
-                return this;
-            }
-
-            public Builder SetRequiresDeviceIdle(bool requiresDeviceIdle)
-            {
-                j.IsRequireDeviceIdle = requiresDeviceIdle;
-                return this;
-            }
-
-            public Builder SetRequiresCharging(bool requiresCharging)
-            {
-                j.IsRequireCharging = requiresCharging;
-                return this;
-            }
+            public Builder SetRequiredNetworkType(NetworkType networkType) { j.NetworkType = networkType; return this; }
+            public Builder SetRequiresDeviceIdle(bool requiresDeviceIdle) { j.IsRequireDeviceIdle = requiresDeviceIdle; return this; }
+            public Builder SetRequiresCharging(bool requiresCharging) { j.IsRequireCharging = requiresCharging; return this; }
 
             public Builder SetBackoffCriteria(long initialBackoffMillis, BackoffPolicy backoffPolicy)
             {
@@ -83,12 +69,7 @@ namespace Android.App.Job
                 return this;
             }
 
-            public Builder SetPeriodic(long intervalMillis)
-            {
-                j.IsPeriodic = true;
-                j.IntervalMillis = intervalMillis;
-                return this;
-            }
+            public Builder SetPeriodic(long intervalMillis) { j.IsPeriodic = true; j.IntervalMillis = intervalMillis; return this; }
 
             public JobInfo Build() => (JobInfo)j.MemberwiseClone();
         }
