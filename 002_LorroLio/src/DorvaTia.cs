@@ -55,6 +55,9 @@ namespace LorroLio
             Heartbeat = 1,
             DongleActivity = 2,
             FraudMessage = 3,
+            Hello = 4,
+            SetEventMessage = 5,
+            BreadCrumbLocalNotification = 6,
         }
 
         private int retryCount = 0;
@@ -129,7 +132,7 @@ namespace LorroLio
             bool result = RegisterClient(true, fname, lname, emailAddress, activationCode, out errorMessage);
             if (result)
             {
-                Helpers.Settings.IsAnonymousClient = true;
+                this.IsAnonymousClient = true;
                 SaveSettings();
             }
 
@@ -149,7 +152,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
                     var defaultGuid = Guid.NewGuid();
@@ -198,7 +201,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
                     var defaultGuid = Guid.NewGuid();
@@ -249,7 +252,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
                     var defaultGuid = Guid.NewGuid();
@@ -324,7 +327,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
                     var defaultGuid = Guid.NewGuid();
@@ -398,6 +401,7 @@ namespace LorroLio
             this.RefreshToken = "";
             this.AccessToken = "";
             this.AccessTokenExpire = DateTime.MinValue;
+            IsAuthenticated = false;
             SaveSettings();
         }
 
@@ -454,7 +458,7 @@ namespace LorroLio
                 // Call POST
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                    client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{ClientId}:{ClientSecret}")));
                     client.Timeout = new TimeSpan(0, 1, 0); //1 minute timeout
 
@@ -474,7 +478,7 @@ namespace LorroLio
                     var jsonObj = JObject.Parse(responseDataAsString);
                     try
                     {
-                        Settings.IsAnonymousClient = false;
+                        this.IsAnonymousClient = false;
                         this.Username = username;
                         this.AccessToken = jsonObj["access_token"].ToString();
                         this.AccessTokenExpire = DateTime.UtcNow.AddSeconds((int)jsonObj["expires_in"]);
@@ -502,7 +506,7 @@ namespace LorroLio
         {
             using (var request = new HttpRequestMessage())
             {
-                request.RequestUri = new Uri("https://portal.tripservice.example/oauth/token");
+                request.RequestUri = new Uri(Settings.ServerUrl("https://portal.tripservice.example/oauth/token"));
                 request.Method = HttpMethod.Post;
 
                 var content = new FormUrlEncodedContent(new[]
@@ -567,7 +571,7 @@ namespace LorroLio
             try
             {
                 int port = 8800;
-                string address = "mobile-udp.tripservice.example";
+                string address = Settings.ServerHost("mobile-udp.tripservice.example");
 
                 var loc = NorderioCoreLocation.Instance;
 
@@ -671,6 +675,9 @@ namespace LorroLio
             {
                 try
                 {
+                    // The retry after a 401 starts again from what the caller gave.
+                    var callerPayload = new Dictionary<string, object>(payload);
+                    var callerMethod = method;
                     if (this.AccessTokenExpire < DateTime.UtcNow && this.IsAnonymousClient == false)
                     {
                         RefreshAccessToken();
@@ -680,10 +687,10 @@ namespace LorroLio
                     {
                         switch (endpoint) {
                             case ServiceEndPoint.DalvoLorApi:
-                                client.BaseAddress = new Uri("https://portal.tripservice.example/");
+                                client.BaseAddress = new Uri(Settings.ServerUrl("https://portal.tripservice.example/"));
                                 break;
                             case ServiceEndPoint.LantaTraMobileApi:
-                                client.BaseAddress = new Uri("https://www.vehicleservice.example/");
+                                client.BaseAddress = new Uri(Settings.ServerUrl("https://www.vehicleservice.example/"));
                                 break;
                         }
                         
@@ -765,7 +772,7 @@ namespace LorroLio
                                     RefreshAccessToken();
                                 }
                                 retryCount++;
-                                response = await CallWebservice(endpoint, method, payload);
+                                response = await CallWebservice(endpoint, callerMethod, callerPayload);
                             }
                             else
                             {
