@@ -3,8 +3,8 @@
 // The launcher and tests call these to change what the phone's radio (CrossBluetoothLE.Current) sees:
 //   SetBluetooth(on)               the phone's Bluetooth switch: State and StateChanged; off ends the scan and
 //                                  loses every connection.
-//   AddTag(name[, build])          an accelerometer tag NAME comes into range (firmware revision
-//                                  "Norderio Tag FW " + 4-digit build, 1000 unless given).
+//   AddTag(name[, build])          an accelerometer tag NAME comes into range (its firmware revision, when first
+//                                  added: "Norderio Tag FW " + 4-digit build, 1000 unless given).
 //   AddObd(name)                   an ELM327-style OBD adapter NAME on a BLE UART comes into range.
 //   AddBeacon(uuid, major, minor)  an iBeacon comes into range; its name (for Remove) is the UUID's text.
 //   Remove(name)                   the named device leaves range; a connection to it is lost.
@@ -14,12 +14,11 @@
 //   Reset()                        every device forgotten, Bluetooth on (tests).
 //   MainThread                     optional: runs scan results through the app's main thread, as Android does.
 // Adding a name that was in range before brings back the same device (same object, same Id). Ids have Android's
-// form 00000000-0000-0000-0000-<MAC>, the MAC fixed by the name. Each method returns false if nothing took it.
+// form 00000000-0000-0000-0000-<MAC>, the MAC fixed by the name. The bool methods return false when nothing changed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Plugin.BLE.Abstractions.Contracts;
 
 namespace Plugin.BLE
 {

@@ -230,7 +230,7 @@ namespace Plugin.BLE
             var parts = name.Split('_');
             if (name.Length < 12 && int.TryParse(name.Replace("Norderio_", ""), out var number))
             {
-                return SimulatedBeacon.Record(Guid.Parse(BeaconUuid.ToString("D").Substring(0, 24) + number.ToString("X8")), 0, 0);
+                return SimulatedBeacon.Record(Guid.Parse(BeaconUuid.ToString("D").Substring(0, 28) + number.ToString("X8")), 0, 0);
             }
             uint major = 0, minor = 0;
             if (parts.Length >= 3 && uint.TryParse(parts[1], out major) && uint.TryParse(parts[2], out minor))
