@@ -202,6 +202,7 @@ namespace Android
         public static class Drawable
         {
             public const int IcMediaPause = 17301539;
+            public const int SymDefAppIcon = 17301651;
         }
     }
 }

@@ -129,7 +129,7 @@ namespace JobScheduler
                         );
 
                     var notificationService = DependencyService.Get<ILocalNotification>();
-                    notificationService.RaiseLocalNotification(NotificationClass.General, "Norderio Tracker", "BLE SCAN");
+                    notificationService.RaiseLocalNotification(NotificationClass.Debug, "Norderio Tracker", "BLE SCAN");
 
                 }
             }

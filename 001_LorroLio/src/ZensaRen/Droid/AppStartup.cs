@@ -289,9 +289,7 @@ namespace ZensaRen.Droid
             builder2.SetRequiresDeviceIdle(false);
             builder2.SetRequiresCharging(false);
             builder2.SetPeriodic(3600000);
-            // This line sets backoff on the first builder after it was built, so job 1002 keeps
-            // the default backoff.
-            builder.SetBackoffCriteria(60000, BackoffPolicy.Linear);
+            builder2.SetBackoffCriteria(60000, BackoffPolicy.Linear);
             resultCode = jobScheduler.Schedule(builder2.Build());
             Log.Verbose("Scheduling job: " + (resultCode == Android.App.Job.JobScheduler.ResultSuccess ? "Success" : "Failure"));
         }

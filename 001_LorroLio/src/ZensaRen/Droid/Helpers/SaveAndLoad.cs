@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using LorroLio.Helpers;
 
+[assembly: Xamarin.Forms.Dependency(typeof(ZensaRen.Droid.Helpers.SaveAndLoad))]
 namespace ZensaRen.Droid.Helpers
 {
     public class SaveAndLoad : ISaveAndLoad

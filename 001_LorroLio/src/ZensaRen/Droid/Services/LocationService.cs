@@ -157,6 +157,10 @@ namespace ZensaRen.Droid.Services
             // The service is created as a background service; foreground state is entered only
             // while scanning or while GPS is on.
             Settings.AndroidServiceStartForeground = false;
+			// This service is the core's location manager and geofence service: one object for both,
+			// registered before the core is built.
+			DependencyService.RegisterSingleton<INorderioLocationManager>(this);
+			DependencyService.RegisterSingleton<IGeofenceService>(this);
 			LorroLio.NorderioCoreLocation coreLocMgr = LorroLio.NorderioCoreLocation.Instance;
             LorroLio.DorvaTia authSvc = LorroLio.DorvaTia.Instance;
 			norderioLocMgr = LorroLio.NorderioCoreLocation.Instance;
@@ -282,7 +286,7 @@ namespace ZensaRen.Droid.Services
                     await _adapter.StartScanningForDevicesAsync(new Guid[] { LorroLio.NorderioExternalDeviceManager.AccelServiceId, LorroLio.NorderioExternalDeviceManager.DfuServiceId }, null, true);
 
                     var notificationService = DependencyService.Get<LorroLio.Services.ILocalNotification>();
-                    notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Informational, "Norderio Tracker", "BLE SCAN " + +Math.Round((DateTime.UtcNow - LastBleScan).TotalSeconds));
+                    notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Debug, "Norderio Tracker", "BLE SCAN " + +Math.Round((DateTime.UtcNow - LastBleScan).TotalSeconds));
                     LastBleScan = DateTime.UtcNow;
 				}
 			}
@@ -479,7 +483,7 @@ namespace ZensaRen.Droid.Services
 
             LorroLio.NorderioCoreLocation coreLocMgr = LorroLio.NorderioCoreLocation.Instance;
             if (coreLocMgr.InTrip)
-                StartLocationUpdate(AutoStartReason.ManualStart);
+                StartLocationUpdate(AutoStartReason.Manual);
         }
 
 		// Sticky means the system may restart the service with a null intent, which is why the
@@ -555,13 +559,13 @@ namespace ZensaRen.Droid.Services
                     if (result.MostProbableActivity.Type == (int) DetectedActivity.InVehicle)
                     {
                         LorroLio.NorderioCoreLocation coreLocMgr = LorroLio.NorderioCoreLocation.Instance;
-                        coreLocMgr.AttemptAutoStart(AutoStartReason.VehicleDetected);
+                        coreLocMgr.AttemptAutoStart(AutoStartReason.VehicleActivityDetected);
 
                     }
                     if (result.MostProbableActivity.Type == (int) DetectedActivity.OnFoot || result.MostProbableActivity.Type == (int)DetectedActivity.Walking || result.MostProbableActivity.Type == (int)DetectedActivity.Running)
                     {
                         LorroLio.NorderioCoreLocation coreLocMgr = LorroLio.NorderioCoreLocation.Instance;
-                        coreLocMgr.AttemptStop(AutoStopReason.VehicleDetected);
+                        coreLocMgr.AttemptStop(AutoStopReason.StepCounterTrigger);
                     }
                 }
 
@@ -582,15 +586,15 @@ namespace ZensaRen.Droid.Services
                     if (geofenceTransition == Android.Gms.Location.Geofence.GeofenceTransitionExit)
                     {
                         NorderioCoreLocation coreLocMgr = NorderioCoreLocation.Instance;
-                        if (!Xamarin.Forms.Forms.IsInitialized)
+                        if (Xamarin.Forms.Forms.IsInitialized)
                         {
                             var notificationService = DependencyService.Get<LorroLio.Services.ILocalNotification>();
-                            notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Informational, "Norderio Tracker", "Exit Geofence");
+                            notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Debug, "Norderio Tracker", "Exit Geofence");
                         }
 
                         if (LorroLio.Helpers.Settings.EnableGeofence)
                         {
-                            coreLocMgr.AttemptAutoStart(AutoStartReason.LeftLocation);
+                            coreLocMgr.AttemptAutoStart(AutoStartReason.GeoFenceExit);
                         }
                     }
                 }
@@ -650,7 +654,7 @@ namespace ZensaRen.Droid.Services
 
 				// When no motion service is registered, the flags keep their default value and
 				// IsOnPhone is taken from that default.
-				position.IsOnPhone = position.DeviceActivityFlags.HasFlag(DeviceMotionFlags.OnPhone);
+				position.IsOnPhone = position.DeviceActivityFlags.HasFlag(DeviceMotionFlags.CallActive);
 
 
 					norderioLoc.position = position;
@@ -688,7 +692,8 @@ namespace ZensaRen.Droid.Services
             return builder.Build();
         }
 
-        // Gates GPS start. Any reason other than ManualStart can be blocked by the beacon
+        // Gates GPS start. Any reason other than a manual start or the core's own trip start
+        // (None) can be blocked by the beacon
         // requirement or the vehicle-activity requirement. ForceStartOnBeacon then clears that
         // block for beacon or bubble reasons, or while a beacon is in range. The checks must stay
         // in this order because later ones override earlier ones.
@@ -755,7 +760,7 @@ namespace ZensaRen.Droid.Services
 				}
 
                 //check for start trip specific overrides
-                if (LorroLio.Helpers.Settings.ForceStartOnBeacon && (startReason == AutoStartReason.BeaconDetected || startReason == AutoStartReason.BubblePopped))
+                if (LorroLio.Helpers.Settings.ForceStartOnBeacon && (startReason == AutoStartReason.NorderioBeaconDetected || startReason == AutoStartReason.GenericBeaconDetected))
                 {
                     Log.Verbose("StartLocationUpdate ForceStartOnBeacon-StartType AbortAutoStart: false");
                     abortAutoStart = false;
@@ -767,7 +772,7 @@ namespace ZensaRen.Droid.Services
                     abortAutoStart = false;
                 }
 
-				if (startReason != AutoStartReason.ManualStart && abortAutoStart)
+				if (startReason != AutoStartReason.Manual && startReason != AutoStartReason.None && abortAutoStart)
                 {
                     Log.Verbose("StartLocationUpdate AbortAutostart is set - GPS remains off");
                     return; 
@@ -825,7 +830,7 @@ namespace ZensaRen.Droid.Services
 
 			if (!LocMgr.IsProviderEnabled (LocationManager.GpsProvider)) {
 				var notificationService = DependencyService.Get<LorroLio.Services.ILocalNotification> ();
-				notificationService.RaiseLocalNotification (LorroLio.Services.NotificationClass.Gps, "Norderio Tracker", "Location Services disabled, please enable location services on your phone.");
+				notificationService.RaiseLocalNotification (LorroLio.Services.NotificationClass.Always, "Norderio Tracker", "Location Services disabled, please enable location services on your phone.");
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
                 dictionary.Add("LocationAuthorizationStatus", "GpsProviderDisabled");
                 dictionary.Add("LocationBestProvider", locationProvider);
@@ -854,7 +859,7 @@ namespace ZensaRen.Droid.Services
             Log.Verbose("StartLocationUpdate Enabling GPS OnMainThread Complete");
 
 			var gpsNotificationService = DependencyService.Get<LorroLio.Services.ILocalNotification>();
-			gpsNotificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Informational, "Norderio Tracker", "Gps Enabled, Provider: " + locationProvider);
+			gpsNotificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Debug, "Norderio Tracker", "Gps Enabled, Provider: " + locationProvider);
             Log.Verbose("StartLocationUpdate Enabling GPS OnMainThread LocalNotificationComplete");
 		}
 
@@ -962,7 +967,7 @@ namespace ZensaRen.Droid.Services
 
 
 				var notificationService = DependencyService.Get<LorroLio.Services.ILocalNotification>();
-				notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Informational, "Norderio Tracker", "Gps Disabled");
+				notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Debug, "Norderio Tracker", "Gps Disabled");
 
                 devMotionMgr.StopDeviceMotionUpdates();
             }
@@ -992,7 +997,7 @@ namespace ZensaRen.Droid.Services
             // When a provider comes back during a trip, recording restarts with ManualStart so
             // that none of the auto-start gates can block it.
             if (coreLocMgr.InTrip)
-                StartLocationUpdate(AutoStartReason.ManualStart);
+                StartLocationUpdate(AutoStartReason.Manual);
         }
 
 		public void OnStatusChanged(string provider, Availability status, Bundle extras)
@@ -1086,13 +1091,13 @@ namespace ZensaRen.Droid.Services
             if (d == NorderioBeaconId)
             {
 				_isInBeacon = false;
-                coreLocMgr.AttemptStop(AutoStopReason.BeaconNoLongerDetected);
+                coreLocMgr.AttemptStop(AutoStopReason.NorderioBeaconDetected);
 			}
 
 			if (d == GenericBeaconId)
 			{
 				_isInBeacon = false;
-				coreLocMgr.AttemptStop(AutoStopReason.GenricBeaconNoLongerDetected);
+				coreLocMgr.AttemptStop(AutoStopReason.GenericBeaconDetected);
 			}
 		}
 
@@ -1104,7 +1109,7 @@ namespace ZensaRen.Droid.Services
             Log.Verbose("EnteredRegion UUID: " + d.UUID + " Major: " + d.Major + " Minor: " + d.Minor);
 
 			var notificationService = DependencyService.Get<LorroLio.Services.ILocalNotification>();
-            notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Informational, "Norderio Tracker", "Just ENTERED " + d.UUID + " Major " + d.Major + " Minor " + d.Minor);
+            notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Debug, "Norderio Tracker", "Just ENTERED " + d.UUID + " Major " + d.Major + " Minor " + d.Minor);
 
             var uuid = d.UUID;
 
@@ -1117,7 +1122,7 @@ namespace ZensaRen.Droid.Services
                     _isInBeacon = true;
 
                     LorroLio.NorderioCoreLocation coreLocMgr = LorroLio.NorderioCoreLocation.Instance;
-                    coreLocMgr.AttemptAutoStart(AutoStartReason.BeaconDetected);
+                    coreLocMgr.AttemptAutoStart(AutoStartReason.NorderioBeaconDetected);
                     return;
                 }
 
@@ -1162,13 +1167,13 @@ namespace ZensaRen.Droid.Services
                 {
                     if (TargetMajor == d.Major && TargetMinor == d.Minor)
                     {
-                        notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Informational, "Norderio Tracker", "Beacon Matched, starting trip");
+                        notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Debug, "Norderio Tracker", "Beacon Matched, starting trip");
 
 
                         _isInBeacon = true;
 
                         LorroLio.NorderioCoreLocation coreLocMgr = LorroLio.NorderioCoreLocation.Instance;
-                        coreLocMgr.AttemptAutoStart(AutoStartReason.BeaconDetected);
+                        coreLocMgr.AttemptAutoStart(AutoStartReason.NorderioBeaconDetected);
                         //send signal to start trip
                     }
                 }
@@ -1179,7 +1184,7 @@ namespace ZensaRen.Droid.Services
 				_isInBeacon = true;
 
 				LorroLio.NorderioCoreLocation coreLocMgr = LorroLio.NorderioCoreLocation.Instance;
-				coreLocMgr.AttemptAutoStart(AutoStartReason.BubblePopped);
+				coreLocMgr.AttemptAutoStart(AutoStartReason.GenericBeaconDetected);
 			}
 		}
 
@@ -1246,10 +1251,10 @@ namespace ZensaRen.Droid.Services
                 PendingIntent mGeofencePendingIntent = PendingIntent.GetService(Android.App.Application.Context, 0, GeoFenceIntent, PendingIntentFlags.UpdateCurrent);
                 PendingResult FenceResult = LocationServices.GeofencingApi.RemoveGeofences(mGoogleApiClient, mGeofencePendingIntent);
 
-                if (!Forms.IsInitialized)
+                if (Forms.IsInitialized)
                 {
                     var notificationService = DependencyService.Get<LorroLio.Services.ILocalNotification>();
-                    notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Informational, "Norderio Tracker", "Removing Geofence");
+                    notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Debug, "Norderio Tracker", "Removing Geofence");
                 }
                 return true;
             }
@@ -1316,10 +1321,10 @@ namespace ZensaRen.Droid.Services
 
                 PendingResult FenceResult = LocationServices.GeofencingApi.AddGeofences(mGoogleApiClient, GeoFenceRequest, mGeofencePendingIntent);
 
-                if (!Forms.IsInitialized)
+                if (Forms.IsInitialized)
                 {
                     var notificationService = DependencyService.Get<LorroLio.Services.ILocalNotification>();
-                    notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Informational, "Norderio Tracker", "Adding Geofence");
+                    notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Debug, "Norderio Tracker", "Adding Geofence");
                 }
                 return true;
             }
