@@ -31,7 +31,7 @@ namespace LorroLio.DataAccess
 	
 		/// <summary>
 		/// Values 1 to 6 are rejection reasons and appear in the readable summary; 99 to 101 are
-		/// processing states.
+		/// processing states; 102 and up are the server's other trip states.
 		/// </summary>
 		public enum ServerStatus
 		{
@@ -44,7 +44,15 @@ namespace LorroLio.DataAccess
 			NotEnoughGpsData = 6,
 			NotProcessed = 99,
 			NotUploaded = 100,
-			Uploaded = 101
+			Uploaded = 101,
+			Canceled = 102,
+			Finalized = 103,
+			Completed = 104,
+			Incomplete = 105,
+			Ready = 106,
+			Unknown = 107,
+			Manual = 108,
+			Transfer = 109
 		}
 
 		/// <summary>

@@ -11,6 +11,7 @@ namespace LorroLio.Services
         NorderioBeaconDetected = 3,
         SignificantLocationChange = 4,
         Manual = 5,
-        GenericBeaconDetected = 6
+        GenericBeaconDetected = 6,
+        NorderioBeaconTap = 7
     }
 }

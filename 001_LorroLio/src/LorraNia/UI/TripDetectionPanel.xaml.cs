@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using LorroLio.UI;
-using LorroLio.ViewModels;
 using LorroLio;
 using LorroLio.Services;
 

@@ -57,7 +57,7 @@ namespace LorroLio.UI
 
             text += "\r\n";
             text += "\r\n";
-            text += "LastGeoFence: " + Settings.LastGeofenceLatitude + "," + Settings.LastGeofenceLatitude;
+            text += "LastGeoFence: " + Settings.LastGeofenceLatitude + "," + Settings.LastGeofenceLongitude;
 
 
             textBox.Text = text;

@@ -656,7 +656,7 @@ namespace LorroLio.UI
             if (!loc.InTrip)
             {
                 // Start Trip
-                loc.StartTrip(Services.AutoStartReason.ManualStart);
+                loc.StartTrip(Services.AutoStartReason.Manual);
             }
             else
             {

@@ -10,7 +10,7 @@ namespace LorroLio.UI{
 
 		public InitialSetupPage (ILoginManager ilm) {
 			Style  = AppStyle.NavigationPageStyle;
-			auth = new DorvaTia();
+			auth = DorvaTia.Instance;
 			ViewModel = new ActivityPageViewModel{LabelText = "Attempting to register as new device"};
 			BindingContext = ViewModel;
 			var button = new Button{ Text = "Continue", IsEnabled = false};
@@ -55,7 +55,7 @@ namespace LorroLio.UI{
 		/// </summary>
 		void RegisterClient(Task task) {
 			string error = "";
-			bool registered = auth.RegisterAnonymousClient("", "", "", "", ref error);
+			bool registered = auth.RegisterAnonymousClient("", "", "", "", out error);
 
 			if (!registered) {
 				ViewModel.LabelText = "Error registering client "+error;

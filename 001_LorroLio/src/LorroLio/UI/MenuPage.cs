@@ -52,9 +52,9 @@ namespace LorroLio.UI {
                 Text = "Logout"
             };
 
-            // The logout handler has an empty body.
+            // The same logout as on the settings page.
             logout.Clicked += (sender, e) => {
-               
+               SettingsPage.Logout(this);
             };
 
 			Content = new StackLayout {
@@ -67,7 +67,26 @@ namespace LorroLio.UI {
 			};
 		}
 
+		/// <summary>
+		/// Shows the chosen page as the detail, in its own NavigationPage, and closes the menu.
+		/// </summary>
 		public void Selected(string item) {
+			switch (item) {
+			case "Home":
+				master.Detail = new NavigationPage (new EngineeringMainPage ());
+				break;
+			case "Trip List":
+			case "Trips":
+				master.Detail = new NavigationPage (new TripListPage ());
+				break;
+			case "Settings":
+				master.Detail = new NavigationPage (new SettingsPage ());
+				break;
+			case "External Device":
+				master.Detail = new NavigationPage (new ExternalDeviceDetail ());
+				break;
+			}
+			master.IsPresented = false;
 		}
 	}
 }

@@ -283,32 +283,8 @@ namespace LorroLio.UI
                 VerticalOptions = LayoutOptions.End
             };
 
-            // The handler is async so it can await the confirmation dialog before doing anything.
-            logout.Clicked += async (sender, e) =>
-            {
-                // Logout clears all local tracking data, so it runs only after the user confirms.
-                var answer = await DisplayAlert("Logout", "Do you want to logout of the the App?", "Yes", "No");
-
-                if (answer)
-                {
-                    var auth = DorvaTia.Instance;
-
-
-                    // logout
-                    auth.Logout();
-
-                    // remove all data
-
-                    var db = TrackingDatabase.Instance;
-                    // Local data is removed after signing out and before the login page replaces
-                    // the main page, so nothing from this account stays on the device.
-                    db.CleanUpAllData();
-
-                    // open up the login page.
-                    App.Current.MainPage = new NavigationPage(new NonAuthActivationCode());
-
-                }
-            };
+            // The same logout is on the menu page.
+            logout.Clicked += (sender, e) => Logout(this);
 
 
 
@@ -323,6 +299,36 @@ namespace LorroLio.UI
                     version
                 }
             };
+        }
+
+        /// <summary>
+        /// Asks on the given page, then signs out, removes all local data and shows the activation
+        /// page. Async so it can await the confirmation dialog before doing anything.
+        /// </summary>
+        internal static async void Logout(Page page)
+        {
+            // Logout clears all local tracking data, so it runs only after the user confirms.
+            var answer = await page.DisplayAlert("Logout", "Do you want to logout of the the App?", "Yes", "No");
+
+            if (answer)
+            {
+                var auth = DorvaTia.Instance;
+
+
+                // logout
+                auth.Logout();
+
+                // remove all data
+
+                var db = TrackingDatabase.Instance;
+                // Local data is removed after signing out and before the login page replaces
+                // the main page, so nothing from this account stays on the device.
+                db.CleanUpAllData();
+
+                // open up the login page.
+                App.Current.MainPage = new NavigationPage(new NonAuthActivationCode());
+
+            }
         }
 
         /// <summary>

@@ -197,7 +197,7 @@ namespace LorroLio.UI
                 case TripOverview.TripMode.Car:
                     car.MakeActive();
                     break;
-                case TripOverview.TripMode.Bicycle:
+                case TripOverview.TripMode.Bike:
                     bike.MakeActive();
                     break;
                 case TripOverview.TripMode.Motorbike:
@@ -238,7 +238,7 @@ namespace LorroLio.UI
 
             bike = new TripTypeButton("Bike", FontAwesomeIcon.Icon.FABicycle);
             bike.Clicked += (sender, e) => {
-                UpdateTripTypeAndMode(_trip.Type, TripOverview.TripMode.Bicycle);
+                UpdateTripTypeAndMode(_trip.Type, TripOverview.TripMode.Bike);
             };
 
             motorbike = new TripTypeButton("Motorbike", FontAwesomeIcon.Icon.FAMotorbike);
