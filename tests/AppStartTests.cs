@@ -1,0 +1,25 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Android.App.Job;
+using Android.Host;
+using LorroLio.UI;
+using Xunit;
+using ZensaRen.Droid;
+using ZensaRen.Droid.Services;
+
+namespace LorroLio.Tests
+{
+    public class AppStartTests
+    {
+        [Fact]
+        public async Task StartShowsActivationPageStartsAndBindsLocationServiceAndSchedulesJobs()
+        {
+            await TheApp.StartAsync();
+            var service = Phone.Services.OfType<LocationService>().Single();
+            Assert.True(await TheApp.Eventually(() => AppStartup.LocService == service));
+            Assert.Equal(new[] { 1001, 1002 }, Phone.Jobs.Select(j => j.Id).OrderBy(i => i));
+            Assert.All(Phone.Jobs, j => Assert.Equal(BackoffPolicy.Linear, j.BackoffPolicy));
+            Assert.IsType<NonAuthActivationCode>(TheApp.CurrentPage);
+        }
+    }
+}

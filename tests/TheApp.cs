@@ -1,0 +1,69 @@
+using System;
+using System.Threading.Tasks;
+using Android.Host;
+using LorroLio.Helpers;
+using PortalServer;
+using Xamarin.Forms;
+using ZensaRen.Droid;
+
+namespace LorroLio.Tests
+{
+    /// <summary>
+    /// The app as Android starts it (MainActivity on the Android stand-in), pointed at the portal stand-in
+    /// run in process on a free loopback port (UDP on the app's port 8800). Started once for the whole run.
+    /// </summary>
+    static class TheApp
+    {
+        static Task started;
+
+        public static PortalHost Server { get; private set; }
+
+        public static Task StartAsync()
+        {
+            lock (typeof(TheApp))
+                return started ??= Start();
+        }
+
+        static async Task Start()
+        {
+            Server = Portal.Start(0, 8800);
+            Settings.ServerAddress = Server.Address;
+            await Phone.StartLauncherActivity(typeof(MainActivity).Assembly);
+            Idle();
+        }
+
+        /// <summary>Waits until the main thread has run what was queued.</summary>
+        public static void Idle() => Phone.WaitForIdle(TimeSpan.FromSeconds(20));
+
+        /// <summary>The page on top of the app's navigation.</summary>
+        public static Page CurrentPage
+        {
+            get
+            {
+                var page = Application.Current.MainPage;
+                while (true)
+                {
+                    if (page is MasterDetailPage md)
+                        page = md.IsPresented ? md.Master : md.Detail;
+                    else if (page is NavigationPage nav)
+                        page = nav.CurrentPage;
+                    else
+                        return page;
+                }
+            }
+        }
+
+        /// <summary>Waits up to the timeout for the condition, letting the app's threads run.</summary>
+        public static async Task<bool> Eventually(Func<bool> condition, double seconds = 20)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until)
+                    return false;
+                await Task.Delay(50);
+            }
+            return true;
+        }
+    }
+}
