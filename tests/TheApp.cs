@@ -32,6 +32,13 @@ namespace LorroLio.Tests
             Idle();
         }
 
+        /// <summary>Registers as an anonymous client with an activation code the portal accepts, unless signed in.</summary>
+        public static void SignIn()
+        {
+            if (!DorvaTia.Instance.IsAuthenticated)
+                Xunit.Assert.True(DorvaTia.Instance.RegisterAnonymousClient("Test", "Driver", "driver@example.test", "LORRO-2024", out var error), error);
+        }
+
         /// <summary>Waits until the main thread has run what was queued.</summary>
         public static void Idle() => Phone.WaitForIdle(TimeSpan.FromSeconds(20));
 
