@@ -12,6 +12,6 @@ namespace LorroLio
         /// </summary>
         public SensorDataAvailableEventArgs LatestSensorData;
         public SensorDataAvailableEventArgs LatestAverageData;
-        public bool IsConnected { get => false; }
+        public bool IsConnected { get => NorderioExternalDeviceManager.Instance.CurrDongle != null; }
     }
 }

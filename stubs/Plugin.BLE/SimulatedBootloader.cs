@@ -4,7 +4,8 @@
 //   CP [01 type], packet [sd bl app sizes, uint32 LE]    -> [10 01 r]  (application only, at most MaxApplication bytes)
 //   CP [02 00], packet init packet (CRC16 last), CP [02 01] -> [10 02 r]
 //   CP [08 n], CP [03], packets of image                 -> [11 bytes uint32 LE] every n packets, [10 03 r] at the end
-//   CP [04]                                              -> [10 04 r]  (size and CRC16 of what arrived)
+//   CP [04]                                              -> [10 04 r]  (size and CRC16 of what was stored; after
+//                                                           FlashFault one byte of the next image is stored wrong)
 //   CP [05]                                              -> resets: the tag comes back, with the new firmware if it
 //                                                           validated, else with the old one.
 // r: 01 success, 02 invalid state, 03 not supported, 04 data size exceeds limit, 05 CRC error, 06 operation failed.
@@ -39,6 +40,7 @@ namespace Plugin.BLE
         int receiptEvery, packets;
         readonly List<byte> init = new List<byte>();
         readonly MemoryStream image = new MemoryStream();
+        bool flashFault;
 
         public SimulatedBootloader(SimulatedTag tag, Guid id)
             : base(id, "DfuTarg", -60, new[] { SimulatedTag.DfuService }, new AdvertisementRecord[0])
@@ -47,6 +49,14 @@ namespace Plugin.BLE
         }
 
         internal override bool Present => tag.BootloaderPresent;
+
+        internal void FlashFault()
+        {
+            lock (Adapter.Sync)
+            {
+                flashFault = true;
+            }
+        }
 
         internal override IEnumerable<GattService> CreateServices() => new[]
         {
@@ -178,6 +188,11 @@ namespace Plugin.BLE
                     init.AddRange(data);
                     break;
                 case Step.Receiving:
+                    if (flashFault && data.Length > 0)
+                    {
+                        data[0] ^= 0x01;
+                        flashFault = false;
+                    }
                     image.Write(data, 0, data.Length);
                     packets++;
                     if (image.Length > size)

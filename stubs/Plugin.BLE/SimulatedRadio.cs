@@ -11,6 +11,8 @@
 //   SetIgnition(on[, name])        the ignition bit the tags (or the named one) report.
 //   Shock(g[, name])               the tags' next frame carries a shock of G g along X (high-g bit from 2 g).
 //   SetRpm(rpm[, name])            the engine speed the OBD adapters (or the named one) report.
+//   FlashFault([name])             the tags' (or the named one's) bootloader stores the next image it receives with
+//                                  one byte wrong, as failing flash does: its CRC check then fails.
 //   Reset()                        every device forgotten, Bluetooth on (tests).
 //   MainThread                     optional: runs scan results through the app's main thread, as Android does.
 // Adding a name that was in range before brings back the same device (same object, same Id). Ids have Android's
@@ -82,6 +84,11 @@ namespace Plugin.BLE
         public static bool SetRpm(double rpm, string name = null)
         {
             return Each<SimulatedObdAdapter>(name, o => o.SetRpm(rpm));
+        }
+
+        public static bool FlashFault(string name = null)
+        {
+            return Each<SimulatedTag>(name, t => t.Bootloader.FlashFault());
         }
 
         public static void Reset()

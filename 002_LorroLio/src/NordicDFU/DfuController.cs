@@ -196,6 +196,8 @@ namespace NordicDFU
         private void CompletedPrivate(object arg1, DfuCompletedEventArgs arg2)
         {
             INPROGRESS = false;
+            _bleAdapter.DeviceConnected -= bleConnected;
+            _bleAdapter.DeviceDiscovered -= bleDiscovered;
             if (Completed != null)
             {
                 Completed(arg1, arg2);
@@ -935,6 +937,10 @@ namespace NordicDFU
                 {
                     Log.Debug("DfuController Validate firmware not acknowledged!");
                     throw new DfuFailureException(DfuFailure.MissingAcknowledged);
+                }
+                if (responseValue != responseValueSuccess)
+                {
+                    throw new DfuFailureException(responseValue == responseValueCrcError ? DfuFailure.CrcError : DfuFailure.InvalidResponse);
                 }
             }
             finally
