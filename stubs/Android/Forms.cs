@@ -1,8 +1,9 @@
 // Stand-in for Xamarin.Forms.Platform.Android: Forms.Init gives Xamarin.Forms the phone's services
 // (main-thread queue, timers, assemblies, named sizes, system resources), and
 // FormsApplicationActivity.LoadApplication plays the platform with no screen: every element that
-// joins the application is platform-enabled (so page alerts are sent), alerts go to the phone
-// (Phone.Alerts), and an exported renderer is attached to the elements of its type.
+// joins the application is platform-enabled (so page alerts are sent), pages appear and disappear as
+// they come on and off the screen, alerts go to the phone (Phone.Alerts), and an exported renderer is
+// attached to the elements of its type.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -150,6 +151,7 @@ namespace Xamarin.Forms.Platform.Android
         static Dictionary<Type, Type> exported;
         static bool alertsSubscribed;
         Application application;
+        readonly HashSet<Page> shownPages = new HashSet<Page>();
 
         /// <summary>Makes the application the one shown: its elements are platform-enabled as they join it.</summary>
         protected void LoadApplication(Application application)
@@ -164,10 +166,68 @@ namespace Xamarin.Forms.Platform.Android
                 MessagingCenter.Subscribe<Page, AlertArguments>(typeof(FormsApplicationActivity), Page.AlertSignalName,
                     (page, a) => Phone.OpenAlert(a, a.Title, a.Message, a.Accept, a.Cancel, a.SetResult));
             }
-            application.DescendantAdded += (s, e) => Attach(e.Element);
-            Attach(application);
-            foreach (var e in ((IElementController)application).Descendants())
+            void Watch(Element e)
+            {
                 Attach(e);
+                if (e is Page page)
+                    page.PropertyChanged += (s, c) =>
+                    {
+                        if (c.PropertyName is "CurrentPage" or "Detail" or "Flyout")
+                            ShowPages();
+                    };
+            }
+            void WatchAll(Element e)
+            {
+                Watch(e);
+                foreach (var d in ((IElementController)e).Descendants())
+                    Watch(d);
+            }
+            // Elements join through their page; a new main page joins with all it holds.
+            application.DescendantAdded += (s, e) => Watch(e.Element);
+            WatchAll(application);
+            application.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName != nameof(Application.MainPage))
+                    return;
+                if (application.MainPage != null)
+                    WatchAll(application.MainPage);
+                ShowPages();
+            };
+            application.ModalPushed += (s, e) => ShowPages();
+            application.ModalPopped += (s, e) => ShowPages();
+            ShowPages();
+        }
+
+        /// <summary>As the renderers do when pages come on and off the screen: the pages no longer shown
+        /// disappear, the pages now shown (the top modal page or the main page, through the pages it shows) appear.</summary>
+        void ShowPages()
+        {
+            var now = new List<Page>();
+            void Add(Page p)
+            {
+                if (p == null)
+                    return;
+                now.Add(p);
+                if (p is FlyoutPage f)
+                {
+                    Add(f.Flyout);
+                    Add(f.Detail);
+                }
+                else if (p is IPageContainer<Page> c)
+                    Add(c.CurrentPage);
+                else if (p is CarouselPage cp)
+                    Add(cp.CurrentPage);
+            }
+            var main = application.MainPage;
+            Add(main?.Navigation.ModalStack.LastOrDefault() ?? main);
+            foreach (var p in shownPages.Where(p => !now.Contains(p)).ToList())
+            {
+                shownPages.Remove(p);
+                p.SendDisappearing();
+            }
+            foreach (var p in now)
+                if (shownPages.Add(p))
+                    p.SendAppearing();
         }
 
         protected override void OnStart()
