@@ -19,7 +19,7 @@ namespace LorroLio.Tests
             Assert.True(await TheApp.Eventually(() => AppStartup.LocService == service));
             Assert.Equal(new[] { 1001, 1002 }, Phone.Jobs.Select(j => j.Id).OrderBy(i => i));
             Assert.All(Phone.Jobs, j => Assert.Equal(BackoffPolicy.Linear, j.BackoffPolicy));
-            Assert.IsType<NonAuthActivationCode>(TheApp.CurrentPage);
+            Assert.IsType<NonAuthActivationCode>(TheApp.FirstPage);
         }
     }
 }

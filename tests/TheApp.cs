@@ -30,7 +30,11 @@ namespace LorroLio.Tests
             Settings.ServerAddress = Server.Address;
             await Phone.StartLauncherActivity(typeof(MainActivity).Assembly);
             Idle();
+            FirstPage = CurrentPage;
         }
+
+        /// <summary>The page the app showed once started.</summary>
+        public static Page FirstPage { get; private set; }
 
         /// <summary>Registers as an anonymous client with an activation code the portal accepts, unless signed in.</summary>
         public static void SignIn()

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using LorroLio.DataAccess;
+using LorroLio.Helpers;
+using LorroLio.Services;
+using Xunit;
+
+namespace LorroLio.Tests
+{
+    /// <summary>The app's server calls (DorvaTia, TripManagement) against the portal stand-in.</summary>
+    public class PortalTests
+    {
+        [Fact]
+        public async Task ActivationCodeIsCheckedAndRegistrationSignsIn()
+        {
+            await TheApp.StartAsync();
+            Assert.False(DorvaTia.Instance.CheckAppActivationCode("NOT-A-CODE", out var refusal));
+            Assert.False(string.IsNullOrEmpty(refusal));
+            Assert.True(DorvaTia.Instance.CheckAppActivationCode("LORRO-2024", out var error), error);
+
+            TheApp.SignIn();
+            Assert.True(DorvaTia.Instance.IsAuthenticated);
+            Assert.NotNull(TheApp.Server.State.FindClient(Settings.AuthClientId));
+        }
+
+        [Fact]
+        public async Task RecordedTripIsUploadedThenScoredWithTotals()
+        {
+            await TheApp.StartAsync();
+            TheApp.SignIn();
+            var db = TrackingDatabase.Instance;
+            var start = DateTime.UtcNow.AddHours(-3);
+            var trip = db.StartTrip(start, AutoStartReason.Manual);
+            // 40 fixes a second apart heading east at a steady 72 km/h: 0.8 km.
+            var fixes = Enumerable.Range(0, 40).Select(i => new GpsPosition
+            {
+                Timestamp = start.AddSeconds(i + 1).Ticks,
+                Latitude = 51.5,
+                Longitude = -0.1 + i * 20 / (111320 * Math.Cos(51.5 * Math.PI / 180)),
+                SpeedKph = 72,
+                Heading = 90,
+                AccuracyMeters = 5,
+            }).ToList();
+            db.InsertTripData(fixes);
+            db.CompleteTrip(trip, start.AddSeconds(42), 0.8, AutoStopReason.Manual);
+
+            await TripManagement.PerformServerComms(true, "test");
+            Assert.True(await TheApp.Eventually(() => db.GetTripById(trip.TripId).Uploaded));
+            Assert.Contains(TheApp.Server.State.Trips, t => t.TripId == trip.TripId);
+
+            await TripManagement.PerformServerComms(true, "test");
+            var scored = db.GetTripById(trip.TripId);
+            Assert.Equal(TripOverview.ServerStatus.None, scored.Status);
+            Assert.Equal(100, scored.CombinedScore);
+            Assert.False(string.IsNullOrEmpty(scored.StartRevGeo));
+            Assert.True(Settings.DeviceStatsTotalValidTripCount >= 1);
+            Assert.True(Settings.DeviceStatsTotalValidDistanceKm >= 0.7);
+        }
+
+        [Fact]
+        public async Task UdpMessageIsAnsweredOk()
+        {
+            await TheApp.StartAsync();
+            var payload = new Dictionary<string, string> { { "TripsToUpload", "0" } };
+            Assert.True(await DorvaTia.SendUdpMessageToBackendTask(DorvaTia.UdpMessageType.Heartbeat, payload));
+        }
+    }
+}
