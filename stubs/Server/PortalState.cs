@@ -104,10 +104,11 @@ namespace PortalServer
                         Log($"one-time password for policy {form("PolicyReference")}: {otp}");
                         return new { Result = "OK", Message = "One-time password sent" };
                     case "RegisterClientWithVendorIdent":
-                        // An anonymous client needs an accepted activation code; a named one signs in later
-                        // with an account. An email with an accepted code opens the account email / code.
+                        // An anonymous client registers without a code (the app's register-without-a-code page) or
+                        // with an accepted one; a named one signs in later with an account. An email with an
+                        // accepted code opens the account email / code.
                         var code = form("ActivationCode");
-                        if (form("IsAnon") == "True" && !activationCodes.Contains(code))
+                        if (form("IsAnon") == "True" && code != "" && !activationCodes.Contains(code))
                             return new { Result = "Invalid", Message = "Unknown activation code" };
                         var vendorClient = Register(clientId, form, out bool vendorExists);
                         if (vendorClient == null)
