@@ -165,6 +165,13 @@ namespace Xamarin.Forms.Platform.Android
                     (page, a) => Phone.OpenAlert(a, a.Title, a.Message, a.Accept, a.Cancel, a.SetResult));
             }
             application.DescendantAdded += (s, e) => Attach(e.Element);
+            // A new main page joins the application without DescendantAdded.
+            application.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(Application.MainPage))
+                    foreach (var d in ((IElementController)application).Descendants())
+                        Attach(d);
+            };
             Attach(application);
             foreach (var e in ((IElementController)application).Descendants())
                 Attach(e);
