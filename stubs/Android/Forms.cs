@@ -182,7 +182,7 @@ namespace Xamarin.Forms.Platform.Android
                 foreach (var d in ((IElementController)e).Descendants())
                     Watch(d);
             }
-            // Elements join through their page; a new main page joins with all it holds.
+            // Elements join through their page; a new main page joins, with all it holds, without DescendantAdded.
             application.DescendantAdded += (s, e) => Watch(e.Element);
             WatchAll(application);
             application.PropertyChanged += (s, e) =>
