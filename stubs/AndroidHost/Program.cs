@@ -35,6 +35,8 @@ namespace AndroidHost
                 }
                 Settings.ServerAddress = args[++i];
             }
+            if (string.IsNullOrEmpty(Settings.ServerAddress))
+                Console.Error.WriteLine("Settings.ServerAddress is empty: the app uses the server addresses as written (give --server URL).");
             Phone.Output = Console.Out;
             SimulatedRadio.MainThread = Phone.Post;
             Phone.BluetoothChanged += SimulatedRadio.SetBluetooth;
