@@ -24,8 +24,8 @@ namespace ZensaRen.Droid
             RaygunClient.Initialize(RaygunApiKey);
 
             // LocationService registers itself as the core's location manager when it is created, and the
-            // pages and AppStartup build the core, so its start is queued before them.
-            StartService(new Intent(this, typeof(LocationService)));
+            // pages and AppStartup build the core, so it is bound (created) before they run; AppStartup starts it.
+            BindService(new Intent(this, typeof(LocationService)), new LocationServiceConnection(null), Bind.AutoCreate);
             Device.BeginInvokeOnMainThread(() =>
             {
                 LoadApplication(new App());

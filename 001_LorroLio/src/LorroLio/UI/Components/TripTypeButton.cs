@@ -50,8 +50,8 @@ namespace LorroLio.UI.Components
         /// </summary>
         public void MakeActive()
         {
-            faIcon.TextColor = Color.FromRgba(1, 1, 1, 1);
-            label.TextColor = Color.FromRgba(1, 1, 1, 1);
+            faIcon.TextColor = Color.FromRgba(1.0, 1.0, 1.0, 1.0);
+            label.TextColor = Color.FromRgba(1.0, 1.0, 1.0, 1.0);
         }
         /// <summary>
         /// Only opacity changes, to 0.35. The colour stays white, so both states share one hue.
