@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.App.Job;
@@ -16,7 +17,11 @@ namespace LorroLio.Tests
         {
             await TheApp.StartAsync();
             var service = Phone.Services.OfType<LocationService>().Single();
-            Assert.True(await TheApp.Eventually(() => AppStartup.LocService == service));
+            // AppStartup binds from a task after its awaits, and LocService throws until the binder has come.
+            Assert.True(await TheApp.Eventually(() =>
+            {
+                try { return AppStartup.LocService == service; } catch (Exception) { return false; }
+            }));
             Assert.Equal(new[] { 1001, 1002 }, Phone.Jobs.Select(j => j.Id).OrderBy(i => i));
             Assert.All(Phone.Jobs, j => Assert.Equal(BackoffPolicy.Linear, j.BackoffPolicy));
             Assert.IsType<NonAuthActivationCode>(TheApp.CurrentPage);

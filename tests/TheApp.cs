@@ -39,6 +39,18 @@ namespace LorroLio.Tests
                 Xunit.Assert.True(DorvaTia.Instance.RegisterAnonymousClient("Test", "Driver", "driver@example.test", "LORRO-2024", out var error), error);
         }
 
+        /// <summary>Ends any trip or start attempt through the core's own stop (GPS off, inactivity timer stopped) and lifts the
+        /// hold a manual stop puts on auto-start.</summary>
+        public static async Task NoTrip()
+        {
+            await Phone.RunOnMainThread(() =>
+            {
+                NorderioCoreLocationPrivate.Instance.StopTrip();
+                NorderioCoreLocationPrivate.Instance.ResetManualStopTrip();
+            });
+            Idle();
+        }
+
         /// <summary>Waits until the main thread has run what was queued.</summary>
         public static void Idle() => Phone.WaitForIdle(TimeSpan.FromSeconds(20));
 

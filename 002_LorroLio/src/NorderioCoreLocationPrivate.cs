@@ -188,9 +188,13 @@ namespace LorroLio
                         Serilog.Log.Verbose("LastCrashSampleTime expired for CurrentCrashId: " + CurrentCrashId);
                         try
                         {
-                            // Flushes buffered trip data before reporting, so the crash times fall
-                            // inside data already saved.
-                            CommitTripData();
+                            // Flushes the buffered fixes before tagging and reporting, so the crash
+                            // times fall inside data already saved.
+                            lock (TripData)
+                            {
+                                trackingDb.InsertTripData(TripData);
+                                TripData.Clear();
+                            }
                             trackingDb.SetCrashIdForTime(CurrentCrashId, FirstCrashSampleTime, LastCrashSampleTime);
 
 

@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Gms.Location;
+using Android.Host;
+using LorroLio.DataAccess;
+using LorroLio.Helpers;
+using LorroLio.Services;
+using Xamarin.Forms;
+using Xunit;
+using ZensaRen.Droid.Services;
+
+namespace LorroLio.Tests
+{
+    /// <summary>The Android app (issue 4): trip detection, manual start, geofence exit and notification classes.</summary>
+    public class AndroidAppTests
+    {
+        static NorderioCoreLocationPrivate Core => NorderioCoreLocationPrivate.Instance;
+
+        static async Task Arrange()
+        {
+            await TheApp.StartAsync();
+            TheApp.SignIn();
+            await TheApp.NoTrip();
+            // Play services reports the phone at rest, so only the start under test can switch GPS on.
+            Assert.True(Phone.SendActivity(DetectedActivity.Still, 90));
+            TheApp.Idle();
+        }
+
+        /// <summary>The notifications posted since the snapshot of ids.</summary>
+        static List<Notification> PostedSince(ICollection<int> before) =>
+            Phone.Notifications.Where(n => !before.Contains(n.Key)).Select(n => n.Value).ToList();
+
+        [Fact]
+        public async Task VehicleActivityAndFixesStartATripStoredInSqliteAndFixesAtRestEndIt()
+        {
+            await Arrange();
+            // The inactivity time (240 s) is cut to 2 s so that the rest fixes end the trip within the test.
+            var timeout = typeof(NorderioCoreLocationPrivate).GetField("locationChangeTimeout", BindingFlags.NonPublic | BindingFlags.Instance);
+            timeout.SetValue(Core, 2);
+            try
+            {
+                Assert.True(Phone.SendActivity(DetectedActivity.InVehicle, 90));
+                TheApp.Idle();
+                Assert.Contains("gps every 1000 ms, 0 m", Phone.LocationRequests);
+
+                double lat = 51.5;
+                for (int i = 0; i < 70; i++)
+                    await Phone.FeedLocation(lat += 0.00015, -0.12, 15, 0);
+                var trip = Core.CurrentTrip;
+                Assert.NotNull(trip);
+                Assert.True(TrackingDatabase.Instance.GetTripGpsPointsByDate(trip.StartTime, DateTime.UtcNow).Count() > 60);
+
+                for (int i = 0; i < 60; i++)
+                    await Phone.FeedLocation(lat, -0.12, 0, 0);
+                Assert.True(await TheApp.Eventually(() => !Core.InTrip, 10));
+                Assert.NotEqual(DateTime.MinValue, TrackingDatabase.Instance.GetTripById(trip.TripId).EndTime);
+            }
+            finally
+            {
+                timeout.SetValue(Core, 240);
+                await TheApp.NoTrip();
+            }
+        }
+
+        [Fact]
+        public async Task ManualStartOutsideAVehicleGetsGpsFixes()
+        {
+            await Arrange();
+            try
+            {
+                await Phone.RunOnMainThread(() => NorderioCoreLocation.Instance.StartTrip(AutoStartReason.Manual));
+                Assert.Contains("gps every 1000 ms, 0 m", Phone.LocationRequests);
+                Assert.Equal(1, await Phone.FeedLocation(51.6, -0.1, 10));
+                Assert.Equal(51.6, NorderioCoreLocation.Instance.CurrentPosition.Latitude);
+            }
+            finally
+            {
+                await TheApp.NoTrip();
+            }
+        }
+
+        [Fact]
+        public async Task GeofenceExitAttemptsAStartOnlyWhenGeofencingIsOn()
+        {
+            await Arrange();
+            bool debug = Settings.DebugNotifications;
+            double fenceLat = Settings.LastGeofenceLatitude, fenceLon = Settings.LastGeofenceLongitude;
+            Settings.DebugNotifications = true;
+            try
+            {
+                Assert.True(DependencyService.Get<IGeofenceService>().AddGeofence(new GpsPosition { Latitude = 51.5, Longitude = -0.12 }));
+                var before = Phone.Notifications.Keys.ToList();
+                Assert.True(Phone.SendGeofenceTransition(Geofence.GeofenceTransitionExit));
+                TheApp.Idle();
+                Assert.Contains(PostedSince(before), n => n.Text == "Attempting AutoStart - GeoFenceExit");
+
+                await TheApp.NoTrip();
+                Settings.EnableGeofence = false;
+                before = Phone.Notifications.Keys.ToList();
+                Assert.True(Phone.SendGeofenceTransition(Geofence.GeofenceTransitionExit));
+                TheApp.Idle();
+                Assert.Contains(PostedSince(before), n => n.Text == "Exit Geofence");
+                Assert.DoesNotContain(PostedSince(before), n => n.Text.StartsWith("Attempting AutoStart"));
+            }
+            finally
+            {
+                Settings.EnableGeofence = true;
+                DependencyService.Get<IGeofenceService>().RemoveGeofence();
+                Settings.LastGeofenceLatitude = fenceLat;
+                Settings.LastGeofenceLongitude = fenceLon;
+                Settings.DebugNotifications = debug;
+                await TheApp.NoTrip();
+            }
+        }
+
+        [Fact]
+        public async Task NotificationOfAClassSwitchedOffIsNotShown()
+        {
+            await Arrange();
+            bool debug = Settings.DebugNotifications, startStop = Settings.StartStopNotifications;
+            Settings.DebugNotifications = false;
+            Settings.StartStopNotifications = true;
+            try
+            {
+                var before = Phone.Notifications.Keys.ToList();
+                await Phone.RunOnMainThread(() => NorderioCoreLocation.Instance.StartTrip(AutoStartReason.Manual));
+                TheApp.Idle();
+                Assert.Contains(PostedSince(before), n => n.Text == "Starting Trip");
+                Assert.DoesNotContain(PostedSince(before), n => n.Text.StartsWith("Gps Enabled"));
+
+                Settings.StartStopNotifications = false;
+                before = Phone.Notifications.Keys.ToList();
+                await Phone.RunOnMainThread(() => NorderioCoreLocation.Instance.ManualStopTrip());
+                TheApp.Idle();
+                Assert.False(NorderioCoreLocation.Instance.InTrip);
+                Assert.DoesNotContain(PostedSince(before), n => n.Text == "Ending Trip");
+            }
+            finally
+            {
+                Settings.DebugNotifications = debug;
+                Settings.StartStopNotifications = startStop;
+                await TheApp.NoTrip();
+            }
+        }
+    }
+}
