@@ -219,7 +219,6 @@ namespace LorroLio.Tests
                 SimulatedRadio.AddTag("Norderio_15");
                 // The name gives the beacon UUID (LocationService.ReConfigureBeacons); the tag advertises it.
                 Settings.PairedExternalDeviceName = "Norderio_15";
-                NorderioCoreLocation.Instance.RestManualStopTrip();
                 var service = Phone.Services.OfType<LocationService>().Single();
 
                 // The service's alarm starts it again, and each start scans.
@@ -242,7 +241,7 @@ namespace LorroLio.Tests
             TheApp.SignIn();
             SimulatedRadio.MainThread = Phone.Post;
             SimulatedRadio.Reset();
-            Assert.False(Core.InTrip);
+            await TheApp.NoTrip();
             return TheApp.CurrentPage;
         }
 
@@ -250,8 +249,7 @@ namespace LorroLio.Tests
         static async Task Restore(Page home)
         {
             await StopScan();
-            Core.StopTrip();
-            TheApp.Idle();
+            await TheApp.NoTrip();
             Settings.PairedExternalDeviceName = "";
             Settings.PairedExternalDeviceId = "";
             Settings.PairedExternalObdDeviceName = "";
