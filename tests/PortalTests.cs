@@ -30,6 +30,7 @@ namespace LorroLio.Tests
         {
             await TheApp.StartAsync();
             TheApp.SignIn();
+            await TheApp.NoTrip();
             var db = TrackingDatabase.Instance;
             var start = DateTime.UtcNow.AddHours(-3);
             var trip = db.StartTrip(start, AutoStartReason.Manual);
