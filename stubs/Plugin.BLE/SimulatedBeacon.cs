@@ -6,12 +6,11 @@ using Plugin.BLE.Abstractions;
 
 namespace Plugin.BLE
 {
-    internal sealed class SimulatedBeacon : SimulatedDevice, IInRange
+    internal sealed class SimulatedBeacon : SimulatedDevice
     {
         const ushort CompanyId = 0x004C; // the company id iBeacon frames carry
         const byte MeasuredPower = 0xC5; // -59 dBm at 1 m, as a signed byte
         readonly Guid uuid;
-        bool inRange;
 
         public SimulatedBeacon(Guid uuid, ushort major, ushort minor, Guid id)
             : base(id, null, -70, new Guid[0], new[] { Record(uuid, major, minor) })
@@ -19,22 +18,8 @@ namespace Plugin.BLE
             this.uuid = uuid;
         }
 
-        internal override bool Present => inRange;
+        internal override bool Present => InRange;
         internal override bool Connectable => false;
-
-        public bool SetInRange(bool inRange)
-        {
-            lock (Adapter.Sync)
-            {
-                if (this.inRange == inRange)
-                {
-                    return false;
-                }
-                this.inRange = inRange;
-            }
-            Radio.Refresh(this);
-            return true;
-        }
 
         /// <summary>New major and minor (under Adapter.Sync); false if they are the same.</summary>
         internal bool Set(ushort major, ushort minor)

@@ -41,6 +41,23 @@ namespace Plugin.BLE
         /// <summary>In range and powered in this role (read under Adapter.Sync).</summary>
         internal abstract bool Present { get; }
         internal virtual bool Connectable => true;
+        /// <summary>Put in range by the host (read under Adapter.Sync).</summary>
+        internal bool InRange { get; private set; }
+
+        /// <summary>The host puts it in or out of range; false if it already was so.</summary>
+        public virtual bool SetInRange(bool inRange)
+        {
+            lock (Adapter.Sync)
+            {
+                if (InRange == inRange)
+                {
+                    return false;
+                }
+                InRange = inRange;
+            }
+            Radio.Refresh(this);
+            return true;
+        }
 
         public Task<IList<IService>> GetServicesAsync(CancellationToken cancellationToken = default)
         {

@@ -12,14 +12,13 @@ using System.Threading.Tasks;
 
 namespace Plugin.BLE
 {
-    internal sealed class SimulatedObdAdapter : SimulatedDevice, IInRange
+    internal sealed class SimulatedObdAdapter : SimulatedDevice
     {
         internal static readonly Guid UartService = Guid.Parse("E7810A71-73AE-499D-8C15-FAA9AEF0C3F2");
         internal static readonly Guid UartChar = Guid.Parse("BEF8D6C9-9C21-4C9E-B632-BD58C1009F9F");
         const int ResetMs = 500, CommandMs = 50, Chunk = 20;
 
         readonly StringBuilder line = new StringBuilder();
-        bool inRange;
         double rpm;
 
         public SimulatedObdAdapter(string name, Guid id)
@@ -27,21 +26,7 @@ namespace Plugin.BLE
         {
         }
 
-        internal override bool Present => inRange;
-
-        public bool SetInRange(bool inRange)
-        {
-            lock (Adapter.Sync)
-            {
-                if (this.inRange == inRange)
-                {
-                    return false;
-                }
-                this.inRange = inRange;
-            }
-            Radio.Refresh(this);
-            return true;
-        }
+        internal override bool Present => InRange;
 
         internal void SetRpm(double rpm)
         {

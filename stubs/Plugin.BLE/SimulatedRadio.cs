@@ -68,7 +68,7 @@ namespace Plugin.BLE
             {
                 return false;
             }
-            return ((IInRange)device).SetInRange(false);
+            return device.SetInRange(false);
         }
 
         public static bool SetIgnition(bool on, string name = null)
@@ -101,7 +101,7 @@ namespace Plugin.BLE
             }
             foreach (var device in all)
             {
-                ((IInRange)device).SetInRange(false);
+                device.SetInRange(false);
             }
             Radio.Forget();
             foreach (var tag in all.OfType<SimulatedTag>())
@@ -126,7 +126,7 @@ namespace Plugin.BLE
                     byName.Add(name, device);
                 }
             }
-            return ((IInRange)device).SetInRange(true);
+            return device.SetInRange(true);
         }
 
         static bool Each<T>(string name, Action<T> act) where T : SimulatedDevice
@@ -161,12 +161,5 @@ namespace Plugin.BLE
             var mac = ((hash & 0xFFFFFFFFFFFF) + add) & 0xFFFFFFFFFFFF;
             return Guid.Parse("00000000-0000-0000-0000-" + mac.ToString("x12"));
         }
-    }
-
-    /// <summary>A device the host puts in and out of range.</summary>
-    internal interface IInRange
-    {
-        /// <summary>False if it already was so.</summary>
-        bool SetInRange(bool inRange);
     }
 }

@@ -15,7 +15,7 @@ using Plugin.BLE.Abstractions.Extensions;
 
 namespace Plugin.BLE
 {
-    internal sealed class SimulatedTag : SimulatedDevice, IInRange, IDisposable
+    internal sealed class SimulatedTag : SimulatedDevice, IDisposable
     {
         /// <summary>The revision is this prefix and a 4-digit build: the app reads the build at index 16.</summary>
         internal const string RevisionPrefix = "Norderio Tag FW ";
@@ -43,7 +43,6 @@ namespace Plugin.BLE
         readonly Stopwatch clock = Stopwatch.StartNew();
         readonly List<double[]> recent = new List<double[]>();
         Mode mode;
-        bool inRange;
         bool ignition;
         double shock;
         short[] matrix = Identity;
@@ -58,20 +57,15 @@ namespace Plugin.BLE
 
         internal SimulatedBootloader Bootloader { get; }
         internal string FirmwareRevision { get; private set; }
-        internal override bool Present => inRange && mode == Mode.Application;
-        internal bool BootloaderPresent => inRange && mode == Mode.Bootloader;
+        internal override bool Present => InRange && mode == Mode.Application;
+        internal bool BootloaderPresent => InRange && mode == Mode.Bootloader;
 
-        public bool SetInRange(bool inRange)
+        public override bool SetInRange(bool inRange)
         {
-            lock (Adapter.Sync)
+            if (!base.SetInRange(inRange))
             {
-                if (this.inRange == inRange)
-                {
-                    return false;
-                }
-                this.inRange = inRange;
+                return false;
             }
-            Radio.Refresh(this);
             Radio.Refresh(Bootloader);
             return true;
         }
