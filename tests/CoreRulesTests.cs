@@ -6,6 +6,7 @@ using LorroLio.Helpers;
 using LorroLio.OBD;
 using LorroLio.OBD.DataTypes;
 using NordicDFU;
+using Plugin.Settings;
 using Xunit;
 
 namespace LorroLio.Tests
@@ -50,26 +51,35 @@ namespace LorroLio.Tests
         [Fact]
         public void SettingsSurviveARestartOfTheStore()
         {
-            Settings.AuthUsername = "driver@example.test";
-            Settings.UseImperialSpeedUnit = true;
+            var name = Settings.DeviceName;
+            var imperial = Settings.UseImperialSpeedUnit;
+            var orientation = Settings.LastOrientationDate;
             var when = new DateTime(2026, 12, 1, 8, 30, 0, DateTimeKind.Utc);
+            Settings.DeviceName = "Test phone";
+            Settings.UseImperialSpeedUnit = !imperial;
             Settings.LastOrientationDate = when;
 
-            // The store is bound to the data folder: moving HOME away and back makes it read its file anew.
-            var elsewhere = Path.Combine(AssemblySetup.Home, "elsewhere");
-            Directory.CreateDirectory(elsewhere);
-            Environment.SetEnvironmentVariable("HOME", elsewhere);
+            // The store is bound to the data folder's path: HOME through a link to the same folder makes
+            // a new store that reads the file anew, while the running app keeps the same settings.
+            var store = CrossSettings.Current;
+            var link = AssemblySetup.Home + "-link";
+            if (!Directory.Exists(link))
+                Directory.CreateSymbolicLink(link, AssemblySetup.Home);
+            Environment.SetEnvironmentVariable("HOME", link);
             try
             {
-                Assert.Equal("", Settings.AuthUsername);
+                Assert.NotSame(store, CrossSettings.Current);
+                Assert.Equal("Test phone", Settings.DeviceName);
+                Assert.Equal(!imperial, Settings.UseImperialSpeedUnit);
+                Assert.Equal(when, Settings.LastOrientationDate.ToUniversalTime());
             }
             finally
             {
                 Environment.SetEnvironmentVariable("HOME", AssemblySetup.Home);
+                Settings.DeviceName = name;
+                Settings.UseImperialSpeedUnit = imperial;
+                Settings.LastOrientationDate = orientation;
             }
-            Assert.Equal("driver@example.test", Settings.AuthUsername);
-            Assert.True(Settings.UseImperialSpeedUnit);
-            Assert.Equal(when, Settings.LastOrientationDate.ToUniversalTime());
         }
     }
 }
