@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using Xamarin.Forms;
 
 namespace LorroLio.UI
@@ -37,32 +36,19 @@ namespace LorroLio.UI
                 Text = "Create account",
                 Style = AppStyle.PrimaryButton
             };
-            // Registration blocks on the server, so it runs off the UI thread.
             createButton.Clicked += (sender, e) =>
             {
                 string firstName = firstNameEntry.Text ?? "";
                 string lastName = lastNameEntry.Text ?? "";
                 string email = emailEntry.Text ?? "";
                 string code = codeEntry.Text ?? "";
-                createButton.IsEnabled = false;
-                indicator.IsRunning = true;
-                Task.Run(() =>
-                {
-                    string error;
-                    bool registered = DorvaTia.Instance.RegisterClient(false, firstName, lastName, email, code, out error);
-                    Device.BeginInvokeOnMainThread(async () =>
+                ServerCallButton.Run(this, createButton, indicator, "Create account",
+                    () => (DorvaTia.Instance.RegisterClient(false, firstName, lastName, email, code, out var error), error),
+                    async () =>
                     {
-                        createButton.IsEnabled = true;
-                        indicator.IsRunning = false;
-                        if (registered)
-                        {
-                            await DisplayAlert("Create account", "Your account has been created. Log in to continue.", "OK");
-                            MessagingCenter.Send<ContentPage>(this, "Login");
-                        }
-                        else
-                            await DisplayAlert("Create account", error, "OK");
+                        await DisplayAlert("Create account", "Your account has been created. Log in to continue.", "OK");
+                        MessagingCenter.Send<ContentPage>(this, "Login");
                     });
-                });
             };
 
             Button loginButton = new Button

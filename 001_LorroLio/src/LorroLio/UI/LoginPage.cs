@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using Xamarin.Forms;
 
 namespace LorroLio.UI
@@ -35,27 +34,13 @@ namespace LorroLio.UI
                 Text = "Log in",
                 Style = AppStyle.PrimaryButton
             };
-            // Authentication blocks on the server, so it runs off the UI thread.
             loginButton.Clicked += (sender, e) =>
             {
                 string username = usernameEntry.Text ?? "";
                 string password = passwordEntry.Text ?? "";
-                loginButton.IsEnabled = false;
-                indicator.IsRunning = true;
-                Task.Run(() =>
-                {
-                    string error;
-                    bool authenticated = DorvaTia.Instance.Authenticate(username, password, out error);
-                    Device.BeginInvokeOnMainThread(() =>
-                    {
-                        loginButton.IsEnabled = true;
-                        indicator.IsRunning = false;
-                        if (authenticated)
-                            ilm.ShowMainPage();
-                        else
-                            DisplayAlert("Log in", error, "OK");
-                    });
-                });
+                ServerCallButton.Run(this, loginButton, indicator, "Log in",
+                    () => (DorvaTia.Instance.Authenticate(username, password, out var error), error),
+                    () => ilm.ShowMainPage());
             };
 
             Button createButton = new Button

@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using Xamarin.Forms;
 
 namespace LorroLio.UI
@@ -47,27 +46,12 @@ namespace LorroLio.UI
                 Text = "Submit",
                 Style = AppStyle.PrimaryButton
             };
-            // The check blocks on the server, so it runs off the UI thread; the result is shown
-            // back on the UI thread.
             submitButton.Clicked += (sender, e) =>
             {
                 string code = codeEntry.Text ?? "";
-                submitButton.IsEnabled = false;
-                indicator.IsRunning = true;
-                Task.Run(() =>
-                {
-                    string error;
-                    bool valid = DorvaTia.Instance.CheckAppActivationCode(code, out error);
-                    Device.BeginInvokeOnMainThread(() =>
-                    {
-                        submitButton.IsEnabled = true;
-                        indicator.IsRunning = false;
-                        if (valid)
-                            Navigation.PushAsync(new NonAuthWelcomeStep1(code));
-                        else
-                            DisplayAlert("Activation code", error, "OK");
-                    });
-                });
+                ServerCallButton.Run(this, submitButton, indicator, "Activation code",
+                    () => (DorvaTia.Instance.CheckAppActivationCode(code, out var error), error),
+                    () => Navigation.PushAsync(new NonAuthWelcomeStep1(code)));
             };
 
             Button loginButton = new Button

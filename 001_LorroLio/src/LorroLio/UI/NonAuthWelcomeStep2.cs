@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using Xamarin.Forms;
 
 namespace LorroLio.UI
@@ -46,28 +45,14 @@ namespace LorroLio.UI
                 Text = "Register",
                 Style = AppStyle.PrimaryButton
             };
-            // Registration blocks on the server, so it runs off the UI thread.
             registerButton.Clicked += (sender, e) =>
             {
                 string firstName = firstNameEntry.Text ?? "";
                 string lastName = lastNameEntry.Text ?? "";
                 string email = emailEntry.Text ?? "";
-                registerButton.IsEnabled = false;
-                indicator.IsRunning = true;
-                Task.Run(() =>
-                {
-                    string error;
-                    bool registered = DorvaTia.Instance.RegisterAnonymousClient(firstName, lastName, email, activationCode, out error);
-                    Device.BeginInvokeOnMainThread(() =>
-                    {
-                        registerButton.IsEnabled = true;
-                        indicator.IsRunning = false;
-                        if (registered)
-                            ((ILoginManager)Application.Current).ShowMainPage();
-                        else
-                            DisplayAlert("Registration", error, "OK");
-                    });
-                });
+                ServerCallButton.Run(this, registerButton, indicator, "Registration",
+                    () => (DorvaTia.Instance.RegisterAnonymousClient(firstName, lastName, email, activationCode, out var error), error),
+                    () => ((ILoginManager)Application.Current).ShowMainPage());
             };
 
             Content = new StackLayout
