@@ -188,13 +188,9 @@ namespace LorroLio
                         Serilog.Log.Verbose("LastCrashSampleTime expired for CurrentCrashId: " + CurrentCrashId);
                         try
                         {
-                            // Flushes the buffered fixes before tagging and reporting, so the crash
+                            // Flushes all buffered fixes before tagging and reporting, so the crash
                             // times fall inside data already saved.
-                            lock (TripData)
-                            {
-                                trackingDb.InsertTripData(TripData);
-                                TripData.Clear();
-                            }
+                            CommitTripData(true);
                             trackingDb.SetCrashIdForTime(CurrentCrashId, FirstCrashSampleTime, LastCrashSampleTime);
 
 
@@ -590,9 +586,9 @@ namespace LorroLio
 
         /// <summary>
         /// Flushes full buffers. Dongle samples are held to at least 60 s after the last save
-        /// timestamp; GPS data flushes at more than 60 points.
+        /// timestamp; GPS data flushes at more than 60 points, or at any count with allFixes.
         /// </summary>
-        private void CommitTripData()
+        private void CommitTripData(bool allFixes = false)
         {
 
             if (lastSensorSave.AddSeconds(60) < DateTime.UtcNow)
@@ -607,7 +603,7 @@ namespace LorroLio
                 }
             }
 
-            if (TripData.Count > 60)
+            if (allFixes || TripData.Count > 60)
             {
                 lock (TripData)
                 {
