@@ -20,7 +20,7 @@ namespace LorroLio.Tests
     {
         static NorderioCoreLocationPrivate Core => NorderioCoreLocationPrivate.Instance;
 
-        static async Task Arrange()
+        internal static async Task Arrange()
         {
             await TheApp.StartAsync();
             TheApp.SignIn();

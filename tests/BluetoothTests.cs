@@ -131,7 +131,7 @@ namespace LorroLio.Tests
                     await Task.Delay(1500);
                     await StopScan();
                     Mgr.StartDiscoveringDevices();
-                    Assert.True(await TheApp.Eventually(() => OnMain(() => Mgr.discoveredDevices.Any(d => d.Key.Name == "Norderio_13" && d.Value > done)), 10),
+                    Assert.True(await TheApp.Eventually(() => TheApp.OnMain(() => Mgr.discoveredDevices.Any(d => d.Key.Name == "Norderio_13" && d.Value > done)), 10),
                         "scanning " + CrossBluetoothLE.Current.Adapter.IsScanning + ", connected: " + string.Join(",", CrossBluetoothLE.Current.Adapter.ConnectedDevices.Select(d => d.Name)));
                     TheApp.Idle();
                 }
@@ -302,7 +302,7 @@ namespace LorroLio.Tests
 
         // ---- The screen ----
 
-        static List<IDevice> Rows(ListView list) => OnMain(() => ((IEnumerable<IDevice>)list.ItemsSource).ToList());
+        static List<IDevice> Rows(ListView list) => TheApp.OnMain(() => ((IEnumerable<IDevice>)list.ItemsSource).ToList());
 
         static async Task Push(Page home, Page page)
         {
@@ -316,13 +316,12 @@ namespace LorroLio.Tests
             TheApp.Idle();
         }
 
-        static string Log(FirmwareUpdateMonitor monitor) => OnMain(() => Tree(monitor).OfType<Label>().Single().Text);
+        static string Log(FirmwareUpdateMonitor monitor) => TheApp.OnMain(() => Tree(monitor).OfType<Label>().Single().Text);
 
         /// <summary>Waits for a UDP message to the portal (after the first <paramref name="skip"/>).</summary>
         static Task<bool> Sent(Func<string, bool> match, int skip = 0) =>
             TheApp.Eventually(() => TheApp.Server.State.UdpMessages.Skip(skip).Any(match), 10);
 
-        static T OnMain<T>(Func<T> read) => Phone.RunOnMainThread(read).Result;
 
         static IEnumerable<Element> Tree(Element element) =>
             new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(Tree));

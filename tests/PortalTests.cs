@@ -32,20 +32,7 @@ namespace LorroLio.Tests
             TheApp.SignIn();
             await TheApp.NoTrip();
             var db = TrackingDatabase.Instance;
-            var start = DateTime.UtcNow.AddHours(-3);
-            var trip = db.StartTrip(start, AutoStartReason.Manual);
-            // 40 fixes a second apart heading east at a steady 72 km/h: 0.8 km.
-            var fixes = Enumerable.Range(0, 40).Select(i => new GpsPosition
-            {
-                Timestamp = start.AddSeconds(i + 1).Ticks,
-                Latitude = 51.5,
-                Longitude = -0.1 + i * 20 / (111320 * Math.Cos(51.5 * Math.PI / 180)),
-                SpeedKph = 72,
-                Heading = 90,
-                AccuracyMeters = 5,
-            }).ToList();
-            db.InsertTripData(fixes);
-            db.CompleteTrip(trip, start.AddSeconds(42), 0.8, AutoStopReason.Manual);
+            var trip = TheApp.RecordTrip();
 
             await TripManagement.PerformServerComms(true, "test");
             Assert.True(await TheApp.Eventually(() => db.GetTripById(trip.TripId).Uploaded));

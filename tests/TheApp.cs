@@ -1,7 +1,10 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Android.Host;
+using LorroLio.DataAccess;
 using LorroLio.Helpers;
+using LorroLio.Services;
 using PortalServer;
 using Xamarin.Forms;
 using ZensaRen.Droid;
@@ -43,6 +46,28 @@ namespace LorroLio.Tests
                 Xunit.Assert.True(DorvaTia.Instance.RegisterAnonymousClient("Test", "Driver", "driver@example.test", "LORRO-2024", out var error), error);
         }
 
+        /// <summary>A finished trip stored as the core stores one, begun 3 hours ago: 40 fixes a second apart heading
+        /// east at a steady 72 km/h, 0.78 km.</summary>
+        public static TripOverview RecordTrip()
+        {
+            var db = TrackingDatabase.Instance;
+            var start = DateTime.UtcNow.AddHours(-3);
+            var trip = db.StartTrip(start, AutoStartReason.Manual);
+            var fixes = Enumerable.Range(0, 40).Select(i => new GpsPosition
+            {
+                Timestamp = start.AddSeconds(i).Ticks,
+                Latitude = 51.5,
+                Longitude = -0.1 + i * 20 / (111320 * Math.Cos(51.5 * Math.PI / 180)),
+                TripOdo = i * 20,
+                SpeedKph = 72,
+                Heading = 90,
+                AccuracyMeters = 5,
+            }).ToList();
+            db.InsertTripData(fixes);
+            db.CompleteTrip(trip, start.AddSeconds(41), 0.8, AutoStopReason.Manual);
+            return db.GetTripById(trip.TripId);
+        }
+
         /// <summary>Ends any trip or start attempt through the core's own stop (GPS off, inactivity timer stopped) and lifts the
         /// hold a manual stop puts on auto-start.</summary>
         public static async Task NoTrip()
@@ -57,6 +82,9 @@ namespace LorroLio.Tests
 
         /// <summary>Waits until the main thread has run what was queued.</summary>
         public static void Idle() => Phone.WaitForIdle(TimeSpan.FromSeconds(20));
+
+        /// <summary>Reads on the main thread, where the app's pages change.</summary>
+        public static T OnMain<T>(Func<T> read) => Phone.RunOnMainThread(read).Result;
 
         /// <summary>The page on top of the app's navigation.</summary>
         public static Page CurrentPage

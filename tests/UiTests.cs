@@ -13,29 +13,29 @@ namespace LorroLio.Tests
     /// <summary>The pages as the started app shows them: typing, tapping and answering alerts on its main thread.</summary>
     public class UiTests
     {
-        static IEnumerable<Element> Under(Element e) =>
+        internal static IEnumerable<Element> Under(Element e) =>
             new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(Under))
                 .Concat(e is TableView t ? t.Root.SelectMany(s => s).SelectMany(Under) : Enumerable.Empty<Element>());
 
-        static Task Type(Element page, string placeholder, string text) =>
+        internal static Task Type(Element page, string placeholder, string text) =>
             Phone.RunOnMainThread(() => Under(page).OfType<Entry>().Single(x => x.Placeholder == placeholder).Text = text);
 
         /// <summary>Taps the button with this text, or the tile (a ContentButton) that shows it.</summary>
-        static Task Tap(Element page, string text) => Phone.RunOnMainThread(() =>
+        internal static Task Tap(Element page, string text) => Phone.RunOnMainThread(() =>
         {
             var button = Under(page).OfType<Button>().FirstOrDefault(b => b.Text == text)
                 ?? Under(Under(page).OfType<ContentButton>().First(c => Under(c).OfType<Label>().Any(l => l.Text == text))).OfType<Button>().Single();
             ((IButtonController)button).SendClicked();
         });
 
-        static async Task<Android.Host.Alert> Alert(string title)
+        internal static async Task<Android.Host.Alert> Alert(string title)
         {
             Assert.True(await TheApp.Eventually(() => Phone.Alerts.Any(a => a.Title == title)), "no alert " + title);
             return Phone.Alerts.Last(a => a.Title == title);
         }
 
         /// <summary>Signed out, on the activation page: the app's own logout (as the settings page and the menu do it) when signed in.</summary>
-        static async Task SignedOut()
+        internal static async Task SignedOut()
         {
             await TheApp.StartAsync();
             if (DorvaTia.Instance.IsAuthenticated)
@@ -43,6 +43,7 @@ namespace LorroLio.Tests
                 await Phone.RunOnMainThread(() => SettingsPage.Logout(TheApp.CurrentPage));
                 await Alert("Logout");
                 Phone.AnswerAlert(true);
+                TheApp.Idle();
             }
             else if (Application.Current.MainPage is NavigationPage nav)
                 await Phone.RunOnMainThread(() => nav.PopToRootAsync());
@@ -50,7 +51,7 @@ namespace LorroLio.Tests
         }
 
         /// <summary>Signed in, on a fresh home page, as the sign-in pages leave the app.</summary>
-        static async Task<MasterDetailPage> Home()
+        internal static async Task<MasterDetailPage> Home()
         {
             await TheApp.StartAsync();
             TheApp.SignIn();
