@@ -420,13 +420,14 @@ namespace LorroLio.Services
                 var lasttGpsPoint = gpsPositions.OrderByDescending(x => x.Timestamp).FirstOrDefault();
                 var firstGpsPoint = gpsPositions.OrderBy(x => x.Timestamp).FirstOrDefault();
 
-                // The endTime argument is never used. The end time is the last GPS point's time,
-                // or now when the trip has no points.
+                // The endTime argument is never used. The end time is just after the last GPS
+                // point's time (the trip's point ranges leave out their end), or now when the trip
+                // has no points.
                 latetDate = DateTime.UtcNow;
 
                 if (lasttGpsPoint != null)
                 {
-                    latetDate = new DateTime(lasttGpsPoint.Timestamp);
+                    latetDate = new DateTime(lasttGpsPoint.Timestamp + 1);
 
                     if (firstGpsPoint != null)
                     {
