@@ -133,11 +133,10 @@ namespace LorroLio.Tests
             }
         }
 
-        /// <summary>A trip recorded (none running) and synced: uploaded and scored by the portal.</summary>
+        /// <summary>A trip recorded and synced: uploaded and scored by the portal.</summary>
         static async Task<TripOverview> SyncedTrip()
         {
-            await TheApp.NoTrip();
-            var trip = TheApp.RecordTrip();
+            var trip = await TheApp.RecordTrip();
             var db = TrackingDatabase.Instance;
             await TripManagement.PerformServerComms(true, "test");
             Assert.True(await TheApp.Eventually(() => db.GetTripById(trip.TripId).Uploaded));

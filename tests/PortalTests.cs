@@ -30,9 +30,8 @@ namespace LorroLio.Tests
         {
             await TheApp.StartAsync();
             TheApp.SignIn();
-            await TheApp.NoTrip();
             var db = TrackingDatabase.Instance;
-            var trip = TheApp.RecordTrip();
+            var trip = await TheApp.RecordTrip();
 
             await TripManagement.PerformServerComms(true, "test");
             Assert.True(await TheApp.Eventually(() => db.GetTripById(trip.TripId).Uploaded));

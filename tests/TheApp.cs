@@ -47,10 +47,13 @@ namespace LorroLio.Tests
         }
 
         /// <summary>A finished trip stored as the core stores one, begun 3 hours ago: 40 fixes a second apart heading
-        /// east at a steady 72 km/h, 0.78 km.</summary>
-        public static TripOverview RecordTrip()
+        /// east at a steady 72 km/h, 0.78 km. No trip runs or waits for its upload first: the fixes of either, being
+        /// newer, would join this one.</summary>
+        public static async Task<TripOverview> RecordTrip()
         {
+            await NoTrip();
             var db = TrackingDatabase.Instance;
+            Xunit.Assert.True(await Eventually(() => !db.GetAllNotUploadedTrips().Any()));
             var start = DateTime.UtcNow.AddHours(-3);
             var trip = db.StartTrip(start, AutoStartReason.Manual);
             var fixes = Enumerable.Range(0, 40).Select(i => new GpsPosition
