@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.Host;
+using LorroLio.Helpers;
 using LorroLio.UI;
 using LorroLio.UI.Components;
 using Xamarin.Forms;
@@ -132,13 +133,7 @@ namespace LorroLio.Tests
             };
             foreach (var item in pages)
             {
-                await Phone.RunOnMainThread(() =>
-                {
-                    md.IsPresented = true;
-                    var cell = Under(md.Master).OfType<MenuCell>().Single(c => c.Text == item.Item1);
-                    ((ITableViewController)Under(md.Master).OfType<TableView>().Single()).Model.RowSelected(cell);
-                });
-                TheApp.Idle();
+                await Open(md, item.Item1);
                 Assert.False(md.IsPresented);
                 Assert.IsType(item.Item2, ((NavigationPage)md.Detail).CurrentPage);
             }
@@ -147,6 +142,47 @@ namespace LorroLio.Tests
             Phone.AnswerAlert(true);
             Assert.True(await TheApp.Eventually(() => TheApp.CurrentPage is NonAuthActivationCode));
             Assert.False(DorvaTia.Instance.IsAuthenticated);
+        }
+
+        /// <summary>Opens the menu and taps its item.</summary>
+        static async Task Open(MasterDetailPage md, string item)
+        {
+            await Phone.RunOnMainThread(() =>
+            {
+                md.IsPresented = true;
+                var cell = Under(md.Master).OfType<MenuCell>().Single(c => c.Text == item);
+                ((ITableViewController)Under(md.Master).OfType<TableView>().Single()).Model.RowSelected(cell);
+            });
+            TheApp.Idle();
+        }
+
+        [Fact]
+        public async Task DebugNotificationsSwitchedOnInSettingsOpenTheDebugInfoPageOfTheDeveloperSection()
+        {
+            var md = await Home();
+            var debug = Settings.DebugNotifications;
+            Settings.DebugNotifications = false;
+            try
+            {
+                await Open(md, "Settings");
+                var settings = TheApp.CurrentPage;
+                Assert.DoesNotContain(Under(settings).OfType<TextCell>(), c => c.Text == "Debug Info");
+                await Phone.RunOnMainThread(() => Under(settings).OfType<SettingsSwitchView>().Single(s => s.Text == "Show Debug Notifications").On = true);
+                Assert.True(Settings.DebugNotifications);
+
+                await Open(md, "Settings");
+                settings = TheApp.CurrentPage;
+                await Phone.RunOnMainThread(() => ((ITableViewController)Under(settings).OfType<TableView>().Single()).Model
+                    .RowSelected(Under(settings).OfType<TextCell>().Single(c => c.Text == "Debug Info")));
+                TheApp.Idle();
+                var page = Assert.IsType<DebugPage>(TheApp.CurrentPage);
+                Assert.Contains("LastGeoFence: " + Settings.LastGeofenceLatitude + "," + Settings.LastGeofenceLongitude, Under(page).OfType<Label>().Single().Text);
+            }
+            finally
+            {
+                Settings.DebugNotifications = debug;
+                await Open(md, "Home");
+            }
         }
 
         [Fact]

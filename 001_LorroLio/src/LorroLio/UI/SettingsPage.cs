@@ -243,6 +243,7 @@ namespace LorroLio.UI
                     {
                         switchStartStopNotifications
                         ,switchScoreNotifications
+                        ,switchDebugNotifications
                     },
 
                     new TableSection("General")
@@ -259,7 +260,7 @@ namespace LorroLio.UI
 
             // The Developer section is added only when debug notifications were on at
             // construction; toggling that switch later does not add or remove the section until
-            // the page is rebuilt, and its switch itself is never placed in any section.
+            // the page is rebuilt.
             if (Settings.DebugNotifications)
             {
 

@@ -255,11 +255,12 @@ namespace ZensaRen.Droid.Services
             //use the service to handle rest calls
             AppStartup.TryServerComms("LocationService-Scanning");
 
-			// Without a paired device this returns before CheckForExitRegion and
-			// StopForeGroundState, so the foreground state entered above stays on.
+			// Without a paired device there is nothing to scan for, so this returns before
+			// CheckForExitRegion.
 			if (string.IsNullOrEmpty(LorroLio.Helpers.Settings.PairedExternalDeviceName))
 			{
                 Log.Verbose("Aborting Scan Due To no Device");
+                StopForeGroundState();
 				return;
 			}
 
@@ -267,6 +268,7 @@ namespace ZensaRen.Droid.Services
             if (LastBleScan.AddSeconds(10) > DateTime.UtcNow)
             {
                 Log.Verbose("Aborting Scan Due To Recent Scan");
+                StopForeGroundState();
                 return;
             }
 
