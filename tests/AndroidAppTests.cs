@@ -52,7 +52,10 @@ namespace LorroLio.Tests
                     await Phone.FeedLocation(lat += 0.00015, -0.12, 15, 0);
                 var trip = Core.CurrentTrip;
                 Assert.NotNull(trip);
-                Assert.True(TrackingDatabase.Instance.GetTripGpsPointsByDate(trip.StartTime, DateTime.UtcNow).Count() > 60);
+                Assert.Equal(AutoStartReason.VehicleActivityDetected, TrackingDatabase.Instance.GetTripById(trip.TripId).StartReason);
+                var fixes = TrackingDatabase.Instance.GetTripGpsPointsByDate(trip.StartTime, DateTime.UtcNow).ToList();
+                Assert.True(fixes.Count > 60);
+                Assert.Contains(fixes, f => (f.Key, f.Value) == ("AutoStartReason", "VehicleActivityDetected"));
 
                 for (int i = 0; i < 60; i++)
                     await Phone.FeedLocation(lat, -0.12, 0, 0);
@@ -62,6 +65,57 @@ namespace LorroLio.Tests
             finally
             {
                 timeout.SetValue(Core, 240);
+                await TheApp.NoTrip();
+            }
+        }
+
+        [Fact]
+        public async Task AServiceStartWithoutATripPlacesTheFirstGeofenceAtTheLastFixAndLeavesNoRecordingNotice()
+        {
+            await Arrange();
+            double fenceLat = Settings.LastGeofenceLatitude, fenceLon = Settings.LastGeofenceLongitude;
+            var autoStart = Settings.AutoStartTracking;
+            Settings.LastGeofenceLatitude = 0;
+            Settings.LastGeofenceLongitude = 0;
+            // Without auto-start the fix can't switch GPS on (which keeps the notice up for the trip).
+            Settings.AutoStartTracking = false;
+            try
+            {
+                // Between trips the service listens to the network provider.
+                Assert.Equal(1, await Phone.FeedLocation(51.52, -0.13, 0, provider: "network"));
+                // The service's alarm starts it again, and each start runs the scan pass.
+                Assert.True(Phone.FireAlarm());
+                TheApp.Idle();
+                Assert.Contains(Phone.Geofences, g => g.Latitude == 51.52 && g.Longitude == -0.13);
+                Assert.Equal(51.52, Settings.LastGeofenceLatitude);
+                Assert.DoesNotContain(Phone.Notifications.Values, n => n.Text == "Recording Trip");
+            }
+            finally
+            {
+                Settings.AutoStartTracking = autoStart;
+                DependencyService.Get<IGeofenceService>().RemoveGeofence();
+                Settings.LastGeofenceLatitude = fenceLat;
+                Settings.LastGeofenceLongitude = fenceLon;
+            }
+        }
+
+        [Fact]
+        public async Task WithRealtimeTrackingOnATripSendsItsPositionsToThePortal()
+        {
+            await Arrange();
+            Settings.RealTimeTracking = true;
+            var before = TheApp.Server.State.UdpMessages.Count;
+            try
+            {
+                await Phone.RunOnMainThread(() => NorderioCoreLocation.Instance.StartTrip(AutoStartReason.Manual));
+                var trip = Core.CurrentTrip.TripId.ToString();
+                Assert.Equal(1, await Phone.FeedLocation(51.4321, -0.1234, 40));
+                Assert.True(await TheApp.Eventually(() => TheApp.Server.State.UdpMessages.Skip(before)
+                    .Any(m => m.Contains("RealtimeTripTracking") && m.Contains(trip) && m.Contains("51.4321") && m.Contains("-0.1234"))));
+            }
+            finally
+            {
+                Settings.RealTimeTracking = false;
                 await TheApp.NoTrip();
             }
         }

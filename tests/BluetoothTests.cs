@@ -77,20 +77,19 @@ namespace LorroLio.Tests
                 var debug = await Phone.RunOnMainThread(() => new DebugPage());
                 Assert.Contains("Device Connected: True", Tree(debug).OfType<Label>().Single().Text);
 
-                // A shock opens the crash window; the window closes (and the crash is reported) with a
-                // high-g frame more than 30 s of tag time later. The frames' times are the tag's ticks.
+                // A shock opens the crash window; the window closes (and the crash is reported with its
+                // high-g sample) with the first frame more than 30 s of tag time later.
                 SimulatedRadio.Shock(6, "Norderio_12");
                 Assert.True(await TheApp.Eventually(() => { lock (highG) return highG.Count == 1; }, 5));
-                var firstShock = highG[0];
 
                 // Two ignition-off frames ask for the stop, which follows 30 s later.
-                await Task.Delay(4000);
+                await Task.Delay(6000);
                 SimulatedRadio.SetIgnition(false, "Norderio_12");
 
-                await Task.Delay(firstShock.AddSeconds(30.2) - DateTime.UtcNow);
-                SimulatedRadio.Shock(6, "Norderio_12");
-                Assert.True(await TheApp.Eventually(() => TheApp.Server.State.Crashes.Any(c => c.TripId == trip.TripId.ToString()), 10));
+                Assert.True(await TheApp.Eventually(() => TheApp.Server.State.Crashes.Any(c => c.TripId == trip.TripId.ToString()), 35));
                 var crash = TheApp.Server.State.Crashes.Single(c => c.TripId == trip.TripId.ToString());
+                Assert.Equal(1, crash.HighGSamples);
+                Assert.InRange(crash.MaxG, 6, 6.1);
                 Assert.True(await Sent(m => m.Contains("DongleActivity") && m.Contains(crash.CrashId) && m.Contains(trip.TripId.ToString())));
                 Assert.True(Core.InTrip);
 

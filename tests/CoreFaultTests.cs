@@ -124,12 +124,15 @@ namespace LorroLio.Tests
                 await Phone.RunOnMainThread(() => NorderioCoreLocation.Instance.StartTrip(AutoStartReason.Manual));
                 var trip = Core.CurrentTrip;
                 var tag = NorderioExternalDeviceManager.Instance;
-                // The tag's clock counts 10 ms; the second high-G sample comes 31 s (on its clock) after the first.
+                // The tag's clock counts 10 ms. A second high-G sample 20 s (on its clock) after the first extends
+                // the window; a sample 31 s after that closes it.
                 tag.DecodeAccelerometer(tag, new CharacteristicUpdatedEventArgs(new TagFrame(5000, true, 4)));
                 double lat = 51.5;
                 for (int i = 0; i < 6; i++)
                     await Phone.FeedLocation(lat += 0.0002, -0.12, 15);
-                tag.DecodeAccelerometer(tag, new CharacteristicUpdatedEventArgs(new TagFrame(5000 + 3100, true, 5)));
+                tag.DecodeAccelerometer(tag, new CharacteristicUpdatedEventArgs(new TagFrame(5000 + 2000, true, 5)));
+                Assert.Empty(TheApp.Server.State.Crashes.Where(c => c.TripId == trip.TripId.ToString()));
+                tag.DecodeAccelerometer(tag, new CharacteristicUpdatedEventArgs(new TagFrame(5000 + 2000 + 3100, false, 1)));
 
                 Assert.True(await TheApp.Eventually(() => TheApp.Server.State.Crashes.Any(c => c.TripId == trip.TripId.ToString())));
                 var crashId = Guid.Parse(TheApp.Server.State.Crashes.Single(c => c.TripId == trip.TripId.ToString()).CrashId);

@@ -20,9 +20,18 @@ namespace LorroLio.Tests
             Assert.False(string.IsNullOrEmpty(refusal));
             Assert.True(DorvaTia.Instance.CheckAppActivationCode("LORRO-2024", out var error), error);
 
+            // A new registration after a logout: the UDP message of each names the client it was for.
             TheApp.SignIn();
+            var old = Settings.AuthClientId;
+            var udpBefore = TheApp.Server.State.UdpMessages.Count;
+            DorvaTia.Instance.Logout();
+            Assert.True(DorvaTia.Instance.RegisterAnonymousClient("Test", "Driver", "driver@example.test", "LORRO-2024", out error), error);
             Assert.True(DorvaTia.Instance.IsAuthenticated);
-            Assert.NotNull(TheApp.Server.State.FindClient(Settings.AuthClientId));
+            var client = Settings.AuthClientId;
+            Assert.NotEqual(old, client);
+            Assert.NotNull(TheApp.Server.State.FindClient(client));
+            bool Sent(string activity, string id) => TheApp.Server.State.UdpMessages.Skip(udpBefore).Any(m => m.Contains(activity) && m.Contains(id));
+            Assert.True(await TheApp.Eventually(() => Sent("Logout", old) && Sent("RegisterClient", client)));
         }
 
         [Fact]
@@ -32,6 +41,8 @@ namespace LorroLio.Tests
             TheApp.SignIn();
             await TheApp.NoTrip();
             var db = TrackingDatabase.Instance;
+            // A trip ends at the last fix after its start: the fixes earlier tests left would join this one.
+            db.CleanUpAllData();
             var start = DateTime.UtcNow.AddHours(-3);
             var trip = db.StartTrip(start, AutoStartReason.Manual);
             // 40 fixes a second apart heading east at a steady 72 km/h: 0.8 km.
@@ -47,12 +58,11 @@ namespace LorroLio.Tests
             db.InsertTripData(fixes);
             db.CompleteTrip(trip, start.AddSeconds(42), 0.8, AutoStopReason.Manual);
 
+            // One sync uploads the trip and then stores its score.
             await TripManagement.PerformServerComms(true, "test");
-            Assert.True(await TheApp.Eventually(() => db.GetTripById(trip.TripId).Uploaded));
             Assert.Contains(TheApp.Server.State.Trips, t => t.TripId == trip.TripId);
-
-            await TripManagement.PerformServerComms(true, "test");
             var scored = db.GetTripById(trip.TripId);
+            Assert.True(scored.Uploaded);
             Assert.Equal(TripOverview.ServerStatus.None, scored.Status);
             Assert.Equal(100, scored.CombinedScore);
             Assert.False(string.IsNullOrEmpty(scored.StartRevGeo));

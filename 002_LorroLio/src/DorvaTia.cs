@@ -541,6 +541,9 @@ namespace LorroLio
         {
             try
             {
+                // The client is the one signed in when the message is queued, not when it is sent.
+                var clientId = Instance.ClientId;
+                var clientSecret = Instance.ClientSecret;
                 Task.Factory.StartNew(async () =>
                 {
                     try
@@ -553,7 +556,7 @@ namespace LorroLio
                         {
                             try
                             {
-                                await SendUdpMessageToBackendTask(type, payload);
+                                await SendUdpMessageToBackendTask(type, payload, clientId, clientSecret);
                             }
                             catch (Exception) { /* supress it */ }
                         });
@@ -566,7 +569,7 @@ namespace LorroLio
             }
             catch(Exception) { /* Supress it all.*/ }
         }
-        public static async Task<bool> SendUdpMessageToBackendTask(UdpMessageType type, Dictionary<string, string> payload)
+        public static async Task<bool> SendUdpMessageToBackendTask(UdpMessageType type, Dictionary<string, string> payload, string clientId = null, string clientSecret = null)
         {
             try
             {
@@ -583,8 +586,8 @@ namespace LorroLio
                     InTrip = loc.InTrip,
                     Payload = payload,
                     Type = type,
-                    ClientId = LorroLio.Helpers.Settings.AuthClientId,
-                    ClientSecret = LorroLio.Helpers.Settings.AuthClientSecret
+                    ClientId = clientId ?? LorroLio.Helpers.Settings.AuthClientId,
+                    ClientSecret = clientSecret ?? LorroLio.Helpers.Settings.AuthClientSecret
                 });
 
                 var msgBytes = Encoding.UTF8.GetBytes(httpMessage);

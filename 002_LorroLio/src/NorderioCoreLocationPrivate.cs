@@ -177,10 +177,9 @@ namespace LorroLio
 
                 if (LastCrashSampleTime != DateTime.MinValue)
                 {
-                    // Window length is first-to-last high-G sample time. It closes only when a
-                    // high-G sample arrives more than 30 s after the first; non-high-G samples do
-                    // not close it.
-                    TimeSpan diff = FirstCrashSampleTime - LastCrashSampleTime;
+                    // The window closes on the first sample more than 30 s after the last
+                    // high-G sample.
+                    TimeSpan diff = e.Timestamp - LastCrashSampleTime;
 
 
                     if (Math.Abs(diff.TotalSeconds) > 30)
@@ -188,9 +187,9 @@ namespace LorroLio
                         Serilog.Log.Verbose("LastCrashSampleTime expired for CurrentCrashId: " + CurrentCrashId);
                         try
                         {
-                            // Flushes all buffered fixes before tagging and reporting, so the crash
-                            // times fall inside data already saved.
-                            CommitTripData(true);
+                            // Flushes all buffered fixes and sensor samples before tagging and
+                            // reporting, so the crash times fall inside data already saved.
+                            var sensorDataWritten = CommitTripData(true);
                             trackingDb.SetCrashIdForTime(CurrentCrashId, FirstCrashSampleTime, LastCrashSampleTime);
 
 
@@ -210,7 +209,12 @@ namespace LorroLio
                             var crashId = CurrentCrashId;
                             var firstCrashSampleTime = FirstCrashSampleTime;
                             var lastCrashSampleTime = LastCrashSampleTime;
-                            Task.Run(() => LorroLio.DorvaTia.SendCrashData(crashTripId, crashId, this.startedAt, firstCrashSampleTime, lastCrashSampleTime));
+                            Task.Run(async () =>
+                            {
+                                // The crash upload reads the high-G samples back from the files just written.
+                                await sensorDataWritten;
+                                await LorroLio.DorvaTia.SendCrashData(crashTripId, crashId, this.startedAt, firstCrashSampleTime, lastCrashSampleTime);
+                            });
 
                         }
                         catch (Exception tasksEx)
@@ -586,24 +590,26 @@ namespace LorroLio
 
         /// <summary>
         /// Flushes full buffers. Dongle samples are held to at least 60 s after the last save
-        /// timestamp; GPS data flushes at more than 60 points, or at any count with allFixes.
+        /// timestamp; GPS data flushes at more than 60 points. flushAll flushes both at any count.
+        /// Returns the write of the dongle samples.
         /// </summary>
-        private void CommitTripData(bool allFixes = false)
+        private Task CommitTripData(bool flushAll = false)
         {
+            var sensorDataWritten = Task.CompletedTask;
 
-            if (lastSensorSave.AddSeconds(60) < DateTime.UtcNow)
+            if (flushAll || lastSensorSave.AddSeconds(60) < DateTime.UtcNow)
             {
-                if (TripSensorData.Count > 120)
+                if (flushAll || TripSensorData.Count > 120)
                 {
                     lock (TripSensorData)
                     {
-                        trackingDb.InsertTripSensorData(CurrentTrip.TripId, TripSensorData);
+                        sensorDataWritten = trackingDb.InsertTripSensorData(CurrentTrip.TripId, TripSensorData);
                         TripSensorData.Clear();
                     }
                 }
             }
 
-            if (allFixes || TripData.Count > 60)
+            if (flushAll || TripData.Count > 60)
             {
                 lock (TripData)
                 {
@@ -611,6 +617,7 @@ namespace LorroLio
                     TripData.Clear();
                 }
             }
+            return sensorDataWritten;
         }
 
         /// <summary>
@@ -814,6 +821,7 @@ namespace LorroLio
             }
 
             autostarting = true;
+            autostartReason = startReason;
 
             // A beacon with force-start enabled starts the trip at once. Execution continues, and
             // GPS is then already on, so the return below is taken.

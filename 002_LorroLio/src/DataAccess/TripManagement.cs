@@ -79,10 +79,9 @@ namespace LorroLio.DataAccess
                
                     try //First upload any outstanding trips
                     {
-                        // async void, so this starts the uploads but does not wait for them;
-                        // scores are fetched while uploads may still be running, and errors inside
-                        // are caught in that method.
-                        UploadAllNotUploaded();
+                        // The uploads finish before the scores are fetched; errors inside are
+                        // caught in that method.
+                        await UploadAllNotUploaded();
                     }
                     catch (Exception e)
                     {
@@ -134,7 +133,7 @@ namespace LorroLio.DataAccess
             }
         }  
 
-        public static async void UploadAllNotUploaded()
+        public static async Task UploadAllNotUploaded()
         {
             try
             {

@@ -525,7 +525,7 @@ namespace LorroLio.Services
         /// <summary>
         /// Same rules as InsertTripHandsetData, with the "SensorData-" file prefix.
         /// </summary>
-        public async void InsertTripSensorData(Guid tripId, List<SensorData> d)
+        public async Task InsertTripSensorData(Guid tripId, List<SensorData> d)
         {
             Log.Verbose("InsertTripSensorData");
 

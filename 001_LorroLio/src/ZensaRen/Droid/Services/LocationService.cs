@@ -665,6 +665,7 @@ namespace ZensaRen.Droid.Services
 				if (dt > LastKnownTime)
 				{
                     LastKnownTime = dt;
+                    LatestLocation = position;
 					locationObtained(this, norderioLoc);
 				}
 			}
