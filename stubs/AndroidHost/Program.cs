@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using Android.Gms.Location;
 using Android.Host;
+using Android.Locations;
 using LorroLio.Helpers;
 using Plugin.BLE;
 using Xamarin.Forms;
@@ -17,9 +18,9 @@ namespace AndroidHost
 {
     static class Program
     {
-        const string Commands = "show, tap TEXT, type PLACEHOLDER TEXT, toggle TEXT, select N, menu, back, answer yes|no, "
-            + "gps LAT LON KMH [HEADING] [ACCURACY], route FILE, activity vehicle|foot|still [CONFIDENCE], geofence exit, alarm, job ID, "
-            + "motion AX AY AZ, bluetooth on|off, tag NAME, obd NAME, beacon UUID MAJOR MINOR, tag ignition on|off, tag shock G, gone NAME, "
+        const string Commands = "show, tap TEXT, type PLACEHOLDER TEXT, toggle TEXT, select N, swipe, menu, back, answer yes|no, action TEXT, "
+            + "gps LAT LON KMH [HEADING] [ACCURACY], gps on|off, network LAT LON, route FILE, activity vehicle|foot|still [CONFIDENCE], geofence exit, alarm, job ID, "
+            + "motion AX AY AZ, bluetooth on|off, tag NAME, obd NAME, obd rpm N, beacon UUID MAJOR MINOR, tag ignition on|off, tag shock G, gone NAME, "
             + "wait SECONDS, quit";
 
         static string shown;
@@ -93,6 +94,10 @@ namespace AndroidHost
                     said = OnScreen(s => s.Select(int.Parse(rest)));
                     touch = true;
                     break;
+                case "swipe":
+                    said = OnScreen(s => s.Swipe());
+                    touch = true;
+                    break;
                 case "menu":
                     said = OnMain(() =>
                     {
@@ -112,8 +117,21 @@ namespace AndroidHost
                     said = Phone.AnswerAlert(OnOff(w[1], "yes", "no")) ? null : "no alert is open";
                     touch = true;
                     break;
+                case "action":
+                    // As Android does when the action is tapped: its PendingIntent is sent.
+                    var action = Phone.Notifications.Values.SelectMany(n => n.Actions).LastOrDefault(a => string.Equals(a.Title, rest, StringComparison.OrdinalIgnoreCase));
+                    action?.ActionIntent.Send();
+                    said = action == null ? "no notification shows the action \"" + rest + "\"" : null;
+                    touch = true;
+                    break;
+                case "gps" when w.Length == 2:
+                    Phone.SetProviderEnabled(LocationManager.GpsProvider, OnOff(w[1], "on", "off")).GetAwaiter().GetResult();
+                    break;
                 case "gps":
                     said = "fix to " + Fix(Number(w[1]), Number(w[2]), Number(w[3]), w.Length > 4 ? Number(w[4]) : 0, w.Length > 5 ? Number(w[5]) : 5) + " listener(s)";
+                    break;
+                case "network":
+                    said = "fix to " + Phone.FeedLocation(Number(w[1]), Number(w[2]), 0, provider: LocationManager.NetworkProvider).GetAwaiter().GetResult() + " listener(s)";
                     break;
                 case "route":
                     said = Route(rest);
@@ -157,6 +175,9 @@ namespace AndroidHost
                     break;
                 case "tag":
                     said = SimulatedRadio.AddTag(rest) ? null : "no change";
+                    break;
+                case "obd" when w.Length == 3 && w[1] == "rpm":
+                    said = SimulatedRadio.SetRpm(Number(w[2])) ? null : "no OBD adapter is known";
                     break;
                 case "obd":
                     said = SimulatedRadio.AddObd(rest) ? null : "no change";

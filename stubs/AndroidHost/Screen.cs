@@ -321,6 +321,19 @@ namespace AndroidHost
             return null;
         }
 
+        /// <summary>Swipes left (to the next page) the first view on the screen that takes that swipe, such as a carousel.</summary>
+        public string Swipe()
+        {
+            foreach (var t in Lines.SelectMany(l => l))
+                for (var x = t.Target as Element; x != null && !(x is Page); x = x.Parent)
+                    if (x is View v && v.GestureRecognizers.OfType<SwipeGestureRecognizer>().FirstOrDefault(g => g.Direction == SwipeDirection.Left) is SwipeGestureRecognizer g)
+                    {
+                        g.SendSwiped(v, SwipeDirection.Left);
+                        return null;
+                    }
+            return "nothing on the screen takes a swipe";
+        }
+
         /// <summary>Types into the entry whose placeholder (or label) starts the line; the rest is the text.</summary>
         public string Type(string line)
         {
