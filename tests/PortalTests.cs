@@ -34,18 +34,18 @@ namespace LorroLio.Tests
             var db = TrackingDatabase.Instance;
             var start = DateTime.UtcNow.AddHours(-3);
             var trip = db.StartTrip(start, AutoStartReason.Manual);
-            // 40 fixes a second apart heading east at a steady 72 km/h: 0.8 km.
-            var fixes = Enumerable.Range(0, 40).Select(i => new GpsPosition
+            // 50 fixes a second apart heading east at a steady 54 km/h (under the portal's rail speed): 0.74 km.
+            var fixes = Enumerable.Range(0, 50).Select(i => new GpsPosition
             {
                 Timestamp = start.AddSeconds(i + 1).Ticks,
                 Latitude = 51.5,
-                Longitude = -0.1 + i * 20 / (111320 * Math.Cos(51.5 * Math.PI / 180)),
-                SpeedKph = 72,
+                Longitude = -0.1 + i * 15 / (111320 * Math.Cos(51.5 * Math.PI / 180)),
+                SpeedKph = 54,
                 Heading = 90,
                 AccuracyMeters = 5,
             }).ToList();
             db.InsertTripData(fixes);
-            db.CompleteTrip(trip, start.AddSeconds(42), 0.8, AutoStopReason.Manual);
+            db.CompleteTrip(trip, start.AddSeconds(52), 0.74, AutoStopReason.Manual);
 
             await TripManagement.PerformServerComms(true, "test");
             Assert.True(await TheApp.Eventually(() => db.GetTripById(trip.TripId).Uploaded));

@@ -1,5 +1,6 @@
 // Stand-in for the portal server that the app talks to (registration, OAuth sign-in, the MobileApi JSON
-// methods, the web pages and files the app shows or downloads) and for its UDP telemetry listener.
+// methods, the web pages and files the app shows or downloads) and for its UDP telemetry listener, with a route for
+// the portal's operator (device events for a client).
 // It binds only 127.0.0.1, keeps all state in memory and computes every answer from what it was sent.
 // `dotnet run --project stubs/Server` serves HTTP on 127.0.0.1:5080 and UDP on 127.0.0.1:8800;
 // tests call Portal.Start(0, 0) for free ports.
@@ -84,6 +85,12 @@ namespace PortalServer
                 if (parts.Length != 2 || !int.TryParse(parts[0], out _) || (parts[1] != "on.png" && parts[1] != "off.png"))
                     return Results.NotFound();
                 return Results.Bytes(Content.BlankPng(64, parts[1] == "on.png" ? (byte)255 : (byte)200), "image/png");
+            });
+            // The operator's side (the server listens on loopback only): ClientId and Type (RequestLogFiles or ReOrientationRequest) as form fields.
+            app.MapPost("/StandIn/DeviceEvent", async (HttpContext ctx) =>
+            {
+                var form = await ctx.Request.ReadFormAsync();
+                return state.QueueDeviceEvent(form["ClientId"], form["Type"]) ? Json(new { Result = "Ok" }) : Json(new { Result = "NOk", Reason = "UnknownClientOrType" }, 400);
             });
             app.MapGet("/MobileApi/DownloadDongleFirmware", () => Results.Bytes(state.Firmware.Zip(), "application/zip", state.Firmware.BuildId + ".zip"));
         }

@@ -26,6 +26,9 @@ namespace PortalServer
         public DateTime RegisteredAt;
         public string DongleName;
         public string SettingsJson;
+        public string PushToken;
+        /// <summary>Device events queued for the next GetScoresForTrips reply.</summary>
+        public List<object> DeviceEvents = new List<object>();
         public List<string> Logs = new List<string>();
     }
 
@@ -216,6 +219,12 @@ namespace PortalServer
                 Log($"{(anonymous ? "AnonymousClient" : "")}{method} client={client?.ClientId ?? "(refused)"}");
                 if (client == null)
                     return (401, new { Result = "NOk", Reason = "Unauthorized" });
+                var pushToken = (string)payload["PushDeviceToken"];
+                if (!string.IsNullOrEmpty(pushToken) && pushToken != client.PushToken)
+                {
+                    client.PushToken = pushToken;
+                    Log($"push token of {client.ClientId}: {pushToken}");
+                }
                 switch (method)
                 {
                     case "XamarinUploadTrip": return (200, UploadTrip(client, payload));
@@ -224,7 +233,7 @@ namespace PortalServer
                     case "ServerData": return (200, ServerData(client));
                     case "XamarinCheckForRailTrip":
                         var railPercent = TripRules.RailPercent(Fixes(payload));
-                        return (200, new { Result = railPercent >= TripRules.RailThresholdPercent ? "IsRail" : "NotRail", Message = railPercent.ToString(CultureInfo.InvariantCulture) });
+                        return (200, new { Result = TripRules.IsRail(railPercent) ? "IsRail" : "NotRail", Message = railPercent.ToString(CultureInfo.InvariantCulture) });
                     case "DeviceSettingsManagement":
                         client.SettingsJson = (string)payload["Settings"];
                         return (200, new { Result = "Ok", LatestDongleFirmware = Firmware.BuildId });
@@ -337,10 +346,12 @@ namespace PortalServer
             var valid = ClientTrips(client).Where(TripRules.IsValid).ToList();
             var totals = TripRules.Totals(valid);
             var achievements = TripRules.Achievements(valid, client.ClientId);
+            var events = client.DeviceEvents.ToList();
+            client.DeviceEvents.Clear();
             return new
             {
                 Result = "Ok",
-                DeviceEvents = new object[0],
+                DeviceEvents = events,
                 Data = asked.Select(t => new { TripId = t.TripId.ToString(), StartRevGeo = t.StartPlace, EndRevGeo = t.EndPlace, TripStatus = t.Status, TripScore = t.Score }).ToList(),
                 Policy = client.PolicyReference == null ? null : new
                 {
@@ -390,6 +401,19 @@ namespace PortalServer
         }
 
         static object Position(Fix f) => new { Latitude = f.Latitude, Longitude = f.Longitude, Metadata = new { DisplayName = TripRules.Place(f) } };
+
+        /// <summary>The operator queues a RequestLogFiles or ReOrientationRequest (valid from now) for the client; false for an unknown client or type.</summary>
+        public bool QueueDeviceEvent(string clientId, string type)
+        {
+            lock (gate)
+            {
+                if (!clients.TryGetValue(clientId ?? "", out var client) || (type != "RequestLogFiles" && type != "ReOrientationRequest"))
+                    return false;
+                client.DeviceEvents.Add(new { Type = type, ValidFrom = DateTime.UtcNow });
+                Log($"device event {type} queued for {clientId}");
+                return true;
+            }
+        }
 
         // ---- Pages and images ----
 

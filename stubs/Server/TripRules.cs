@@ -42,7 +42,7 @@ namespace PortalServer
     {
         /// <summary>An upload with fewer fixes is refused as "NotEnoughGpsPoints" (the app drops 1 to 19 itself).</summary>
         public const int MinimumFixes = 20;
-        /// <summary>A trip shorter than this is "TooShort"; a longer one is scored, status "None".</summary>
+        /// <summary>A trip shorter than this is "TooShort"; a longer one is scored, status "None" unless it is a rail journey.</summary>
         public const double MinimumDistanceKm = 0.5;
         /// <summary>A speed change faster than this between two fixes counts as harsh acceleration or braking.</summary>
         public const double HarshKphPerSecond = 10;
@@ -64,7 +64,10 @@ namespace PortalServer
             return km;
         }
 
-        public static string Status(IReadOnlyList<Fix> fixes) => DistanceKm(fixes) < MinimumDistanceKm ? "TooShort" : "None";
+        /// <summary>"TooShort" under the minimum distance, else "RailPercentThresholdExceeded" for a rail journey, else "None".</summary>
+        public static string Status(IReadOnlyList<Fix> fixes) => DistanceKm(fixes) < MinimumDistanceKm ? "TooShort" : IsRail(RailPercent(fixes)) ? "RailPercentThresholdExceeded" : "None";
+
+        public static bool IsRail(int railPercent) => railPercent >= RailThresholdPercent;
 
         /// <summary>Score = percentage of consecutive fix pairs without harsh acceleration or braking, one decimal.</summary>
         public static double Score(IReadOnlyList<Fix> fixes)
