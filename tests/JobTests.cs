@@ -61,7 +61,7 @@ namespace LorroLio.Tests
 
                 await TripManagement.PerformServerComms(true, "test");
                 var stored = TheApp.Server.State.Trips.Single(t => t.TripId == trip.TripId);
-                Assert.True(await TheApp.Eventually(() => stored.Type == "Passenger" && stored.Mode == "PublicTransport"));
+                Assert.Equal(("Passenger", "PublicTransport"), (stored.Type, stored.Mode));
             }
             finally
             {
@@ -137,12 +137,8 @@ namespace LorroLio.Tests
         static async Task<TripOverview> SyncedTrip()
         {
             var trip = await TheApp.RecordTrip();
-            var db = TrackingDatabase.Instance;
             await TripManagement.PerformServerComms(true, "test");
-            Assert.True(await TheApp.Eventually(() => db.GetTripById(trip.TripId).Uploaded));
-            // The sync asks for scores without waiting for the upload it starts: the next one brings them.
-            await TripManagement.PerformServerComms(true, "test");
-            return db.GetTripById(trip.TripId);
+            return TrackingDatabase.Instance.GetTripById(trip.TripId);
         }
 
         /// <summary>The texts of the trip's row in the list, on one line.</summary>
@@ -246,9 +242,10 @@ namespace LorroLio.Tests
             var token = FirebaseInstanceId.Instance.GetToken(AppStartup.FcmIdentifier, "FCM");
             Assert.True(await TheApp.Eventually(() => Settings.PushDeviceToken == token));
             var client = TheApp.Server.State.FindClient(Settings.AuthClientId);
-            client.SettingsJson = null;
+            // Only what this sync brings counts.
+            client.PushToken = null;
             await TripManagement.PerformServerComms(true, "test");
-            Assert.Equal(token, JsonConvert.DeserializeObject<Dictionary<string, string>>(client.SettingsJson)["PushDeviceToken"]);
+            Assert.Equal(token, client.PushToken);
         }
 
         [Fact]

@@ -20,9 +20,18 @@ namespace LorroLio.Tests
             Assert.False(string.IsNullOrEmpty(refusal));
             Assert.True(DorvaTia.Instance.CheckAppActivationCode("LORRO-2024", out var error), error);
 
+            // A new registration after a logout: the UDP message of each names the client it was for.
             TheApp.SignIn();
+            var old = Settings.AuthClientId;
+            var udpBefore = TheApp.Server.State.UdpMessages.Count;
+            DorvaTia.Instance.Logout();
+            Assert.True(DorvaTia.Instance.RegisterAnonymousClient("Test", "Driver", "driver@example.test", "LORRO-2024", out error), error);
             Assert.True(DorvaTia.Instance.IsAuthenticated);
-            Assert.NotNull(TheApp.Server.State.FindClient(Settings.AuthClientId));
+            var client = Settings.AuthClientId;
+            Assert.NotEqual(old, client);
+            Assert.NotNull(TheApp.Server.State.FindClient(client));
+            bool Sent(string activity, string id) => TheApp.Server.State.UdpMessages.Skip(udpBefore).Any(m => m.Contains(activity) && m.Contains(id));
+            Assert.True(await TheApp.Eventually(() => Sent("Logout", old) && Sent("RegisterClient", client)));
         }
 
         [Fact]
@@ -33,12 +42,11 @@ namespace LorroLio.Tests
             var db = TrackingDatabase.Instance;
             var trip = await TheApp.RecordTrip();
 
+            // One sync uploads the trip and then stores its score.
             await TripManagement.PerformServerComms(true, "test");
-            Assert.True(await TheApp.Eventually(() => db.GetTripById(trip.TripId).Uploaded));
             Assert.Contains(TheApp.Server.State.Trips, t => t.TripId == trip.TripId);
-
-            await TripManagement.PerformServerComms(true, "test");
             var scored = db.GetTripById(trip.TripId);
+            Assert.True(scored.Uploaded);
             Assert.Equal(TripOverview.ServerStatus.None, scored.Status);
             Assert.Equal(100, scored.CombinedScore);
             Assert.False(string.IsNullOrEmpty(scored.StartRevGeo));

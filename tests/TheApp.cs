@@ -46,28 +46,28 @@ namespace LorroLio.Tests
                 Xunit.Assert.True(DorvaTia.Instance.RegisterAnonymousClient("Test", "Driver", "driver@example.test", "LORRO-2024", out var error), error);
         }
 
-        /// <summary>A finished trip stored as the core stores one, begun 3 hours ago: 40 fixes a second apart heading
-        /// east at a steady 72 km/h, 0.78 km. No trip runs or waits for its upload first: the fixes of either, being
-        /// newer, would join this one.</summary>
+        /// <summary>A finished trip stored as the core stores one, begun 3 hours ago, alone in an emptied database (a trip
+        /// ends with the last fix after its start, so the fixes earlier tests left would join it): 50 fixes a second apart
+        /// heading east at a steady 57.6 km/h (under the portal's rail speed), 0.78 km.</summary>
         public static async Task<TripOverview> RecordTrip()
         {
             await NoTrip();
             var db = TrackingDatabase.Instance;
-            Xunit.Assert.True(await Eventually(() => !db.GetAllNotUploadedTrips().Any()));
+            db.CleanUpAllData();
             var start = DateTime.UtcNow.AddHours(-3);
             var trip = db.StartTrip(start, AutoStartReason.Manual);
-            var fixes = Enumerable.Range(0, 40).Select(i => new GpsPosition
+            var fixes = Enumerable.Range(0, 50).Select(i => new GpsPosition
             {
                 Timestamp = start.AddSeconds(i).Ticks,
                 Latitude = 51.5,
-                Longitude = -0.1 + i * 20 / (111320 * Math.Cos(51.5 * Math.PI / 180)),
-                TripOdo = i * 20,
-                SpeedKph = 72,
+                Longitude = -0.1 + i * 16 / (111320 * Math.Cos(51.5 * Math.PI / 180)),
+                TripOdo = i * 16,
+                SpeedKph = 57.6,
                 Heading = 90,
                 AccuracyMeters = 5,
             }).ToList();
             db.InsertTripData(fixes);
-            db.CompleteTrip(trip, start.AddSeconds(41), 0.8, AutoStopReason.Manual);
+            db.CompleteTrip(trip, start.AddSeconds(51), 0.78, AutoStopReason.Manual);
             return db.GetTripById(trip.TripId);
         }
 
