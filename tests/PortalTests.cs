@@ -39,24 +39,8 @@ namespace LorroLio.Tests
         {
             await TheApp.StartAsync();
             TheApp.SignIn();
-            await TheApp.NoTrip();
             var db = TrackingDatabase.Instance;
-            // A trip ends at the last fix after its start: the fixes earlier tests left would join this one.
-            db.CleanUpAllData();
-            var start = DateTime.UtcNow.AddHours(-3);
-            var trip = db.StartTrip(start, AutoStartReason.Manual);
-            // 50 fixes a second apart heading east at a steady 54 km/h (under the portal's rail speed): 0.74 km.
-            var fixes = Enumerable.Range(0, 50).Select(i => new GpsPosition
-            {
-                Timestamp = start.AddSeconds(i + 1).Ticks,
-                Latitude = 51.5,
-                Longitude = -0.1 + i * 15 / (111320 * Math.Cos(51.5 * Math.PI / 180)),
-                SpeedKph = 54,
-                Heading = 90,
-                AccuracyMeters = 5,
-            }).ToList();
-            db.InsertTripData(fixes);
-            db.CompleteTrip(trip, start.AddSeconds(52), 0.74, AutoStopReason.Manual);
+            var trip = await TheApp.RecordTrip();
 
             // One sync uploads the trip and then stores its score.
             await TripManagement.PerformServerComms(true, "test");
