@@ -110,8 +110,7 @@ namespace LorroLio.Tests
                 await Phone.RunOnMainThread(() => NorderioCoreLocation.Instance.StartTrip(AutoStartReason.Manual));
                 var trip = Core.CurrentTrip.TripId.ToString();
                 Assert.Equal(1, await Phone.FeedLocation(51.4321, -0.1234, 40));
-                Assert.True(await TheApp.Eventually(() => TheApp.Server.State.UdpMessages.Skip(before)
-                    .Any(m => m.Contains("RealtimeTripTracking") && m.Contains(trip) && m.Contains("51.4321") && m.Contains("-0.1234"))));
+                Assert.True(await TheApp.Sent(m => m.Contains("RealtimeTripTracking") && m.Contains(trip) && m.Contains("51.4321") && m.Contains("-0.1234"), before));
             }
             finally
             {

@@ -317,9 +317,7 @@ namespace LorroLio.Tests
 
         static string Log(FirmwareUpdateMonitor monitor) => TheApp.OnMain(() => Tree(monitor).OfType<Label>().Single().Text);
 
-        /// <summary>Waits for a UDP message to the portal (after the first <paramref name="skip"/>).</summary>
-        static Task<bool> Sent(Func<string, bool> match, int skip = 0) =>
-            TheApp.Eventually(() => TheApp.Server.State.UdpMessages.Skip(skip).Any(match), 10);
+        static Task<bool> Sent(Func<string, bool> match, int skip = 0) => TheApp.Sent(match, skip, 10);
 
 
         static IEnumerable<Element> Tree(Element element) =>

@@ -117,11 +117,7 @@ namespace LorroLio.Tests
             try
             {
                 var settings = await Open<SettingsPage>("Settings");
-                await Phone.RunOnMainThread(() =>
-                {
-                    var cell = UiTests.Under(settings).OfType<TextCell>().Single(c => c.Text == "Send Diagnostics");
-                    ((ITableViewController)cell.Parent).Model.RowSelected(cell);
-                });
+                await UiTests.Select<TextCell>(settings, c => c.Text == "Send Diagnostics");
                 await UiTests.Alert("Diagnsotics Sent");
                 Phone.AnswerAlert(true);
                 Assert.True(await TheApp.Eventually(() => logs.Count == before + 1));
@@ -226,7 +222,7 @@ namespace LorroLio.Tests
                 Core.startedAt = Core.startedAt.AddSeconds(-121);
                 Assert.True(await TheApp.Eventually(() => !Core.InTrip, 10));
                 Assert.Equal(AutoStopReason.RailTripDetected, TrackingDatabase.Instance.GetTripById(trip.TripId).StopReason);
-                Assert.True(await TheApp.Eventually(() => TheApp.Server.State.UdpMessages.Skip(udp).Any(m => m.Contains("RailTripDetected"))));
+                Assert.True(await TheApp.Sent(m => m.Contains("RailTripDetected"), udp));
             }
             finally
             {

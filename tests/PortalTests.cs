@@ -30,8 +30,8 @@ namespace LorroLio.Tests
             var client = Settings.AuthClientId;
             Assert.NotEqual(old, client);
             Assert.NotNull(TheApp.Server.State.FindClient(client));
-            bool Sent(string activity, string id) => TheApp.Server.State.UdpMessages.Skip(udpBefore).Any(m => m.Contains(activity) && m.Contains(id));
-            Assert.True(await TheApp.Eventually(() => Sent("Logout", old) && Sent("RegisterClient", client)));
+            Assert.True(await TheApp.Sent(m => m.Contains("Logout") && m.Contains(old), udpBefore));
+            Assert.True(await TheApp.Sent(m => m.Contains("RegisterClient") && m.Contains(client), udpBefore));
         }
 
         [Fact]

@@ -107,6 +107,10 @@ namespace LorroLio.Tests
             }
         }
 
+        /// <summary>Waits up to the timeout for a UDP message to the portal (after the first <paramref name="skip"/>).</summary>
+        public static Task<bool> Sent(Func<string, bool> match, int skip = 0, double seconds = 20) =>
+            Eventually(() => Server.State.UdpMessages.Skip(skip).Any(match), seconds);
+
         /// <summary>Waits up to the timeout for the condition, letting the app's threads run.</summary>
         public static async Task<bool> Eventually(Func<bool> condition, double seconds = 20)
         {

@@ -145,16 +145,22 @@ namespace LorroLio.Tests
             Assert.False(DorvaTia.Instance.IsAuthenticated);
         }
 
-        /// <summary>Opens the menu and taps its item.</summary>
-        static async Task Open(MasterDetailPage md, string item)
+        /// <summary>Taps the table cell of this type that matches, as its table view does.</summary>
+        internal static async Task Select<T>(Element page, Func<T, bool> match) where T : Cell
         {
             await Phone.RunOnMainThread(() =>
             {
-                md.IsPresented = true;
-                var cell = Under(md.Master).OfType<MenuCell>().Single(c => c.Text == item);
-                ((ITableViewController)Under(md.Master).OfType<TableView>().Single()).Model.RowSelected(cell);
+                var cell = Under(page).OfType<T>().Single(match);
+                ((ITableViewController)cell.Parent).Model.RowSelected(cell);
             });
             TheApp.Idle();
+        }
+
+        /// <summary>Opens the menu and taps its item.</summary>
+        static async Task Open(MasterDetailPage md, string item)
+        {
+            await Phone.RunOnMainThread(() => md.IsPresented = true);
+            await Select<MenuCell>(md.Master, c => c.Text == item);
         }
 
         [Fact]
@@ -173,9 +179,7 @@ namespace LorroLio.Tests
 
                 await Open(md, "Settings");
                 settings = TheApp.CurrentPage;
-                await Phone.RunOnMainThread(() => ((ITableViewController)Under(settings).OfType<TableView>().Single()).Model
-                    .RowSelected(Under(settings).OfType<TextCell>().Single(c => c.Text == "Debug Info")));
-                TheApp.Idle();
+                await Select<TextCell>(settings, c => c.Text == "Debug Info");
                 var page = Assert.IsType<DebugPage>(TheApp.CurrentPage);
                 Assert.Contains("LastGeoFence: " + Settings.LastGeofenceLatitude + "," + Settings.LastGeofenceLongitude, Under(page).OfType<Label>().Single().Text);
             }
