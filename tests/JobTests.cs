@@ -70,6 +70,40 @@ namespace LorroLio.Tests
         }
 
         [Fact]
+        public async Task TripListShowsTheNoTripsLabelOnlyWhileThereAreNoTrips()
+        {
+            await UiTests.Home();
+            await TheApp.NoTrip();
+            TrackingDatabase.Instance.CleanUpAllData();
+            try
+            {
+                var list = await Open<TripListPage>("Trips");
+                bool NoTrips() => TheApp.OnMain(() => UiTests.Under(list).OfType<Label>().Single(l => l.Text == "No Trips Recorded").IsVisible);
+                Assert.True(await TheApp.Eventually(NoTrips));
+
+                // A trip recorded while the list is away, then the list shows again (as when the app comes back to it).
+                var trip = await TheApp.RecordTrip();
+                await Phone.RunOnMainThread(() => { list.SendDisappearing(); list.SendAppearing(); });
+                Assert.True(await TheApp.Eventually(() => Row(list, trip) != "" && !NoTrips()));
+
+                // The trip goes while its detail is open: back on the list, it is gone.
+                await Phone.RunOnMainThread(() =>
+                {
+                    var view = UiTests.Under(list).OfType<ListView>().Single();
+                    view.NotifyRowTapped(0, view.TemplatedItems.First());
+                });
+                Assert.True(await TheApp.Eventually(() => TheApp.CurrentPage is TripDetailPage));
+                TrackingDatabase.Instance.CleanUpAllData();
+                await Phone.RunOnMainThread(() => TheApp.CurrentPage.Navigation.PopAsync());
+                Assert.True(await TheApp.Eventually(() => Row(list, trip) == "" && NoTrips()));
+            }
+            finally
+            {
+                await BackHome();
+            }
+        }
+
+        [Fact]
         public async Task AchievementsShowThePortalsLadderWithTheStepReachedNotFaded()
         {
             await UiTests.Home();

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.Host;
+using LorroLio.DataAccess;
 using LorroLio.Helpers;
 using LorroLio.UI;
 using LorroLio.UI.Components;
@@ -210,6 +213,46 @@ namespace LorroLio.Tests
             await Tap(home, "STOP");
             Assert.True(await TheApp.Eventually(() => !NorderioCoreLocation.Instance.InTrip));
             Assert.True(await TheApp.Eventually(() => Button().Text == "START" && Button().IsEnabled));
+        }
+
+        [Fact]
+        public async Task HomeFiguresChangeOnTheMainThreadWhenASyncEndsOnAPoolThread()
+        {
+            await Home();
+            await TheApp.RecordTrip();
+            TheApp.Idle();
+            var model = TheApp.OnMain(() => Under(TheApp.CurrentPage).Select(e => e.BindingContext).OfType<EngineeringMainPage.MainPageViewModel>().First());
+            var onMain = new ConcurrentQueue<bool>();
+            PropertyChangedEventHandler changed = (s, e) => onMain.Enqueue(Phone.IsMainThread);
+            model.PropertyChanged += changed;
+            try
+            {
+                // The core syncs on the thread pool once a trip ends (its SERVER_UPDATE message).
+                await Task.Run(() => TripManagement.PerformServerComms(true, "test"));
+                TheApp.Idle();
+                Assert.NotEmpty(onMain);
+                Assert.All(onMain, Assert.True);
+            }
+            finally
+            {
+                model.PropertyChanged -= changed;
+            }
+        }
+
+        [Fact]
+        public async Task ScoreStarsShowTheDefaultStatusIconAndRedrawTheStarsWhenTheRatingChanges()
+        {
+            await TheApp.StartAsync();
+            var (icon, stars) = TheApp.OnMain(() =>
+            {
+                var control = new ScoreStars();
+                var shown = Under(control).OfType<FontAwesomeIcon>().SingleOrDefault()?.Text;
+                control.TripStatus = TripOverview.ServerStatus.None;
+                control.Rating = 7;
+                return (shown, Under(control).OfType<Image>().Select(i => ((FileImageSource)i.Source).File).ToList());
+            });
+            Assert.Equal(FontAwesomeIcon.Icon.FAUpload, icon);
+            Assert.Equal(new[] { "rating_star.png", "rating_star.png", "rating_star.png", "rating_star_half.png", "rating_star_blank.png" }, stars);
         }
     }
 }

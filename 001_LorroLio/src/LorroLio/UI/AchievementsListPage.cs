@@ -28,7 +28,7 @@ namespace LorroLio.UI
             //String all achievements from local file
             try
             {
-                // Load and parse failures are swallowed. If allAch.txt fails, the page stays
+                // Load and parse failures are logged. If allAch.txt fails, the page stays
                 // empty; if only obtainedAch.txt fails, every tile shows as not earned.
                 String allAchString = Xamarin.Forms.DependencyService.Get<ISaveAndLoad>().LoadText("allAch.txt");
                 String obtainedAchString = Xamarin.Forms.DependencyService.Get<ISaveAndLoad>().LoadText("obtainedAch.txt");
@@ -42,8 +42,9 @@ namespace LorroLio.UI
                 obtainedAch = obtainedJson.ToObject<List<AchievementRecord>>();
             }
 
-            catch (Exception)
+            catch (Exception e)
             {
+                _logger.ReportException(e);
             }
 
             var stack = new StackLayout

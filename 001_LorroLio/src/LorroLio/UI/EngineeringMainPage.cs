@@ -703,23 +703,22 @@ namespace LorroLio.UI
 
         private void UpdateUI()
         {
-            // Add the last trip
-            pageViewModel.LatestTrip = _db.GetLastCompleteTrip();
-
-            // Device stats
-            pageViewModel.DeviceStatsTotalValidTripCount = Helpers.Settings.DeviceStatsTotalValidTripCount;
-            // The settings values are turned into strings here and parsed back in the setters,
-            // which keep the raw numbers. Both steps use the current culture.
-            pageViewModel.DeviceStatsTotalValidDistanceKm = Helpers.Settings.DeviceStatsTotalValidDistanceKm.ToString();
-            pageViewModel.DeviceStatsTotalValidDurationMinutes = Helpers.Settings.DeviceStatsTotalValidDurationMinutes.ToString();
-
-
             NorderioCoreLocation loc = NorderioCoreLocation.Instance;
-            // The view-model fields above are set on whatever thread raised the message. The
-            // button and label changes are marshalled to the main thread because GPS_UPDATE and
-            // similar messages can arrive from a background thread.
+            // The view-model fields (whose changes update the bound labels) and the button and
+            // label changes are marshalled to the main thread because GPS_UPDATE and similar
+            // messages can arrive from a background thread.
             Device.BeginInvokeOnMainThread(() =>
             {
+                // Add the last trip
+                pageViewModel.LatestTrip = _db.GetLastCompleteTrip();
+
+                // Device stats
+                pageViewModel.DeviceStatsTotalValidTripCount = Helpers.Settings.DeviceStatsTotalValidTripCount;
+                // The settings values are turned into strings here and parsed back in the setters,
+                // which keep the raw numbers. Both steps use the current culture.
+                pageViewModel.DeviceStatsTotalValidDistanceKm = Helpers.Settings.DeviceStatsTotalValidDistanceKm.ToString();
+                pageViewModel.DeviceStatsTotalValidDurationMinutes = Helpers.Settings.DeviceStatsTotalValidDurationMinutes.ToString();
+
                 // A null location instance keeps the button disabled, so the user cannot start or
                 // stop a trip until a later UpdateUI call finds one.
                 if (loc == null)

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using LorroLio.Helpers;
+using LorroLio.Services;
 using Xamarin.Forms;
 
 namespace LorroLio.UI
@@ -117,12 +119,16 @@ namespace LorroLio.UI
                 Text = "UnPair"
             };
   
-            // Clears only the stored pairing name and id; unlike the remove page, it leaves beacon
-            // scan settings and the backend untouched.
+            // As the remove page does: with no paired beacon, GPS start can no longer wait for one,
+            // so beacon scanning and the requirement are switched off, and the backend is told.
             UnPairButton.Clicked += (sender, e) =>
             {
                 Settings.PairedExternalDeviceName = "";
                 Settings.PairedExternalDeviceId = "";
+                Settings.RequireBeaconForGpsStart = false;
+                Settings.EnableiBeaconScan = false;
+                DependencyService.Get<IGeofenceService>().ReConfigureBeacons();
+                DorvaTia.SendUdpMessageToBackend(DorvaTia.UdpMessageType.Hello, new Dictionary<string, string> { { "DongleUnPaired", "" } });
                 DisplayAlert("Trackwise Telematics", "Device un-paired", "OK");
             };
 

@@ -78,8 +78,8 @@ namespace LorroLio.UI
 
                 Device.BeginInvokeOnMainThread(()=>{
 
-                    // With no trips, the previous ItemsSource is left as it was, and the label is
-                    // only ever switched on, never hidden again here.
+                    // The label shows only while there are no trips, and the list always shows
+                    // the trips just read, so it empties when they are gone.
                     if (data.Count() == 0)
                     {
                         noDataLabel.IsVisible = true;
@@ -87,8 +87,9 @@ namespace LorroLio.UI
                     else{
 
 
-                        listView.ItemsSource = data;
+                        noDataLabel.IsVisible = false;
                     }
+                    listView.ItemsSource = data;
                   
                 });
             });

@@ -27,6 +27,7 @@ namespace LorroLio.UI.Components
             BindableProperty.Create<ScoreStars, int>(ctrl => ctrl.Rating, 0, BindingMode.OneWay, null, (bindable, oldValue, newValue) =>
             {
                 ScoreStars thisControl = (ScoreStars)bindable;
+                thisControl.updateStarsDisplay();
             });
 
 		/// <summary>
@@ -52,6 +53,8 @@ namespace LorroLio.UI.Components
                 StarImages.Add(new Image());
                 StarImages[i].Source = BlankStar;
             }
+            // The default TripStatus raises no change, so its display is built here.
+            GenerateDisplay();
         }
 
         /// <summary>
