@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -170,6 +171,18 @@ namespace LorroLio.Tests
         }
 
         [Fact]
+        public void KalmanHeadingCrossesNorthTheShortWay()
+        {
+            var filter = new KalmanFilterSpeedHeading();
+            var start = DateTime.UtcNow;
+            GpsPosition Fix(int second, double heading) => new GpsPosition { Timestamp = start.AddSeconds(second).Ticks, Latitude = 51.5, Longitude = -0.12, SpeedKph = 50, Heading = heading };
+            filter.Apply(Fix(0, 350));
+            filter.Apply(Fix(1, 350));
+            var heading = filter.Apply(Fix(2, 10)).KalmanHeading;
+            Assert.True(heading > 350 || heading < 10, heading.ToString());
+        }
+
+        [Fact]
         public async Task OnFootStopLeavesTheTripToTheInactivityTime()
         {
             await SignInAnonymously();
@@ -201,15 +214,24 @@ namespace LorroLio.Tests
             await SignInAnonymously();
             await TheApp.NoTrip();
             var db = TrackingDatabase.Instance;
-            // As after a logout: no trips, no fixes. Then the fixes of a trip whose record was never written.
+            // As after a logout: no trips, no fixes. Then the fixes of a trip whose record was never written and, half an
+            // hour later, those of a trip that is recorded (still open, so no sync uploads it), with the phone's motion
+            // samples in its folder.
             db.CleanUpAllData();
-            var start = DateTime.UtcNow.AddMinutes(-20);
-            var fixes = Enumerable.Range(0, 20).Select(i => new GpsPosition
+            List<GpsPosition> Fixes(DateTime from) => Enumerable.Range(0, 20).Select(i => new GpsPosition
             {
-                Timestamp = start.AddSeconds(3 * i).Ticks, Latitude = 51.5 + 0.0005 * i, Longitude = -0.12, SpeedKph = 60, TripOdo = 55 * i,
+                Timestamp = from.AddSeconds(3 * i).Ticks, Latitude = 51.5 + 0.0005 * i, Longitude = -0.12, SpeedKph = 60, TripOdo = 55 * i,
             }).ToList();
-            db.InsertTripData(fixes);
-            var end = new DateTime(fixes.Last().Timestamp);
+            var start = DateTime.UtcNow.AddMinutes(-60);
+            db.InsertTripData(Fixes(start));
+            // A trip ends just after its last fix.
+            var end = start.AddSeconds(3 * 19).AddTicks(1);
+            var later = start.AddMinutes(30);
+            var recorded = db.StartTrip(later, AutoStartReason.Manual);
+            db.InsertTripData(Fixes(later));
+            db.InsertTripHandsetData(recorded.TripId, new List<HandsetSensorData> { new HandsetSensorData { Timestamp = later.Ticks } });
+            var folders = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            Assert.True(await TheApp.Eventually(() => db.GetHandsetSensorDataByTripId(recorded.TripId).Result.Count == 1));
 
             // The app starts again: the database opens.
             Activator.CreateInstance(typeof(TrackingDatabase), nonPublic: true);
@@ -219,10 +241,16 @@ namespace LorroLio.Tests
             {
                 Assert.True(await TheApp.Eventually(() => Recovered() != null));
                 Assert.Equal(1.045, Recovered().DistanceKm, 3);
+                // Its id is new, not that of a folder of motion samples begun later.
+                Assert.False(Directory.Exists(Path.Combine(folders, "TripData-" + Recovered().TripId)));
+                // Only the run without a trip was rebuilt, once.
+                Assert.False(await TheApp.Eventually(() => db.GetAllTrips().Count() > 2, 2));
             }
             finally
             {
-                db.DeleteTripGpsPointsByDate(start, end.AddTicks(1));
+                db.DeleteTripGpsPointsByDate(start, later.AddMinutes(1));
+                db.DeleteTripById(recorded.TripId);
+                db.DeleteTripSensorDataById(recorded.TripId);
                 if (Recovered() != null)
                     db.DeleteTripById(Recovered().TripId);
             }

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using LorroLio.DataAccess;
 using LorroLio.Helpers;
 using LorroLio.OBD;
@@ -31,6 +34,17 @@ namespace LorroLio.Tests
             Assert.Equal(0x10000u, image.Address);
             Assert.Equal(new byte[] { 0xDE, 0xAD, 0xBE, 0xEF, 0xFF, 0xFF, 0xFF, 0xFF, 0x01, 0x02 }, image.Data);
             Assert.ThrowsAny<Exception>(() => new DfuFirmwareImage(Encoding.ASCII.GetBytes(":04000000DEADBEEFC5\r\n")));
+        }
+
+        [Fact]
+        public async Task DirectionNeedsStraightDrivingSamples()
+        {
+            await TheApp.StartAsync();
+            // Flat in the car: gravity on the phone's z, and no sample of straight-line acceleration.
+            var gravity = Enumerable.Range(0, 20).Select(i => new SensorData { Timestamp = i, AccelZ = 1 }).ToList();
+            var finder = new DirectionFromAcceleration();
+            Assert.Equal(DirectionFromAcceleration.Result.DIRECTION_FROM_ACCEL_FAILURE, finder.FindDirection(gravity, new List<SensorData>()));
+            Assert.Equal(DirectionFromAcceleration.InternalResult.DIRECTION_FROM_ACCEL_STRAIGHT_ACCEL_NOT_FOUND, finder.m_failureCause);
         }
 
         [Fact]

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using LorroLio.DataAccess;
 using LorroLio.Helpers;
 using LorroLio.Services;
+using PortalServer;
 using Xunit;
 
 namespace LorroLio.Tests
@@ -42,8 +44,17 @@ namespace LorroLio.Tests
             var db = TrackingDatabase.Instance;
             var trip = await TheApp.RecordTrip();
 
-            // One sync uploads the trip and then stores its score.
-            await TripManagement.PerformServerComms(true, "test");
+            // One sync uploads the trip and then stores its score, on a phone whose locale writes decimal commas.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                await TripManagement.PerformServerComms(true, "test");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.Contains(TheApp.Server.State.Trips, t => t.TripId == trip.TripId);
             var scored = db.GetTripById(trip.TripId);
             Assert.True(scored.Uploaded);
@@ -52,6 +63,9 @@ namespace LorroLio.Tests
             Assert.False(string.IsNullOrEmpty(scored.StartRevGeo));
             Assert.True(Settings.DeviceStatsTotalValidTripCount >= 1);
             Assert.True(Settings.DeviceStatsTotalValidDistanceKm >= 0.7);
+            var totals = TripRules.Totals(TheApp.Server.State.Trips.Where(t => t.ClientId == DorvaTia.Instance.ClientId && TripRules.IsValid(t)).ToList());
+            Assert.Equal(totals.DistanceKm, Settings.DeviceStatsTotalValidDistanceKm, 2);
+            Assert.Equal(totals.Minutes, Settings.DeviceStatsTotalValidDurationMinutes, 1);
         }
 
         [Fact]

@@ -155,7 +155,8 @@ namespace LorroLio {
 
                     planeAccel.Add(o);
                 }
-                rc = InternalResult.DIRECTION_FROM_ACCEL_SUCCESS;
+                // With no straight-driving samples the covariances would be 0/0.
+                rc = straightAccel.Count > 0 ? InternalResult.DIRECTION_FROM_ACCEL_SUCCESS : InternalResult.DIRECTION_FROM_ACCEL_STRAIGHT_ACCEL_NOT_FOUND;
             }
             return rc;
         }
@@ -360,7 +361,8 @@ namespace LorroLio {
                 localMatrix[2, 2] = (localMatrix[2, 2] - eigenValues[0]);
 
                 // Each vector is the cofactor (cross product) of two rows of (C - lambda I). If
-                // those rows are parallel the length is 0 and the division below gives NaN.
+                // those rows are parallel the length is 0 and the division below gives NaN; for
+                // the forwards vector [0] that is a failure.
                 eigenVectors[0].x = (localMatrix[1, 1] * localMatrix[2, 2] - localMatrix[1, 2] * localMatrix[2, 1]);
                 eigenVectors[0].y = -(localMatrix[1, 0] * localMatrix[2, 2] - localMatrix[1, 2] * localMatrix[2, 0]);
                 eigenVectors[0].z = (localMatrix[1, 0] * localMatrix[2, 1] - localMatrix[1, 1] * localMatrix[2, 0]);
@@ -390,6 +392,10 @@ namespace LorroLio {
 
                 length = Math.Sqrt(eigenVectors[0].x * eigenVectors[0].x + eigenVectors[0].y * eigenVectors[0].y +
                     eigenVectors[0].z * eigenVectors[0].z);
+                if (length == 0)
+                {
+                    return rc;
+                }
                 eigenVectors[0].x /= length;
                 eigenVectors[0].y /= length;
                 eigenVectors[0].z /= length;
@@ -527,7 +533,7 @@ namespace LorroLio {
             Log.Verbose(m_deviceOrientation.ToString());
             Log.Verbose(m_failureCause.ToString());
             Log.Verbose("straightAccel START");
-            Log.Verbose(straightAccel.ToString());
+            Log.Verbose("{@StraightAccel}", straightAccel);
             Log.Verbose("straightAccel END");
 
             return Result.DIRECTION_FROM_ACCEL_FAILURE;

@@ -149,7 +149,7 @@ namespace LorroLio
             }
             catch (Exception ex) { _logger.ReportException(ex, "HandsetAttemptOrientation-Notification"); }
 
-            DirectionFromAcceleration.Result result = DirectionFromAcceleration.Result.DIRECTION_FROM_ACCEL_SUCCESS;
+            DirectionFromAcceleration.Result result = DirectionFromAcceleration.Result.DIRECTION_FROM_ACCEL_FAILURE;
             try
             {
                 result = orientationManager.FindDirection(allAccel, straightLineAccel);

@@ -72,7 +72,9 @@ namespace LorroLio
 				this._headingRoCKalmanState.p = this._headingRoCKalmanState.p + (this._headingRoCKalmanState.q * duration);
 				//measurement update
 				this._headingRoCKalmanState.k = this._headingRoCKalmanState.p / (this._headingRoCKalmanState.p + this._headingRoCKalmanState.r);
-				this._headingRoCKalmanState.x = this._headingRoCKalmanState.x + (this._headingRoCKalmanState.k * (inputMovement.Heading - this._headingRoCKalmanState.x));
+				// The heading's error is taken the short way round (359 to 1 is +2) and the
+				// estimate kept within 0..360.
+				this._headingRoCKalmanState.x = (this._headingRoCKalmanState.x + (this._headingRoCKalmanState.k * ((inputMovement.Heading - this._headingRoCKalmanState.x + 540) % 360 - 180)) + 360) % 360;
 				this._headingRoCKalmanState.p = (1 - this._headingRoCKalmanState.k) * this._headingRoCKalmanState.p;
 			}
 

@@ -126,18 +126,23 @@ namespace LorroLio
 			privateInstance.ManualStopTrip();
 		}
 
+		static readonly Object padlock = new Object();
+
 		/// <summary>
-		/// Lazily creates the facade and its private instance together on first access, with no
-		/// locking, so concurrent first calls can each create their own pair.
+		/// Lazily creates the facade and its private instance together on first access, under a
+		/// lock, so concurrent first calls share one pair and never see the facade without it.
 		/// </summary>
 		public static NorderioCoreLocation Instance
 		{
 			get
 			{
-				if (instance == null)
+				lock (padlock)
 				{
-					instance = new NorderioCoreLocation();
-					privateInstance = new NorderioCoreLocationPrivate();
+					if (instance == null)
+					{
+						privateInstance = new NorderioCoreLocationPrivate();
+						instance = new NorderioCoreLocation();
+					}
 				}
 				return instance;
 			}

@@ -59,11 +59,14 @@ namespace LorroLio
         bool SensorIgnDetected = false;
 
         /// <summary>
-        /// Dongle sample handler. It does nothing outside a trip, so CurrentTrip is non-null for
-        /// the whole body unless another thread stops the trip mid-call.
+        /// Dongle sample handler. It does nothing outside a trip. It holds the lock that StartTrip
+        /// and StopTrip take, and the dongle buffer's, so CurrentTrip is non-null for the whole
+        /// body and no sample is added while another thread flushes the buffer.
         /// </summary>
         internal void HandleSensorChanged(object sender, SensorDataAvailableEventArgs e)
         {            
+            lock (syncObject)
+            lock (TripSensorData)
             if (InTrip)
             {
                 var sensorData = new SensorData
@@ -555,7 +558,8 @@ namespace LorroLio
                 }
 
                 data = _filterService.Apply(data);
-                TripData.Add(data);
+                lock (TripData)
+                    TripData.Add(data);
                 CommitTripData();
 
                 if (data.SpeedKph > 5)

@@ -297,11 +297,11 @@ namespace LorroLio.DataAccess
                         {
                             Settings.CurrentPolicy = null;
                         }                        
-                        // The device totals arrive as strings and are parsed with the current
-                        // culture.
-                        Settings.DeviceStatsTotalValidDistanceKm = double.Parse((string)res["DeviceStatsTotalValidDistanceKm"]);
+                        // The device totals arrive as strings with dot decimals, whatever the
+                        // phone's culture.
+                        Settings.DeviceStatsTotalValidDistanceKm = double.Parse((string)res["DeviceStatsTotalValidDistanceKm"], System.Globalization.CultureInfo.InvariantCulture);
                         Settings.DeviceStatsTotalValidTripCount = int.Parse((string)res["DeviceStatsTotalValidTripCount"]);
-                        Settings.DeviceStatsTotalValidDurationMinutes = double.Parse((string)res["DeviceStatsTotalValidDurationMinutes"]);
+                        Settings.DeviceStatsTotalValidDurationMinutes = double.Parse((string)res["DeviceStatsTotalValidDurationMinutes"], System.Globalization.CultureInfo.InvariantCulture);
                         var avAch = res["AvailableAchievements"];
                         var obtAch = res["ObtainedAchievements"];
                         // Achievement lists are stored as raw JSON text files.

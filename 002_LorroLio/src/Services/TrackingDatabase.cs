@@ -33,16 +33,21 @@ namespace LorroLio.Services
         public static ILoggingService _logger;
 
         static TrackingDatabase instance;     //Singleton
+        static readonly object instanceLocker = new object();
         /// <summary>
-        /// Created on first access. That first access opens the connection and creates the tables.
+        /// Created on first access, under the lock so threads share one. That first access opens
+        /// the connection and creates the tables.
         /// </summary>
         public static TrackingDatabase Instance
         {
             get
             {
-                if(instance == null)
+                lock (instanceLocker)
                 {
-                    instance = new TrackingDatabase();
+                    if(instance == null)
+                    {
+                        instance = new TrackingDatabase();
+                    }
                 }
 
                 return instance;
@@ -111,15 +116,18 @@ namespace LorroLio.Services
                         // The open run ends at the last point before the gap. The returned task is
                         // not awaited, so the loop carries on at once.
                         CompleteMissingTrip(startMissingLocation, previousPosition);
+                        startMissingLocation = null;
                     }
 
-                    var missingTrip = database.Query<TripOverview>("SELECT * FROM [TripOverview] WHERE [StartTime]  > ? order by starttime ", tp.Timestamp).FirstOrDefault();
+                    // The first trip begun after 30 s before the run's first point: the run is
+                    // its trip's if that began within 30 s of the point.
+                    var missingTrip = database.Query<TripOverview>("SELECT * FROM [TripOverview] WHERE [StartTime]  > ? order by starttime ", tp.Timestamp - TimeSpan.FromSeconds(30).Ticks).FirstOrDefault();
 
                     if (missingTrip != null)
                     {
                         var missingTripTimeDiff = TimeSpan.FromTicks(tp.Timestamp - missingTrip.StartTime.Ticks);
 
-                        if (missingTripTimeDiff.TotalSeconds > 30)
+                        if (Math.Abs(missingTripTimeDiff.TotalSeconds) > 30)
                         {
                             Log.Debug("Found No Trip at timestamp " + tp.Timestamp);
                             startMissingLocation = tp;
@@ -166,7 +174,9 @@ namespace LorroLio.Services
                     overview.TripId = Guid.NewGuid();
                     overview.TripId = await FindTripIdFromHandsetData(new DateTime(startMissingLocation.Timestamp));
                     overview.StartTime = new DateTime(startMissingLocation.Timestamp);
-                    overview.EndTime = new DateTime(previous.Timestamp); ;
+                    // Just after the last point, as CompleteTrip ends a trip: the trip's point
+                    // ranges leave out their end.
+                    overview.EndTime = new DateTime(previous.Timestamp + 1); ;
 
                     var endtimeSpan = overview.EndTime - overview.StartTime;
 
@@ -214,24 +224,23 @@ namespace LorroLio.Services
 
                         if (file == null)
                         {
-                            return tripId;
+                            continue;
                         }
 
                         var text = await file.ReadAllTextAsync();
                         var alldata = JsonConvert.DeserializeObject<List<HandsetSensorData>>(text);
 
-                        if (alldata.Count == 0)
+                        if (alldata == null || alldata.Count == 0)
                         {
-                            return tripId;
+                            continue;
                         }
 
                         var firstSample = new DateTime(alldata.First().Timestamp);
                         var dateDIffSec = (targetTime - firstSample).TotalSeconds;
 
                         // Target 10:00:03 against a first sample at 10:00:00 gives 3 s, which
-                        // matches. A first sample after targetTime gives a negative difference and
-                        // also matches.
-                        if (dateDIffSec < 5)
+                        // matches, as does a first sample up to 5 s after targetTime.
+                        if (Math.Abs(dateDIffSec) < 5)
                         {
 
                             // Relies on the folder name format "TripData-<Guid>" used by the
@@ -338,8 +347,16 @@ namespace LorroLio.Services
 
                     database.SaveTransactionPoint();
 
-                    insertCount = database.Insert(existingTrip);
-                    database.Commit();
+                    try
+                    {
+                        insertCount = database.Insert(existingTrip);
+                        database.Commit();
+                    }
+                    catch (Exception)
+                    {
+                        database.Rollback();
+                        throw;
+                    }
 
                     Log.Debug("New Trip Id: " + existingTrip.TripId);
                     Log.Debug("InsertCount: " + insertCount);
@@ -583,13 +600,14 @@ namespace LorroLio.Services
                 if (p != null)
                 {
                     // The second argument runs the whole batch in one transaction. A failure
-                    // inserts none of the points, is reported, and true is still returned.
+                    // inserts none of the points, is reported, and false is returned.
                     database.InsertAll(p.ToList(), true);
                 }
 
             } catch (Exception ex)
             {
                 _logger.ReportException(ex);
+                return false;
             }
 
             return true;
