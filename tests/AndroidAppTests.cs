@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.Gms.Location;
 using Android.Host;
+using Android.Locations;
 using LorroLio.DataAccess;
 using LorroLio.Helpers;
 using LorroLio.Services;
@@ -166,6 +167,37 @@ namespace LorroLio.Tests
                 Settings.LastGeofenceLatitude = fenceLat;
                 Settings.LastGeofenceLongitude = fenceLon;
                 Settings.DebugNotifications = debug;
+                await TheApp.NoTrip();
+            }
+        }
+
+        [Fact]
+        public async Task StartsWhileTheGpsProviderIsOffOrAfterItWasSwitchedOffAndOnLeaveNoWakeLockHeldOnceStopped()
+        {
+            await Arrange();
+            try
+            {
+                // Each in-vehicle result attempts a start, and with the provider off GPS stays off.
+                await Phone.SetProviderEnabled(LocationManager.GpsProvider, false);
+                Assert.True(Phone.SendActivity(DetectedActivity.InVehicle, 90));
+                TheApp.Idle();
+                Assert.True(Phone.SendActivity(DetectedActivity.InVehicle, 90));
+                TheApp.Idle();
+                await TheApp.NoTrip();
+                Assert.False(LocationService._mWakeLock.IsHeld);
+
+                await Phone.SetProviderEnabled(LocationManager.GpsProvider, true);
+                await Phone.RunOnMainThread(() => NorderioCoreLocation.Instance.StartTrip(AutoStartReason.Manual));
+                await Phone.SetProviderEnabled(LocationManager.GpsProvider, false);
+                await Phone.SetProviderEnabled(LocationManager.GpsProvider, true);
+                TheApp.Idle();
+                Assert.Contains("gps every 1000 ms, 0 m", Phone.LocationRequests);
+                await TheApp.NoTrip();
+                Assert.False(LocationService._mWakeLock.IsHeld);
+            }
+            finally
+            {
+                await Phone.SetProviderEnabled(LocationManager.GpsProvider, true);
                 await TheApp.NoTrip();
             }
         }

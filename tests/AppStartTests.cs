@@ -1,8 +1,11 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
+using Android.App;
 using Android.App.Job;
 using Android.Host;
+using Android.Locations;
 using LorroLio.UI;
 using Xunit;
 using ZensaRen.Droid;
@@ -25,6 +28,28 @@ namespace LorroLio.Tests
             Assert.Equal(new[] { 1001, 1002 }, Phone.Jobs.Select(j => j.Id).OrderBy(i => i));
             Assert.All(Phone.Jobs, j => Assert.Equal(BackoffPolicy.Linear, j.BackoffPolicy));
             Assert.IsType<NonAuthActivationCode>(TheApp.FirstPage);
+        }
+
+        [Fact]
+        public async Task WithGpsOffTheStartsLocationServicesAlertHasAnOkButton()
+        {
+            await TheApp.StartAsync();
+            await Phone.SetProviderEnabled(LocationManager.GpsProvider, false);
+            try
+            {
+                // The start's check after the permission prompt.
+                typeof(AppStartup).GetMethod("CheckLocationServicesEnabled", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { Application.Context });
+                TheApp.Idle();
+                var alert = Phone.Alerts.Last();
+                Assert.Equal(("Norderio Drive", "Ok"), (alert.Title, alert.Accept));
+                Assert.True(Phone.AnswerAlert(true));
+            }
+            finally
+            {
+                await Phone.SetProviderEnabled(LocationManager.GpsProvider, true);
+                TheApp.Idle();
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Android.Host;
 using LorroLio.Helpers;
@@ -228,6 +229,61 @@ namespace LorroLio.Tests
             }
             finally
             {
+                await Restore(home);
+            }
+        }
+
+        [Fact]
+        public async Task APairedNameWithoutMajorAndMinorLeavesTheCommonBeaconToItsSubscriber()
+        {
+            var home = await Arrange();
+            var seen = new List<IBeaconFoundEventArgs>();
+            EventHandler<IBeaconFoundEventArgs> subscriber = (s, e) => { lock (seen) seen.Add(e); };
+            try
+            {
+                // Too long for its own UUID, the name keeps the common one, which its tag advertises with major and minor 0.
+                SimulatedRadio.AddTag("Norderio_123");
+                Settings.PairedExternalDeviceName = "Norderio_123";
+                NorderioCoreLocation.Instance.SetBeaconFoundEventHandler(subscriber);
+                // Within 10 s of a scan the pass would not scan again.
+                typeof(LocationService).GetField("LastBleScan", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
+
+                Assert.True(Phone.FireAlarm());
+                Assert.True(await TheApp.Eventually(() => { lock (seen) return seen.Count > 0; }, 10));
+                Assert.Equal((0, 0), (seen[0].BeaconMajor, seen[0].BeaconMinor));
+            }
+            finally
+            {
+                Phone.Services.OfType<LocationService>().Single().beaconFound -= subscriber;
+                await Restore(home);
+            }
+        }
+
+        [Fact]
+        public async Task AScanThatFailsToStartInJob1001OrTheAlarmsPassIsLoggedAndThePassEnds()
+        {
+            var home = await Arrange();
+            var crashes = new List<Exception>();
+            Action<Exception> crashed = e => { lock (crashes) crashes.Add(e); };
+            Phone.Crashed += crashed;
+            try
+            {
+                SimulatedRadio.AddTag("Norderio_16");
+                Settings.PairedExternalDeviceName = "Norderio_16";
+                typeof(LocationService).GetField("LastBleScan", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
+                SimulatedRadio.ScanRefusal = "Need the BLUETOOTH_SCAN permission";
+
+                Assert.True(Phone.RunJob(1001));
+                Assert.True(Phone.FireAlarm());
+                TheApp.Idle();
+                lock (crashes)
+                    Assert.Empty(crashes);
+                Assert.DoesNotContain(Phone.Notifications.Values, n => n.Text == "Recording Trip");
+            }
+            finally
+            {
+                SimulatedRadio.ScanRefusal = null;
+                Phone.Crashed -= crashed;
                 await Restore(home);
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Threading.Tasks;
 using Android.Host;
 using Firebase.Iid;
@@ -10,6 +11,8 @@ using LorroLio.Helpers;
 using LorroLio.Services;
 using LorroLio.UI;
 using Newtonsoft.Json;
+using Plugin.Connectivity;
+using Plugin.Connectivity.Abstractions;
 using Xamarin.Forms;
 using Xunit;
 using ZensaRen.Droid;
@@ -227,6 +230,43 @@ namespace LorroLio.Tests
             finally
             {
                 await TheApp.NoTrip();
+            }
+        }
+
+        [Fact]
+        public async Task ASyncThatFailsOnRestoredConnectivityOrInAJobLeavesItsTimeForTheNextTriggerToRetry()
+        {
+            await TheApp.StartAsync();
+            TheApp.SignIn();
+            var address = Settings.ServerAddress;
+            var last = Settings.LastServerComms;
+            var syncing = typeof(TripManagement).GetField("ServerCommsInProgress", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.True(await TheApp.Eventually(() => !(bool)syncing.GetValue(null)));
+            // Nothing listens there: the portal can't be reached.
+            Settings.ServerAddress = "http://127.0.0.1:9";
+            try
+            {
+                // The network comes back, as Android tells it on the main thread, two hours after the last sync.
+                Settings.LastServerComms = DateTime.UtcNow.AddHours(-2);
+                var changed = (ConnectivityChangedEventHandler)typeof(ConnectivityImplementation)
+                    .GetField("ConnectivityChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(CrossConnectivity.Current);
+                Assert.True(Phone.RunOnMainThread(() => changed(CrossConnectivity.Current, new ConnectivityChangedEventArgs { IsConnected = true }))
+                    .Wait(TimeSpan.FromSeconds(20)));
+                Assert.True(await TheApp.Eventually(() => !(bool)syncing.GetValue(null)));
+                TheApp.Idle();
+                Assert.Equal(DateTime.MinValue, Settings.LastServerComms);
+
+                Settings.LastServerComms = DateTime.UtcNow.AddHours(-2);
+                Assert.True(Phone.RunJob(1002));
+                TheApp.Idle();
+                Assert.True(await TheApp.Eventually(() => !(bool)syncing.GetValue(null)));
+                TheApp.Idle();
+                Assert.Equal(DateTime.MinValue, Settings.LastServerComms);
+            }
+            finally
+            {
+                Settings.ServerAddress = address;
+                Settings.LastServerComms = last;
             }
         }
 

@@ -93,6 +93,8 @@ namespace Android.Gms.Common.Apis
                 failed.OnConnectionFailed(new Common.ConnectionResult(status));
         });
 
+        public void Disconnect() => IsConnected = false;
+
         internal void Require(Api api)
         {
             if (!apis.Contains(api))

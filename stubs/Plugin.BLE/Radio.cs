@@ -92,6 +92,10 @@ namespace Plugin.BLE
 
         public Task StartScanningForDevicesAsync(Guid[] serviceUuids = null, Func<IDevice, bool> deviceFilter = null, bool allowDuplicatesKey = false, CancellationToken cancellationToken = default)
         {
+            if (SimulatedRadio.ScanRefusal != null)
+            {
+                return Task.FromException(new System.Security.SecurityException(SimulatedRadio.ScanRefusal));
+            }
             var s = new Scan { Uuids = serviceUuids, Filter = deviceFilter };
             lock (Sync)
             {

@@ -13,6 +13,7 @@
 //   SetRpm(rpm[, name])            the engine speed the OBD adapters (or the named one) report.
 //   FlashFault([name])             the tags' (or the named one's) bootloader stores the next image it receives with
 //                                  one byte wrong, as failing flash does: its CRC check then fails.
+//   ScanRefusal                    when set, scans fail to start with it as the reason, as without a scan permission.
 //   Reset()                        every device forgotten, Bluetooth on (tests).
 //   MainThread                     optional: runs scan results through the app's main thread, as Android does.
 // Adding a name that was in range before brings back the same device (same object, same Id). Ids have Android's
@@ -29,6 +30,8 @@ namespace Plugin.BLE
         static readonly Dictionary<string, SimulatedDevice> byName = new Dictionary<string, SimulatedDevice>();
 
         public static Action<Action> MainThread { get; set; }
+
+        public static string ScanRefusal { get; set; }
 
         internal static Adapter Radio => ((BluetoothLE)CrossBluetoothLE.Current).Radio;
 

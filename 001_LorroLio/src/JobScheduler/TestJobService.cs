@@ -69,14 +69,14 @@ namespace JobScheduler
             if (args.JobId == 1001)
             {
                 // The Bluetooth handles are static and set up once per process; if any is
-                // unavailable the job returns early without calling JobFinished.
+                // unavailable the job returns early, false telling the system that it is done.
                 if (_bleDevice == null)
                 {
                     _bleDevice = Plugin.BLE.CrossBluetoothLE.Current;
-                    if (_bleDevice == null) return true;
-                    if (Plugin.BLE.CrossBluetoothLE.Current == null) return true;
+                    if (_bleDevice == null) return false;
+                    if (Plugin.BLE.CrossBluetoothLE.Current == null) return false;
                     _adapter = Plugin.BLE.CrossBluetoothLE.Current.Adapter;
-                    if (_adapter == null) return true;
+                    if (_adapter == null) return false;
                     _adapter.ScanTimeout = 10000;
                 }
 
@@ -89,7 +89,7 @@ namespace JobScheduler
             // an hour.
             ZensaRen.Droid.AppStartup.TryServerComms("JobService-OnStartJob");
             Log.Debug("Background Service", "Background Task Succeeded");
-            JobFinished(args, true);
+            JobFinished(args, false);
 
             return true;
         }
@@ -123,13 +123,21 @@ namespace JobScheduler
                     // each scan lasts 4 seconds.
                     _bleDevice.Adapter.ScanTimeout = 4000;
                     // Filters on the accelerometer and DFU service ids so only the external sensor
-                    // is reported.
-                    await _bleDevice.Adapter.StartScanningForDevicesAsync(
-                        new[] { NorderioExternalDeviceManager.AccelServiceId, NorderioExternalDeviceManager.DfuServiceId }, null, true
-                        );
+                    // is reported. A scan that fails to start (a permission missing) is logged, as
+                    // nothing outside this async void method could catch it.
+                    try
+                    {
+                        await _bleDevice.Adapter.StartScanningForDevicesAsync(
+                            new[] { NorderioExternalDeviceManager.AccelServiceId, NorderioExternalDeviceManager.DfuServiceId }, null, true
+                            );
 
-                    var notificationService = DependencyService.Get<ILocalNotification>();
-                    notificationService.RaiseLocalNotification(NotificationClass.Debug, "Norderio Tracker", "BLE SCAN");
+                        var notificationService = DependencyService.Get<ILocalNotification>();
+                        notificationService.RaiseLocalNotification(NotificationClass.Debug, "Norderio Tracker", "BLE SCAN");
+                    }
+                    catch (System.Exception ex)
+                    {
+                        Log.Error(ex, "JobService-BLE Scan failed");
+                    }
 
                 }
             }

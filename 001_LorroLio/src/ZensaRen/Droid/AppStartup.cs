@@ -213,7 +213,7 @@ namespace ZensaRen.Droid
             }
 
             //Fire server comms when we get connectivity again
-            CrossConnectivity.Current.ConnectivityChanged += (sender, args) =>
+            CrossConnectivity.Current.ConnectivityChanged += async (sender, args) =>
             {
                 if (args.IsConnected)
                 {
@@ -222,10 +222,12 @@ namespace ZensaRen.Droid
                         DateTime.UtcNow)
                     {
                         var t = TripManagement.PerformServerComms(false, "AppStartup-ConnectivityChanged");
-                        // Reading Result blocks the connectivity callback until the sync finishes,
-                        // and the timestamp is updated whatever the outcome.
-                        var result = t.Result;
-                        Settings.LastServerComms = DateTime.UtcNow;
+                        // Awaited, so the connectivity callback does not block its thread on the sync.
+                        // A sync that ran returns true, and one that failed leaves the timestamp at
+                        // MinValue so that the next trigger retries.
+                        var result = await t;
+                        if (result && Settings.LastServerComms != DateTime.MinValue)
+                            Settings.LastServerComms = DateTime.UtcNow;
                     }
                 }
             };
@@ -243,7 +245,7 @@ namespace ZensaRen.Droid
             if (GoogleApiAvailability.Instance.IsUserResolvableError(queryResult))
             {
                 var errorString = GoogleApiAvailability.Instance.GetErrorString(queryResult);
-                Log.Error("Norderio", "There is a problem with Google Play Services on this device: {0} - {1}", queryResult,
+                Log.Error("There is a problem with Google Play Services on this device: {0} - {1}", queryResult,
                     errorString);
                 var errorDialog = GoogleApiAvailability.Instance.GetErrorDialog(activity, queryResult, 1000);
                 errorDialog.Show();
@@ -259,7 +261,8 @@ namespace ZensaRen.Droid
             {
                 Log.Verbose("AppStartup-TryServerComms");
                 var sucess = await TripManagement.PerformServerComms(false, source);
-                if (sucess)
+                // PerformServerComms returns true whenever a sync ran; one that failed leaves MinValue.
+                if (sucess && Settings.LastServerComms != DateTime.MinValue)
                 {
                     Settings.LastServerComms = DateTime.UtcNow;
                 }
@@ -349,11 +352,12 @@ namespace ZensaRen.Droid
                     dialog.SetTitle("Norderio Drive");
                     dialog.SetMessage(
                         "Location services are not enabled, check your device settings to enable Location services & GPS");
-                    // The button is added after Create, so the shown dialog may lack the Ok
-                    // button; the dialog can still be dismissed by other means.
-                    var alert = dialog.Create();
+                    // The button is added before Create, which builds the dialog from what the
+                    // builder holds.
+                    AlertDialog alert = null;
                     dialog.SetPositiveButton("Ok",
                         (senderAlert, args) => { alert.Dismiss(); });
+                    alert = dialog.Create();
                     alert.Show();
                 });
             }

@@ -148,8 +148,8 @@ namespace ZensaRen.Droid.Services
 				// This is the default scan length; Scanning later lowers it to 4 seconds for each
 				// periodic scan.
 				_adapter.ScanTimeout = 10000; // scan time out after 10 seconds
-				// The handler is attached only once, because the adapter is static and would
-				// otherwise collect duplicate handlers each time the service is created.
+				// The handler is attached once per service: OnDestroy detaches it and clears
+				// _bleDevice, so a service created later attaches its own.
 				_bleDevice.Adapter.DeviceDiscovered += OnDeviceDiscovered;
 
 			}
@@ -284,12 +284,20 @@ namespace ZensaRen.Droid.Services
 
                     // Passing true for the last argument lets repeated advertisements from the
                     // same device raise DeviceDiscovered again. Repeated sightings are what keep
-                    // the beacon detect times fresh.
-                    await _adapter.StartScanningForDevicesAsync(new Guid[] { LorroLio.NorderioExternalDeviceManager.AccelServiceId, LorroLio.NorderioExternalDeviceManager.DfuServiceId }, null, true);
+                    // the beacon detect times fresh. A scan that fails to start (a permission
+                    // missing) is logged, as nothing outside this async void method could catch it.
+                    try
+                    {
+                        await _adapter.StartScanningForDevicesAsync(new Guid[] { LorroLio.NorderioExternalDeviceManager.AccelServiceId, LorroLio.NorderioExternalDeviceManager.DfuServiceId }, null, true);
 
-                    var notificationService = DependencyService.Get<LorroLio.Services.ILocalNotification>();
-                    notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Debug, "Norderio Tracker", "BLE SCAN " + +Math.Round((DateTime.UtcNow - LastBleScan).TotalSeconds));
-                    LastBleScan = DateTime.UtcNow;
+                        var notificationService = DependencyService.Get<LorroLio.Services.ILocalNotification>();
+                        notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Debug, "Norderio Tracker", "BLE SCAN " + +Math.Round((DateTime.UtcNow - LastBleScan).TotalSeconds));
+                        LastBleScan = DateTime.UtcNow;
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex, "LocationService-BLE Scan failed");
+                    }
 				}
 			}
 
@@ -502,7 +510,7 @@ namespace ZensaRen.Droid.Services
                 }
                 catch(Exception ex)
                 {
-                    
+                    Log.Error(ex, "LocationService HandleIntent");
                 }
             }
 			return StartCommandResult.Sticky;
@@ -619,6 +627,9 @@ namespace ZensaRen.Droid.Services
 			base.OnDestroy();
 			Log.Verbose("Service has been terminated");
 			LocMgr.RemoveUpdates(this);
+			_bleDevice.Adapter.DeviceDiscovered -= OnDeviceDiscovered;
+			_bleDevice = null;
+			mGoogleApiClient?.Disconnect();
 
 		}
 
@@ -849,14 +860,16 @@ namespace ZensaRen.Droid.Services
             
 
             Log.Verbose("StartLocationUpdate AquireWakelock");
-            // The wake lock is created once and reused. Each Acquire needs a matching Release in
-            // StopLocationUpdate.
+            // The wake lock is created once and reused. It is acquired only when not held, because
+            // this runs again for each start while GPS is off (its provider disabled), and
+            // StopLocationUpdate releases it once.
             if (_mWakeLock == null)
             {
                 var pm = (Android.OS.PowerManager)Android.App.Application.Context.GetSystemService(Context.PowerService);
                 _mWakeLock = pm.NewWakeLock(Android.OS.WakeLockFlags.Partial, "NorderioWakeLockTag");
             }
-            _mWakeLock.Acquire();
+            if (!_mWakeLock.IsHeld)
+                _mWakeLock.Acquire();
 
             Log.Verbose("StartLocationUpdate Enabling GPS OnMainThread Start");
             Log.Verbose("StartLocationUpdate Enabling GPS OnMainThread Complete");
@@ -878,7 +891,7 @@ namespace ZensaRen.Droid.Services
             {
                 if (_notification == null)
                 {
-                    var pendingIntent = PendingIntent.GetActivity(Android.App.Application.Context, 0, new Intent(Android.App.Application.Context, typeof(LocationService)), PendingIntentFlags.UpdateCurrent);
+                    var pendingIntent = PendingIntent.GetActivity(Android.App.Application.Context, 0, new Intent(Android.App.Application.Context, typeof(MainActivity)), PendingIntentFlags.UpdateCurrent);
                     _notification = new Notification.Builder(LocationServiceContext)
                              .SetContentTitle(LorroLio.Helpers.Settings.AppName)
                              .SetContentText("Recording Trip")
@@ -1132,6 +1145,11 @@ namespace ZensaRen.Droid.Services
                 Log.Verbose("Beacon UUID does match NorderioBeaconId, comparing Major Minor");
 				//compare major minor with bits[1] bits[2]
 				var bits = LorroLio.Helpers.Settings.PairedExternalDeviceName.Split('_');
+                // A name with one underscore (one too long for its own UUID, such as "Norderio_123")
+                // holds no major and minor, so it matches no beacon on them.
+                var hasMajorMinor = bits.Length > 2;
+                if (!hasMajorMinor)
+                    bits = new[] { bits[0], "0", "0" };
 
                 Log.Verbose("Beacon bits[1]: " + bits[1] + " bits[2]: " + bits[2]);
 
@@ -1168,7 +1186,7 @@ namespace ZensaRen.Droid.Services
                 }
                 else
                 {
-                    if (TargetMajor == d.Major && TargetMinor == d.Minor)
+                    if (hasMajorMinor && TargetMajor == d.Major && TargetMinor == d.Minor)
                     {
                         notificationService.RaiseLocalNotification(LorroLio.Services.NotificationClass.Debug, "Norderio Tracker", "Beacon Matched, starting trip");
 
@@ -1222,6 +1240,7 @@ namespace ZensaRen.Droid.Services
             }
             catch (Exception ex)
             {
+                Log.Error(ex, "LocationService OnConnected");
             }
         }
 
