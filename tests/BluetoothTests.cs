@@ -245,8 +245,6 @@ namespace LorroLio.Tests
                 SimulatedRadio.AddTag("Norderio_123");
                 Settings.PairedExternalDeviceName = "Norderio_123";
                 NorderioCoreLocation.Instance.SetBeaconFoundEventHandler(subscriber);
-                // Within 10 s of a scan the pass would not scan again.
-                typeof(LocationService).GetField("LastBleScan", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
 
                 Assert.True(Phone.FireAlarm());
                 Assert.True(await TheApp.Eventually(() => { lock (seen) return seen.Count > 0; }, 10));
@@ -270,7 +268,6 @@ namespace LorroLio.Tests
             {
                 SimulatedRadio.AddTag("Norderio_16");
                 Settings.PairedExternalDeviceName = "Norderio_16";
-                typeof(LocationService).GetField("LastBleScan", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
                 SimulatedRadio.ScanRefusal = "Need the BLUETOOTH_SCAN permission";
 
                 Assert.True(Phone.RunJob(1001));
@@ -321,6 +318,8 @@ namespace LorroLio.Tests
                     home.Navigation.PopAsync(false);
             });
             TheApp.Idle();
+            // The service's next scan pass scans even within 10 s of this test's.
+            typeof(LocationService).GetField("LastBleScan", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
         }
 
         /// <summary>Pairs the tag by name; the device manager's scan learns its Id (as after a firmware update).</summary>
