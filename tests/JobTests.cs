@@ -250,8 +250,8 @@ namespace LorroLio.Tests
                 Settings.LastServerComms = DateTime.UtcNow.AddHours(-2);
                 var changed = (ConnectivityChangedEventHandler)typeof(ConnectivityImplementation)
                     .GetField("ConnectivityChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(CrossConnectivity.Current);
-                Assert.True(Phone.RunOnMainThread(() => changed(CrossConnectivity.Current, new ConnectivityChangedEventArgs { IsConnected = true }))
-                    .Wait(TimeSpan.FromSeconds(20)));
+                var handled = Phone.RunOnMainThread(() => changed(CrossConnectivity.Current, new ConnectivityChangedEventArgs { IsConnected = true }));
+                Assert.Same(handled, await Task.WhenAny(handled, Task.Delay(TimeSpan.FromSeconds(20))));
                 Assert.True(await TheApp.Eventually(() => !(bool)syncing.GetValue(null)));
                 TheApp.Idle();
                 Assert.Equal(DateTime.MinValue, Settings.LastServerComms);
