@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.Host;
@@ -169,6 +170,58 @@ namespace LorroLio.Tests
                 Assert.Same(monitor, TheApp.CurrentPage);
                 Assert.True(await Sent(m => m.Contains("EndFirmwareUpgrade-Failure") && m.Contains("CrcError"), udpBefore));
                 Assert.DoesNotContain(TheApp.Server.State.UdpMessages.Skip(udpBefore), m => m.Contains("EndFirmwareUpgrade-Success"));
+            }
+            finally
+            {
+                await Restore(home);
+            }
+        }
+
+        [Fact]
+        public async Task FirmwareUpdateWhoseDownloadedImageIsGoneIsReportedAsAFailure()
+        {
+            var home = await Arrange();
+            var crashes = new List<Exception>();
+            Action<Exception> crashed = e => { lock (crashes) crashes.Add(e); };
+            Phone.Crashed += crashed;
+            try
+            {
+                SimulatedRadio.AddTag("Norderio_16", 1000);
+                await PairTag("Norderio_16");
+                var monitor = await OpenFirmwareUpdateMonitor(home);
+
+                // The zip is downloaded before the tag is put into its bootloader; it is gone when the bootloader is found.
+                Assert.True(await TheApp.Eventually(() => Log(monitor).Contains("ScanningForDfuTarget"), 30), Log(monitor));
+                foreach (var zip in Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Firmware")))
+                    File.Delete(zip);
+
+                Assert.True(await TheApp.Eventually(() => Log(monitor).Contains("Upgrade Failed"), 30), Log(monitor));
+                Assert.Contains("Exception", Log(monitor));
+                lock (crashes) Assert.Empty(crashes);
+            }
+            finally
+            {
+                Phone.Crashed -= crashed;
+                await Restore(home);
+            }
+        }
+
+        [Fact]
+        public async Task ATripWhoseTagIsOutOfRangeAtItsStartConnectsTheTagWhenItComesBack()
+        {
+            var home = await Arrange();
+            try
+            {
+                SimulatedRadio.AddTag("Norderio_17");
+                await PairTag("Norderio_17");
+                SimulatedRadio.Remove("Norderio_17");
+                NorderioCoreLocation.Instance.StartTrip(AutoStartReason.Manual);
+
+                // The connect attempt gives up after 20 s; the tag is back in range after that.
+                await Task.Delay(22000);
+                Assert.Null(Mgr.CurrDongle);
+                SimulatedRadio.AddTag("Norderio_17");
+                Assert.True(await TheApp.Eventually(() => Mgr.CurrDongle?.Name == "Norderio_17", 15));
             }
             finally
             {

@@ -10,6 +10,7 @@ using LorroLio.Helpers;
 using LorroLio.Services;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
+using PortalServer;
 using Xunit;
 
 namespace LorroLio.Tests
@@ -63,28 +64,17 @@ namespace LorroLio.Tests
             }
         }
 
-        [Fact]
-        public async Task TokenThePortalNoLongerTakesIsRefreshedAndTheCallRetriedOnce()
+        /// <summary>Signed in with a password while the portal hands out tokens that expire at once; its later tokens last an hour.</summary>
+        static async Task SignedInWithAnExpiredToken(Func<DorvaTia, PortalState, Task> act)
         {
             await SignInAnonymously();
-            var app = DorvaTia.Instance;
             var state = TheApp.Server.State;
             state.TokenLifetime = TimeSpan.Zero;
             try
             {
-                Assert.True(app.Authenticate(Email, Code, out var error), error);
+                Assert.True(DorvaTia.Instance.Authenticate(Email, Code, out var error), error);
                 state.TokenLifetime = TimeSpan.FromHours(1);
-                // The phone holds the token valid for another hour (its clock lags the portal's), so no refresh comes before the call.
-                typeof(DorvaTia).GetField("AccessTokenExpire", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, DateTime.UtcNow.AddHours(1));
-                var refused = Settings.AuthAccessToken;
-                var logs = state.FindClient(app.ClientId).Logs;
-                int before = logs.Count;
-
-                var reply = await app.CallWebserviceJson("XamarinUploadLogs", new Dictionary<string, object> { { "LogText", "log after a refused token" } });
-
-                Assert.Equal("Ok", (string)reply?["Result"]);
-                Assert.NotEqual(refused, Settings.AuthAccessToken);
-                Assert.Equal(before + 1, logs.Count);
+                await act(DorvaTia.Instance, state);
             }
             finally
             {
@@ -92,6 +82,36 @@ namespace LorroLio.Tests
                 await SignInAnonymously();
             }
         }
+
+        [Fact]
+        public Task TokenThePortalNoLongerTakesIsRefreshedAndTheCallRetriedOnce() => SignedInWithAnExpiredToken(async (app, state) =>
+        {
+            // The phone holds the token valid for another hour (its clock lags the portal's), so no refresh comes before the call.
+            typeof(DorvaTia).GetField("AccessTokenExpire", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, DateTime.UtcNow.AddHours(1));
+            var refused = Settings.AuthAccessToken;
+            var logs = state.FindClient(app.ClientId).Logs;
+            int before = logs.Count;
+
+            var reply = await app.CallWebserviceJson("XamarinUploadLogs", new Dictionary<string, object> { { "LogText", "log after a refused token" } });
+
+            Assert.Equal("Ok", (string)reply?["Result"]);
+            Assert.NotEqual(refused, Settings.AuthAccessToken);
+            Assert.Equal(before + 1, logs.Count);
+        });
+
+        [Fact]
+        public Task RefreshedTokenIsKeptForItsLifetime() => SignedInWithAnExpiredToken(async (app, state) =>
+        {
+            // The phone knows the token has expired: the first call refreshes it, the next one uses the new token.
+            var expired = Settings.AuthAccessToken;
+            var first = await app.CallWebserviceJson("XamarinUploadLogs", new Dictionary<string, object> { { "LogText", "first" } });
+            var refreshed = Settings.AuthAccessToken;
+            var second = await app.CallWebserviceJson("XamarinUploadLogs", new Dictionary<string, object> { { "LogText", "second" } });
+
+            Assert.Equal(("Ok", "Ok"), ((string)first?["Result"], (string)second?["Result"]));
+            Assert.NotEqual(expired, refreshed);
+            Assert.Equal(refreshed, Settings.AuthAccessToken);
+        });
 
         /// <summary>A notification of the tag's accelerometer characteristic, as the tag sends it.</summary>
         sealed class TagFrame : ICharacteristic

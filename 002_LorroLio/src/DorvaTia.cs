@@ -517,7 +517,7 @@ namespace LorroLio
                     new KeyValuePair<string, string>("client_secret", this.ClientSecret)
                 });
 
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
 
                 request.Content = content;
                 using (var response = httpClient.SendAsync(request).Result)
@@ -530,6 +530,7 @@ namespace LorroLio
                     var responseDataAsString = response.Content.ReadAsStringAsync().Result;
                     var jsonObj = JObject.Parse(responseDataAsString);
                     this.AccessToken = (string)jsonObj["access_token"];
+                    this.AccessTokenExpire = DateTime.UtcNow.AddSeconds((int)jsonObj["expires_in"]);
                     this.RefreshToken = (string)jsonObj["refresh_token"];
 
                     SaveSettings();

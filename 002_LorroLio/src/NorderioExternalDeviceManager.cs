@@ -411,11 +411,7 @@ namespace LorroLio
             Settings.NorderioDongleFirmwareVersion = "";
             UpgradeInPrgress = false;
             Device.BeginInvokeOnMainThread(() => {
-                if (e.Success)
-                {
-                    this.ConnectDefaultDeviceAndStartUpdates();
-                }
-                else
+                if (!e.Success)
                 {
                     Log.Debug(DateTime.UtcNow + "DfuCompletedHandler " + e.Failure);
                     Log.Debug(DateTime.UtcNow + "DfuCompletedHandler Upgrade Failed");
@@ -500,6 +496,7 @@ namespace LorroLio
             catch (Exception e)
             {
                 Log.Debug(e, "TriggerFirmwareUpdate Error with background DFU");
+                UpgradeInPrgress = false;
             }
         }
 
@@ -940,6 +937,13 @@ namespace LorroLio
                                                }
                                                catch (TaskCanceledException e)
                                                {
+                                                   // The 20 s connect attempt timed out: the ID stays and the
+                                                   // connect is tried again after 10 s while a trip is in progress.
+                                                   await Task.Delay(10000);
+                                                   if (NorderioCoreLocation.Instance.InTrip)
+                                                   {
+                                                       ConnectDefaultDeviceAndStartUpdates();
+                                                   }
                                                }
                                                catch (Exception e2)
                                                {
@@ -1048,7 +1052,10 @@ namespace LorroLio
 
                 try
                 {
-                    await characteristic.WriteAsync(data).WithTimeout(2000);
+                    if (!await characteristic.WriteAsync(data).WithTimeout(2000))
+                    {
+                        throw new Exception("Write failed");
+                    }
                     dataWritten = true;
                 }
                 catch (Exception ex)
@@ -1408,6 +1415,7 @@ namespace LorroLio
             }
             catch (Exception ex)
             {
+                Log.Debug("DecodeAccelerometer: " + ex.Message);
             }
         }
         #endregion Internal

@@ -78,6 +78,7 @@ namespace NordicDFU
 
                 if (e.Device.Name != null && (e.Device.Name.Contains("DfuTarg") || e.Device.Name.StartsWith("NorderioDfu")))
                 {
+                    _bleAdapter.DeviceDiscovered -= bleDiscovered;
                     if (Progress != null)
                     {
                         Progress.Invoke(this, new DfuProgressEventArgs(DfuStatus.DfuTargetFound));
@@ -118,6 +119,7 @@ namespace NordicDFU
                 }
                 if (updateThread != null)
                 {
+                    CompletedPrivate(this, new DfuCompletedEventArgs(DfuFailure.InvalidState));
                     return;
                 }
 
@@ -347,7 +349,7 @@ namespace NordicDFU
             }
             catch (Exception ex)
             {
-                throw ex;
+                CompletedPrivate(this, new DfuCompletedEventArgs(DfuFailure.Exception));
             }
             finally
             {
@@ -1098,7 +1100,6 @@ namespace NordicDFU
                             {
                                 throw;
                             }
-                            ++connectAttempt;
                         }
                     }
                     while (!isConnected);
