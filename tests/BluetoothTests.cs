@@ -154,6 +154,43 @@ namespace LorroLio.Tests
         }
 
         [Fact]
+        public async Task FirmwareUpdateTheCoreStartsInATripReconnectsTheTagWhoseFramesThenArriveOnce()
+        {
+            var home = await Arrange();
+            var frames = new List<long>();
+            EventHandler<SensorDataAvailableEventArgs> watch = (s, e) => { lock (frames) frames.Add(e.RawTimestamp); };
+            try
+            {
+                SimulatedRadio.AddTag("Norderio_18", 1000);
+                await PairTag("Norderio_18");
+                NorderioCoreLocation.Instance.StartTrip(AutoStartReason.Manual);
+                Assert.True(await TheApp.Eventually(() => Mgr.CurrDongle?.Name == "Norderio_18"));
+                var udpBefore = TheApp.Server.State.UdpMessages.Count;
+
+                // What the core does once the trip is fast enough and the tag's firmware is older than the portal's.
+                Mgr.TriggerFirmwareUpdate(Guid.Empty);
+                Assert.True(await Sent(m => m.Contains("EndFirmwareUpgrade-Success"), udpBefore));
+
+                // The tag is back under its name; the reconnect after the update finds it by name within 10 s.
+                await Task.Delay(12000);
+                Assert.Equal("Norderio Tag FW 1042", Settings.NorderioDongleFirmwareVersion);
+                Assert.Equal("Norderio_18", Mgr.CurrDongle?.Name);
+                Mgr.SensorDataAvailable += watch;
+                await Task.Delay(2000);
+                lock (frames)
+                {
+                    Assert.NotEmpty(frames);
+                    Assert.Equal(frames.Distinct().Count(), frames.Count);
+                }
+            }
+            finally
+            {
+                Mgr.SensorDataAvailable -= watch;
+                await Restore(home);
+            }
+        }
+
+        [Fact]
         public async Task FirmwareUpdateWhoseImageFailsTheBootloadersCrcCheckIsReportedAsAFailure()
         {
             var home = await Arrange();

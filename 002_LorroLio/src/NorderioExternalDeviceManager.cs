@@ -458,7 +458,7 @@ namespace LorroLio
         {
             Log.Debug("TriggerFirmwareUpdate called");
 
-            if (UpgradeInPrgress)
+            if (UpgradeInPrgress || DfuController.InProgress)
             {
                 Log.Debug("TriggerFirmwareUpdate UpgradeInPrgress");
                 return;
@@ -863,7 +863,9 @@ namespace LorroLio
                                                                // The handler is attached before notifications start
                                                                // so that no early packet is missed. If AccelChar is
                                                                // null this throws, and the general catch clears the
-                                                               // paired ID.
+                                                               // paired ID. Detaching it first keeps a second connect
+                                                               // to the same connection from decoding each packet twice.
+                                                               this.AccelChar.ValueUpdated -= this.DecodeAccelerometer;
                                                                this.AccelChar.ValueUpdated += this.DecodeAccelerometer;
                                                                await this.AccelChar.StartUpdatesAsync().ConfigureAwait(true);
                                                            }

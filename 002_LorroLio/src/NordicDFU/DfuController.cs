@@ -22,6 +22,7 @@ namespace NordicDFU
     public class DfuController
     {
         static bool INPROGRESS = false;
+        public static bool InProgress => INPROGRESS;
         static string FirmwarePath = "";
         const int connectTimeout = 5000;                      // Connection timeout (in ms)
         const int disconnectTimeout = 5000;                   // Disconnect timeout (in ms)
