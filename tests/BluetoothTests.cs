@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -154,6 +155,43 @@ namespace LorroLio.Tests
         }
 
         [Fact]
+        public async Task FirmwareUpdateTheCoreStartsInATripReconnectsTheTagWhoseFramesThenArriveOnce()
+        {
+            var home = await Arrange();
+            var frames = new List<long>();
+            EventHandler<SensorDataAvailableEventArgs> watch = (s, e) => { lock (frames) frames.Add(e.RawTimestamp); };
+            try
+            {
+                SimulatedRadio.AddTag("Norderio_18", 1000);
+                await PairTag("Norderio_18");
+                NorderioCoreLocation.Instance.StartTrip(AutoStartReason.Manual);
+                Assert.True(await TheApp.Eventually(() => Mgr.CurrDongle?.Name == "Norderio_18"));
+                var udpBefore = TheApp.Server.State.UdpMessages.Count;
+
+                // What the core does once the trip is fast enough and the tag's firmware is older than the portal's.
+                Mgr.TriggerFirmwareUpdate(Guid.Empty);
+                Assert.True(await Sent(m => m.Contains("EndFirmwareUpgrade-Success"), udpBefore));
+
+                // The tag is back under its name; the reconnect after the update finds it by name within 10 s.
+                await Task.Delay(12000);
+                Assert.Equal("Norderio Tag FW 1042", Settings.NorderioDongleFirmwareVersion);
+                Assert.Equal("Norderio_18", Mgr.CurrDongle?.Name);
+                Mgr.SensorDataAvailable += watch;
+                await Task.Delay(2000);
+                lock (frames)
+                {
+                    Assert.NotEmpty(frames);
+                    Assert.Equal(frames.Distinct().Count(), frames.Count);
+                }
+            }
+            finally
+            {
+                Mgr.SensorDataAvailable -= watch;
+                await Restore(home);
+            }
+        }
+
+        [Fact]
         public async Task FirmwareUpdateWhoseImageFailsTheBootloadersCrcCheckIsReportedAsAFailure()
         {
             var home = await Arrange();
@@ -170,6 +208,58 @@ namespace LorroLio.Tests
                 Assert.Same(monitor, TheApp.CurrentPage);
                 Assert.True(await Sent(m => m.Contains("EndFirmwareUpgrade-Failure") && m.Contains("CrcError"), udpBefore));
                 Assert.DoesNotContain(TheApp.Server.State.UdpMessages.Skip(udpBefore), m => m.Contains("EndFirmwareUpgrade-Success"));
+            }
+            finally
+            {
+                await Restore(home);
+            }
+        }
+
+        [Fact]
+        public async Task FirmwareUpdateWhoseDownloadedImageIsGoneIsReportedAsAFailure()
+        {
+            var home = await Arrange();
+            var crashes = new List<Exception>();
+            Action<Exception> crashed = e => { lock (crashes) crashes.Add(e); };
+            Phone.Crashed += crashed;
+            try
+            {
+                SimulatedRadio.AddTag("Norderio_16", 1000);
+                await PairTag("Norderio_16");
+                var monitor = await OpenFirmwareUpdateMonitor(home);
+
+                // The zip is downloaded before the tag is put into its bootloader; it is gone when the bootloader is found.
+                Assert.True(await TheApp.Eventually(() => Log(monitor).Contains("ScanningForDfuTarget"), 30), Log(monitor));
+                foreach (var zip in Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Firmware")))
+                    File.Delete(zip);
+
+                Assert.True(await TheApp.Eventually(() => Log(monitor).Contains("Upgrade Failed"), 30), Log(monitor));
+                Assert.Contains("Exception", Log(monitor));
+                lock (crashes) Assert.Empty(crashes);
+            }
+            finally
+            {
+                Phone.Crashed -= crashed;
+                await Restore(home);
+            }
+        }
+
+        [Fact]
+        public async Task ATripWhoseTagIsOutOfRangeAtItsStartConnectsTheTagWhenItComesBack()
+        {
+            var home = await Arrange();
+            try
+            {
+                SimulatedRadio.AddTag("Norderio_17");
+                await PairTag("Norderio_17");
+                SimulatedRadio.Remove("Norderio_17");
+                NorderioCoreLocation.Instance.StartTrip(AutoStartReason.Manual);
+
+                // The connect attempt gives up after 20 s; the tag is back in range after that.
+                await Task.Delay(22000);
+                Assert.Null(Mgr.CurrDongle);
+                SimulatedRadio.AddTag("Norderio_17");
+                Assert.True(await TheApp.Eventually(() => Mgr.CurrDongle?.Name == "Norderio_17", 15));
             }
             finally
             {

@@ -411,11 +411,7 @@ namespace LorroLio
             Settings.NorderioDongleFirmwareVersion = "";
             UpgradeInPrgress = false;
             Device.BeginInvokeOnMainThread(() => {
-                if (e.Success)
-                {
-                    this.ConnectDefaultDeviceAndStartUpdates();
-                }
-                else
+                if (!e.Success)
                 {
                     Log.Debug(DateTime.UtcNow + "DfuCompletedHandler " + e.Failure);
                     Log.Debug(DateTime.UtcNow + "DfuCompletedHandler Upgrade Failed");
@@ -462,7 +458,7 @@ namespace LorroLio
         {
             Log.Debug("TriggerFirmwareUpdate called");
 
-            if (UpgradeInPrgress)
+            if (UpgradeInPrgress || DfuController.InProgress)
             {
                 Log.Debug("TriggerFirmwareUpdate UpgradeInPrgress");
                 return;
@@ -500,6 +496,7 @@ namespace LorroLio
             catch (Exception e)
             {
                 Log.Debug(e, "TriggerFirmwareUpdate Error with background DFU");
+                UpgradeInPrgress = false;
             }
         }
 
@@ -866,7 +863,9 @@ namespace LorroLio
                                                                // The handler is attached before notifications start
                                                                // so that no early packet is missed. If AccelChar is
                                                                // null this throws, and the general catch clears the
-                                                               // paired ID.
+                                                               // paired ID. Detaching it first keeps a second connect
+                                                               // to the same connection from decoding each packet twice.
+                                                               this.AccelChar.ValueUpdated -= this.DecodeAccelerometer;
                                                                this.AccelChar.ValueUpdated += this.DecodeAccelerometer;
                                                                await this.AccelChar.StartUpdatesAsync().ConfigureAwait(true);
                                                            }
@@ -940,6 +939,13 @@ namespace LorroLio
                                                }
                                                catch (TaskCanceledException e)
                                                {
+                                                   // The 20 s connect attempt timed out: the ID stays and the
+                                                   // connect is tried again after 10 s while a trip is in progress.
+                                                   await Task.Delay(10000);
+                                                   if (NorderioCoreLocation.Instance.InTrip)
+                                                   {
+                                                       ConnectDefaultDeviceAndStartUpdates();
+                                                   }
                                                }
                                                catch (Exception e2)
                                                {
@@ -1048,7 +1054,10 @@ namespace LorroLio
 
                 try
                 {
-                    await characteristic.WriteAsync(data).WithTimeout(2000);
+                    if (!await characteristic.WriteAsync(data).WithTimeout(2000))
+                    {
+                        throw new Exception("Write failed");
+                    }
                     dataWritten = true;
                 }
                 catch (Exception ex)
@@ -1408,6 +1417,7 @@ namespace LorroLio
             }
             catch (Exception ex)
             {
+                Log.Debug("DecodeAccelerometer: " + ex.Message);
             }
         }
         #endregion Internal

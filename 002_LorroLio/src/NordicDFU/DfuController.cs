@@ -22,6 +22,7 @@ namespace NordicDFU
     public class DfuController
     {
         static bool INPROGRESS = false;
+        public static bool InProgress => INPROGRESS;
         static string FirmwarePath = "";
         const int connectTimeout = 5000;                      // Connection timeout (in ms)
         const int disconnectTimeout = 5000;                   // Disconnect timeout (in ms)
@@ -78,6 +79,7 @@ namespace NordicDFU
 
                 if (e.Device.Name != null && (e.Device.Name.Contains("DfuTarg") || e.Device.Name.StartsWith("NorderioDfu")))
                 {
+                    _bleAdapter.DeviceDiscovered -= bleDiscovered;
                     if (Progress != null)
                     {
                         Progress.Invoke(this, new DfuProgressEventArgs(DfuStatus.DfuTargetFound));
@@ -118,6 +120,7 @@ namespace NordicDFU
                 }
                 if (updateThread != null)
                 {
+                    CompletedPrivate(this, new DfuCompletedEventArgs(DfuFailure.InvalidState));
                     return;
                 }
 
@@ -347,7 +350,7 @@ namespace NordicDFU
             }
             catch (Exception ex)
             {
-                throw ex;
+                CompletedPrivate(this, new DfuCompletedEventArgs(DfuFailure.Exception));
             }
             finally
             {
@@ -1098,7 +1101,6 @@ namespace NordicDFU
                             {
                                 throw;
                             }
-                            ++connectAttempt;
                         }
                     }
                     while (!isConnected);
