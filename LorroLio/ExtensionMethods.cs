@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 namespace LorroLio
 {
-    public static class ExentsionMethods
+    public static class ExtensionMethods
     {
         public static async Task<bool> WithTimeout(this Task<bool> task, int timeout)
         {
