@@ -33,10 +33,10 @@ namespace LorroLio.DataAccess
             return TrackingDatabase.Instance.GetLastCompleteTrip();
         }
 
-        public static async Task<bool> PerformServerComms(bool forceRefesh, string reference)
+        public static async Task<bool> PerformServerComms(bool forceRefresh, string reference)
         {
-            Log.Verbose("PerformServerComms-Start-" + reference + " ForceRefresh: " + forceRefesh.ToString());
-            if (forceRefesh)
+            Log.Verbose("PerformServerComms-Start-" + reference + " ForceRefresh: " + forceRefresh.ToString());
+            if (forceRefresh)
             {
                 // Clearing the last sync time marks the data as due for a refresh.
                 Settings.LastServerComms = DateTime.MinValue; //Force 
@@ -47,7 +47,7 @@ namespace LorroLio.DataAccess
                 return false;
             }
             // A forced call runs even while another sync is running.
-            if (ServerCommsInProgress && !forceRefesh)
+            if (ServerCommsInProgress && !forceRefresh)
             {
                 Log.Verbose("PerformServerComms-Start-CallInProgressReturning");
                 return false;
