@@ -262,7 +262,7 @@ namespace LorroLio.Helpers
         /// <summary>
         /// A plain mutable field, not a stored setting: changes to it are lost on restart.
         /// </summary>
-        public static string PairedExternalObdDeviceNamePreffered = "IOS-Vlink";
+        public static string PairedExternalObdDeviceNamePreferred = "IOS-Vlink";
         public static string PairedExternalObdDeviceName
         {
             get => AppSettings.GetValueOrDefault(nameof(PairedExternalObdDeviceName), "");
