@@ -410,7 +410,7 @@ namespace LorroLio.Helpers
         public static double GetSpeedInUserUnit(double SpeedKph)
         {
             if (Settings.UseImperialSpeedUnit)
-                return SpeedKph * 0.621371;
+                return SpeedKph * SerializationHelper.KPH_TO_MPH;
             return SpeedKph;
         }
         public static string GetSpeedUnitPostfix()
@@ -433,7 +433,7 @@ namespace LorroLio.Helpers
         public static double GetDistanceInUserUnit(double DistanceKm)
         {
             if (Settings.UseImperialSpeedUnit)
-                return DistanceKm * 0.621371;
+                return DistanceKm * SerializationHelper.KM_TO_MILE;
             return DistanceKm;
         }
         public static string GetDistanceUnitPostfix()
