@@ -34,14 +34,14 @@ namespace LorroLio.Helpers
                 using (JsonTextWriter jsonWriter = new JsonTextWriter(sw))
                 {
                     jsonWriter.Formatting = Formatting.Indented;
-                    Serialize().Serialize(jsonWriter, thisObject);
+                    CreateSerializer().Serialize(jsonWriter, thisObject);
 
                     return sw.ToString();
                 }
             }
         }
 
-        static JsonSerializer Serialize()
+        static JsonSerializer CreateSerializer()
         {
             JsonSerializer serializer = new JsonSerializer();
             serializer.NullValueHandling = NullValueHandling.Ignore;
