@@ -579,11 +579,11 @@ namespace LorroLio
 
                 var loc = NorderioCoreLocation.Instance;
 
-                var model = await DependencyService.Get<INorderioLocationManager>().GetPositionAsync(TimeSpan.FromSeconds(60));
+                var position = await DependencyService.Get<INorderioLocationManager>().GetPositionAsync(TimeSpan.FromSeconds(60));
 
-                var httpMessage = SerializationHelper.ToJson(new UdpMessage()
+                var messageJson = SerializationHelper.ToJson(new UdpMessage()
                 {
-                    CurrentPosition = model,
+                    CurrentPosition = position,
                     InTrip = loc.InTrip,
                     Payload = payload,
                     Type = type,
@@ -591,7 +591,7 @@ namespace LorroLio
                     ClientSecret = clientSecret ?? LorroLio.Helpers.Settings.AuthClientSecret
                 });
 
-                var msgBytes = Encoding.UTF8.GetBytes(httpMessage);
+                var msgBytes = Encoding.UTF8.GetBytes(messageJson);
 
                 var tcs = new TaskCompletionSource<byte[]>();
 
