@@ -816,14 +816,14 @@ namespace LorroLio
         {
             byte[] salt;
             salt = Encoding.UTF8.GetBytes(Helpers.Settings.AuthClientId.ToLower());
-            Byte[] byteContainerName = Encoding.UTF8.GetBytes(Helpers.Settings.AuthClientSecret);
+            Byte[] clientSecretBytes = Encoding.UTF8.GetBytes(Helpers.Settings.AuthClientSecret);
 
             // The hash buffer holds the client secret followed by the client id.
-            byte[] hashBuffer = new Byte[byteContainerName.Length + salt.Length];
+            byte[] hashBuffer = new Byte[clientSecretBytes.Length + salt.Length];
 
-            for (int i = 0; i < byteContainerName.Length; i++) hashBuffer[i] = byteContainerName[i];
+            for (int i = 0; i < clientSecretBytes.Length; i++) hashBuffer[i] = clientSecretBytes[i];
 
-            for (int i = 0; i < salt.Length; i++) hashBuffer[byteContainerName.Length + i] = salt[i];
+            for (int i = 0; i < salt.Length; i++) hashBuffer[clientSecretBytes.Length + i] = salt[i];
 
             return getSha256(hashBuffer);
         }
