@@ -656,9 +656,8 @@ namespace LorroLio
                 var response = await CallWebservice(endpoint, method, payload);
                 var responseData = await response.Content.ReadAsStringAsync();
                 Serilog.Log.Debug(responseData);
-                var jsonObj = JObject.Parse(responseData);
 
-                return jsonObj;
+                return JObject.Parse(responseData);
             }
             catch (Exception exe)
             {
@@ -799,8 +798,7 @@ namespace LorroLio
                 finally
                 {
                     stopWatch.Stop();
-                    TimeSpan ts = stopWatch.Elapsed;
-                    _logger.LogNetworkEvent(method, ts.TotalMilliseconds);
+                    _logger.LogNetworkEvent(method, stopWatch.Elapsed.TotalMilliseconds);
                 }
             }
         }

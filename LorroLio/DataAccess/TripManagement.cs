@@ -210,8 +210,7 @@ namespace LorroLio.DataAccess
                         // Notifications are replaced as a whole, not merged like trips.
                         foreach (var note in res["Notifications"])
                         {
-                            var serverNote = note.ToObject<ServerMobileNotification>();
-                            notifications.Add(serverNote);
+                            notifications.Add(note.ToObject<ServerMobileNotification>());
                         }
                         Settings.MobileNotificationList = notifications;
                     }
