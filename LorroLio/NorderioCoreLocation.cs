@@ -105,15 +105,15 @@ namespace LorroLio
 			privateInstance.ConfigureDynamicBeaconName(BeaconMajor, BeaconMinor, obdDevice);
 		}
 
-		public void StartTrip(AutoStartReason manual)
+		public void StartTrip(AutoStartReason startReason)
 		{
-			privateInstance.StartTrip(manual);
+			privateInstance.StartTrip(startReason);
 		}
 		public void StartTrip()
 		{
 			privateInstance.StartTrip();
 		}
-		public void RestManualStopTrip()
+		public void ResetManualStopTrip()
 		{
 			privateInstance.ResetManualStopTrip();
 		}
