@@ -1176,9 +1176,9 @@ namespace LorroLio
                 return 0;
             }
 
-            var latDiff = lon1 - lon2;
+            var lonDiff = lon1 - lon2;
 
-            double dist = (Math.Sin(deg2rad(lat1)) * Math.Sin(deg2rad(lat2))) + (Math.Cos(deg2rad(lat1)) * Math.Cos(deg2rad(lat2)) * Math.Cos(deg2rad(latDiff)));
+            double dist = (Math.Sin(deg2rad(lat1)) * Math.Sin(deg2rad(lat2))) + (Math.Cos(deg2rad(lat1)) * Math.Cos(deg2rad(lat2)) * Math.Cos(deg2rad(lonDiff)));
             dist = Math.Acos(dist);
 
             // Rounding can push the cosine just past 1, making Acos return NaN; that case is
