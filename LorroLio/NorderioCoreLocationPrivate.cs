@@ -464,8 +464,7 @@ namespace LorroLio
                     }
                 }
 
-                System.DateTime borderTime = System.DateTime.UtcNow.AddSeconds(-40);
-                long borderBegin = borderTime.Ticks;
+                long borderBegin = System.DateTime.UtcNow.AddSeconds(-40).Ticks;
                 // Only fixes from the last 40 s count toward average speed, even though the window
                 // holds up to 60.
                 var velocityData = sixtySecondAverageData.Where(x => x.Timestamp > borderBegin).ToList();
@@ -670,7 +669,7 @@ namespace LorroLio
             if (StopReason != AutoStopReason.None)
             {
                 // Manual Stop - reset at a reduced rate
-                interval = (int)(locationChangeTimeout / 10) * 1000;
+                interval = (locationChangeTimeout / 10) * 1000;
                 Serilog.Log.Debug("ResetLastSignificantMovementTimer-StopReason: " + interval);
             }
 
