@@ -600,7 +600,7 @@ namespace LorroLio
         {
             var sensorDataWritten = Task.CompletedTask;
 
-            if (flushAll || lastSensorSave.AddSeconds(60) < DateTime.UtcNow)
+            if (flushAll || lastSensorSave.AddSeconds(NorderioCoreLocation.INSERT_FREQUENCY_SECONDS) < DateTime.UtcNow)
             {
                 if (flushAll || TripSensorData.Count > 120)
                 {
