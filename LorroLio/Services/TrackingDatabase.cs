@@ -73,7 +73,7 @@ namespace LorroLio.Services
                 // so this runs on every start.
                 database.CreateTable<TripOverview>();
                 database.CreateTable<GpsPosition>();
-                CheckConsistancy();
+                CheckConsistency();
            
 
             }
@@ -88,7 +88,7 @@ namespace LorroLio.Services
         /// Walks every GPS point in time order. Each gap over 500 seconds starts a new run of
         /// points. A run with no matching trip is saved as a trip by CompleteMissingTrip.
         /// </summary>
-        public void CheckConsistancy()
+        public void CheckConsistency()
         {
             var tps = database.Query<GpsPosition>("SELECT * FROM [GpsPosition] order by timestamp asc");
 
