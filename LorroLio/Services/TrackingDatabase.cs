@@ -236,11 +236,11 @@ namespace LorroLio.Services
                         }
 
                         var firstSample = new DateTime(alldata.First().Timestamp);
-                        var dateDIffSec = (targetTime - firstSample).TotalSeconds;
+                        var dateDiffSec = (targetTime - firstSample).TotalSeconds;
 
                         // Target 10:00:03 against a first sample at 10:00:00 gives 3 s, which
                         // matches, as does a first sample up to 5 s after targetTime.
-                        if (Math.Abs(dateDIffSec) < 5)
+                        if (Math.Abs(dateDiffSec) < 5)
                         {
 
                             // Relies on the folder name format "TripData-<Guid>" used by the
@@ -429,34 +429,34 @@ namespace LorroLio.Services
 
                 //Get Last gps position and calculate odo, just in case last update missed (phone saver may have stopped the last update)
 
-                var latetDate = endTime;
+                var latestDate = endTime;
 
                 // Upper bound is now, so points stamped in the future are ignored.
                 var gpsPositions = database.Query<GpsPosition>("SELECT * FROM [GpsPosition] where Timestamp >= ? and Timestamp < ? ", trip.StartTime, DateTime.UtcNow);
 
-                var lasttGpsPoint = gpsPositions.OrderByDescending(x => x.Timestamp).FirstOrDefault();
+                var lastGpsPoint = gpsPositions.OrderByDescending(x => x.Timestamp).FirstOrDefault();
                 var firstGpsPoint = gpsPositions.OrderBy(x => x.Timestamp).FirstOrDefault();
 
                 // The endTime argument is never used. The end time is just after the last GPS
                 // point's time (the trip's point ranges leave out their end), or now when the trip
                 // has no points.
-                latetDate = DateTime.UtcNow;
+                latestDate = DateTime.UtcNow;
 
-                if (lasttGpsPoint != null)
+                if (lastGpsPoint != null)
                 {
-                    latetDate = new DateTime(lasttGpsPoint.Timestamp + 1);
+                    latestDate = new DateTime(lastGpsPoint.Timestamp + 1);
 
                     if (firstGpsPoint != null)
                     {
                         // The distance argument is kept only when there are no points. Odometer
                         // readings of 1,200 m and 16,200 m give 15 km.
-                        distanceKm = (lasttGpsPoint.TripOdo - firstGpsPoint.TripOdo) / 1000;
+                        distanceKm = (lastGpsPoint.TripOdo - firstGpsPoint.TripOdo) / 1000;
                     }
 
                 }
                
                 trip.StopReason = stopreason;
-                trip.EndTime = latetDate;
+                trip.EndTime = latestDate;
                 trip.DistanceKm = distanceKm;
 
                 insertCount = database.Update(trip);
