@@ -338,18 +338,18 @@ namespace LorroLio.Services
                 {
 
                     int insertCount = 0;
-                    TripOverview existingTrip = new TripOverview();
-                    existingTrip.TripId = Guid.NewGuid();
-                    existingTrip.StartTime = startTime;
-                    existingTrip.EndTime = DateTime.MinValue;
-                    existingTrip.DistanceKm = 0;
-                    existingTrip.StartReason = startReason;
+                    TripOverview newTrip = new TripOverview();
+                    newTrip.TripId = Guid.NewGuid();
+                    newTrip.StartTime = startTime;
+                    newTrip.EndTime = DateTime.MinValue;
+                    newTrip.DistanceKm = 0;
+                    newTrip.StartReason = startReason;
 
                     database.SaveTransactionPoint();
 
                     try
                     {
-                        insertCount = database.Insert(existingTrip);
+                        insertCount = database.Insert(newTrip);
                         database.Commit();
                     }
                     catch (Exception)
@@ -358,7 +358,7 @@ namespace LorroLio.Services
                         throw;
                     }
 
-                    Log.Debug("New Trip Id: " + existingTrip.TripId);
+                    Log.Debug("New Trip Id: " + newTrip.TripId);
                     Log.Debug("InsertCount: " + insertCount);
 
                     if (insertCount == 0)
@@ -366,7 +366,7 @@ namespace LorroLio.Services
                         logger.ReportException(new Exception("InsertNewTripCountIsZero"));
                     }
 
-                    gotInsert = GetTripById(existingTrip.TripId);
+                    gotInsert = GetTripById(newTrip.TripId);
                     
                     if (gotInsert == null)
                     {
@@ -732,14 +732,14 @@ namespace LorroLio.Services
                     {
 
                         var text = await file.ReadAllTextAsync();
-                        var trip = JsonConvert.DeserializeObject<List<HandsetSensorData>>(text);
+                        var samples = JsonConvert.DeserializeObject<List<HandsetSensorData>>(text);
 
-                        if (trip != null)
+                        if (samples != null)
                         {
-                            if (trip.Count > 0)
+                            if (samples.Count > 0)
                             {
                         
-                                alldata.AddRange(trip);
+                                alldata.AddRange(samples);
                             }
                         }
 
@@ -781,13 +781,13 @@ namespace LorroLio.Services
 
                         try
                         {
-                            var trip = JsonConvert.DeserializeObject<List<SensorData>>(text);
+                            var samples = JsonConvert.DeserializeObject<List<SensorData>>(text);
 
-                            if (trip != null)
+                            if (samples != null)
                             {
-                                if (trip.Count > 0)
+                                if (samples.Count > 0)
                                 {
-                                    alldata.AddRange(trip);
+                                    alldata.AddRange(samples);
                                 }
                             }
 
