@@ -99,7 +99,7 @@ namespace LorroLio.Services
 
             GpsPosition previousPosition = new GpsPosition();
             // With a zero timestamp the first real point always counts as following a gap.
-            previousPosition.Timestamp = (long)0;
+            previousPosition.Timestamp = 0;
             GpsPosition startMissingLocation = null;
 
             foreach (var tp in tps)
