@@ -464,8 +464,7 @@ namespace LorroLio
                     }
                 }
 
-                System.DateTime borderTime = System.DateTime.UtcNow.AddSeconds(-40);
-                long borderBegin = borderTime.Ticks;
+                long borderBegin = System.DateTime.UtcNow.AddSeconds(-40).Ticks;
                 // Only fixes from the last 40 s count toward average speed, even though the window
                 // holds up to 60.
                 var velocityData = sixtySecondAverageData.Where(x => x.Timestamp > borderBegin).ToList();
@@ -601,7 +600,7 @@ namespace LorroLio
         {
             var sensorDataWritten = Task.CompletedTask;
 
-            if (flushAll || lastSensorSave.AddSeconds(60) < DateTime.UtcNow)
+            if (flushAll || lastSensorSave.AddSeconds(NorderioCoreLocation.INSERT_FREQUENCY_SECONDS) < DateTime.UtcNow)
             {
                 if (flushAll || TripSensorData.Count > 120)
                 {
@@ -670,7 +669,7 @@ namespace LorroLio
             if (StopReason != AutoStopReason.None)
             {
                 // Manual Stop - reset at a reduced rate
-                interval = (int)(locationChangeTimeout / 10) * 1000;
+                interval = (locationChangeTimeout / 10) * 1000;
                 Serilog.Log.Debug("ResetLastSignificantMovementTimer-StopReason: " + interval);
             }
 
@@ -1176,9 +1175,9 @@ namespace LorroLio
                 return 0;
             }
 
-            var latDiff = lon1 - lon2;
+            var lonDiff = lon1 - lon2;
 
-            double dist = (Math.Sin(deg2rad(lat1)) * Math.Sin(deg2rad(lat2))) + (Math.Cos(deg2rad(lat1)) * Math.Cos(deg2rad(lat2)) * Math.Cos(deg2rad(latDiff)));
+            double dist = (Math.Sin(deg2rad(lat1)) * Math.Sin(deg2rad(lat2))) + (Math.Cos(deg2rad(lat1)) * Math.Cos(deg2rad(lat2)) * Math.Cos(deg2rad(lonDiff)));
             dist = Math.Acos(dist);
 
             // Rounding can push the cosine just past 1, making Acos return NaN; that case is

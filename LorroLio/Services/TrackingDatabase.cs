@@ -73,7 +73,7 @@ namespace LorroLio.Services
                 // so this runs on every start.
                 database.CreateTable<TripOverview>();
                 database.CreateTable<GpsPosition>();
-                CheckConsistancy();
+                CheckConsistency();
            
 
             }
@@ -88,7 +88,7 @@ namespace LorroLio.Services
         /// Walks every GPS point in time order. Each gap over 500 seconds starts a new run of
         /// points. A run with no matching trip is saved as a trip by CompleteMissingTrip.
         /// </summary>
-        public void CheckConsistancy()
+        public void CheckConsistency()
         {
             var tps = database.Query<GpsPosition>("SELECT * FROM [GpsPosition] order by timestamp asc");
 
@@ -99,7 +99,7 @@ namespace LorroLio.Services
 
             GpsPosition previousPosition = new GpsPosition();
             // With a zero timestamp the first real point always counts as following a gap.
-            previousPosition.Timestamp = (long)0;
+            previousPosition.Timestamp = 0;
             GpsPosition startMissingLocation = null;
 
             foreach (var tp in tps)
@@ -236,11 +236,11 @@ namespace LorroLio.Services
                         }
 
                         var firstSample = new DateTime(alldata.First().Timestamp);
-                        var dateDIffSec = (targetTime - firstSample).TotalSeconds;
+                        var dateDiffSec = (targetTime - firstSample).TotalSeconds;
 
                         // Target 10:00:03 against a first sample at 10:00:00 gives 3 s, which
                         // matches, as does a first sample up to 5 s after targetTime.
-                        if (Math.Abs(dateDIffSec) < 5)
+                        if (Math.Abs(dateDiffSec) < 5)
                         {
 
                             // Relies on the folder name format "TripData-<Guid>" used by the
@@ -338,18 +338,18 @@ namespace LorroLio.Services
                 {
 
                     int insertCount = 0;
-                    TripOverview existingTrip = new TripOverview();
-                    existingTrip.TripId = Guid.NewGuid();
-                    existingTrip.StartTime = startTime;
-                    existingTrip.EndTime = DateTime.MinValue;
-                    existingTrip.DistanceKm = 0;
-                    existingTrip.StartReason = startReason;
+                    TripOverview newTrip = new TripOverview();
+                    newTrip.TripId = Guid.NewGuid();
+                    newTrip.StartTime = startTime;
+                    newTrip.EndTime = DateTime.MinValue;
+                    newTrip.DistanceKm = 0;
+                    newTrip.StartReason = startReason;
 
                     database.SaveTransactionPoint();
 
                     try
                     {
-                        insertCount = database.Insert(existingTrip);
+                        insertCount = database.Insert(newTrip);
                         database.Commit();
                     }
                     catch (Exception)
@@ -358,7 +358,7 @@ namespace LorroLio.Services
                         throw;
                     }
 
-                    Log.Debug("New Trip Id: " + existingTrip.TripId);
+                    Log.Debug("New Trip Id: " + newTrip.TripId);
                     Log.Debug("InsertCount: " + insertCount);
 
                     if (insertCount == 0)
@@ -366,7 +366,7 @@ namespace LorroLio.Services
                         logger.ReportException(new Exception("InsertNewTripCountIsZero"));
                     }
 
-                    gotInsert = GetTripById(existingTrip.TripId);
+                    gotInsert = GetTripById(newTrip.TripId);
                     
                     if (gotInsert == null)
                     {
@@ -429,34 +429,34 @@ namespace LorroLio.Services
 
                 //Get Last gps position and calculate odo, just in case last update missed (phone saver may have stopped the last update)
 
-                var latetDate = endTime;
+                var latestDate = endTime;
 
                 // Upper bound is now, so points stamped in the future are ignored.
                 var gpsPositions = database.Query<GpsPosition>("SELECT * FROM [GpsPosition] where Timestamp >= ? and Timestamp < ? ", trip.StartTime, DateTime.UtcNow);
 
-                var lasttGpsPoint = gpsPositions.OrderByDescending(x => x.Timestamp).FirstOrDefault();
+                var lastGpsPoint = gpsPositions.OrderByDescending(x => x.Timestamp).FirstOrDefault();
                 var firstGpsPoint = gpsPositions.OrderBy(x => x.Timestamp).FirstOrDefault();
 
                 // The endTime argument is never used. The end time is just after the last GPS
                 // point's time (the trip's point ranges leave out their end), or now when the trip
                 // has no points.
-                latetDate = DateTime.UtcNow;
+                latestDate = DateTime.UtcNow;
 
-                if (lasttGpsPoint != null)
+                if (lastGpsPoint != null)
                 {
-                    latetDate = new DateTime(lasttGpsPoint.Timestamp + 1);
+                    latestDate = new DateTime(lastGpsPoint.Timestamp + 1);
 
                     if (firstGpsPoint != null)
                     {
                         // The distance argument is kept only when there are no points. Odometer
                         // readings of 1,200 m and 16,200 m give 15 km.
-                        distanceKm = (lasttGpsPoint.TripOdo - firstGpsPoint.TripOdo) / 1000;
+                        distanceKm = (lastGpsPoint.TripOdo - firstGpsPoint.TripOdo) / 1000;
                     }
 
                 }
                
                 trip.StopReason = stopreason;
-                trip.EndTime = latetDate;
+                trip.EndTime = latestDate;
                 trip.DistanceKm = distanceKm;
 
                 insertCount = database.Update(trip);
@@ -732,14 +732,14 @@ namespace LorroLio.Services
                     {
 
                         var text = await file.ReadAllTextAsync();
-                        var trip = JsonConvert.DeserializeObject<List<HandsetSensorData>>(text);
+                        var samples = JsonConvert.DeserializeObject<List<HandsetSensorData>>(text);
 
-                        if (trip != null)
+                        if (samples != null)
                         {
-                            if (trip.Count > 0)
+                            if (samples.Count > 0)
                             {
                         
-                                alldata.AddRange(trip);
+                                alldata.AddRange(samples);
                             }
                         }
 
@@ -781,13 +781,13 @@ namespace LorroLio.Services
 
                         try
                         {
-                            var trip = JsonConvert.DeserializeObject<List<SensorData>>(text);
+                            var samples = JsonConvert.DeserializeObject<List<SensorData>>(text);
 
-                            if (trip != null)
+                            if (samples != null)
                             {
-                                if (trip.Count > 0)
+                                if (samples.Count > 0)
                                 {
-                                    alldata.AddRange(trip);
+                                    alldata.AddRange(samples);
                                 }
                             }
 
