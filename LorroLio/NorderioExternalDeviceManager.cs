@@ -409,7 +409,7 @@ namespace LorroLio
             // Clearing the stored firmware version makes the next connection report the firmware
             // revision again.
             Settings.NorderioDongleFirmwareVersion = "";
-            UpgradeInPrgress = false;
+            UpgradeInProgress = false;
             Device.BeginInvokeOnMainThread(() => {
                 if (!e.Success)
                 {
@@ -453,12 +453,12 @@ namespace LorroLio
             });
         }
         private static DfuController UpdateController = null;
-        private bool UpgradeInPrgress = false;
+        private bool UpgradeInProgress = false;
         public void TriggerFirmwareUpdate(Guid deviceId)
         {
             Log.Debug("TriggerFirmwareUpdate called");
 
-            if (UpgradeInPrgress || DfuController.InProgress)
+            if (UpgradeInProgress || DfuController.InProgress)
             {
                 Log.Debug("TriggerFirmwareUpdate UpgradeInPrgress");
                 return;
@@ -477,7 +477,7 @@ namespace LorroLio
                     return;
                 }
             }
-            UpgradeInPrgress = true;
+            UpgradeInProgress = true;
             try
             {
 
@@ -496,7 +496,7 @@ namespace LorroLio
             catch (Exception e)
             {
                 Log.Debug(e, "TriggerFirmwareUpdate Error with background DFU");
-                UpgradeInPrgress = false;
+                UpgradeInProgress = false;
             }
         }
 
