@@ -1249,11 +1249,11 @@ namespace LorroLio
          * Decode a data message from the OBD device into lines and
          * track the command prompt.
          */
-        public void DecodeObd(object e, CharacteristicUpdatedEventArgs f)
+        public void DecodeObd(object sender, CharacteristicUpdatedEventArgs e)
          {
             // Any notification counts as liveness for the 20 s watchdog in WriteObdData.
             LastObdData = DateTime.UtcNow;
-            var characteristic = f.Characteristic;
+            var characteristic = e.Characteristic;
             Log.Debug("NorderioBLE OBD Raw String: " + characteristic.StringValue);
             int count = characteristic.Value.Count();
             for (int i = 0; i < count; i++) {
@@ -1313,11 +1313,11 @@ namespace LorroLio
          * Decode a data message from the dongle and
          * raise the internal event to notify anyone who's listening.
          */
-        public void DecodeAccelerometer(object e, CharacteristicUpdatedEventArgs f)
+        public void DecodeAccelerometer(object sender, CharacteristicUpdatedEventArgs e)
         {
             
             this.LastAccelData = DateTime.UtcNow;
-            var characteristic = f.Characteristic;
+            var characteristic = e.Characteristic;
             try
             {
 
