@@ -878,10 +878,10 @@ namespace LorroLio
                                                                var fwRevChar = await DisService.GetCharacteristicAsync(DeviceInfoFwRevCharId).ConfigureAwait(true);
                                                                if (fwRevChar != null)
                                                                {
-                                                                   byte[] hardware = await ReadData(fwRevChar, true).ConfigureAwait(true);
-                                                                   var hardwareStr = Encoding.UTF8.GetString(hardware, 0, hardware.Length);
-                                                                   Log.Debug("NorderioBLE Firmware: " + hardwareStr);
-                                                                   this.CurrentDeviceState.FirmwareRevision = hardwareStr;
+                                                                   byte[] firmware = await ReadData(fwRevChar, true).ConfigureAwait(true);
+                                                                   var firmwareStr = Encoding.UTF8.GetString(firmware, 0, firmware.Length);
+                                                                   Log.Debug("NorderioBLE Firmware: " + firmwareStr);
+                                                                   this.CurrentDeviceState.FirmwareRevision = firmwareStr;
 
                                                                    // The backend is told only when the firmware
                                                                    // revision differs from the stored value, and then
