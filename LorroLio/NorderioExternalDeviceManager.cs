@@ -436,7 +436,7 @@ namespace LorroLio
                 {
                     if (e.Total != 0)
                     {
-                        double Percent = Math.Round(((double)e.Index / (double)e.Total) * 100, 5);
+                        double Percent = Math.Round(((double)e.Index / e.Total) * 100, 5);
                         // Logs only at whole multiples of 10 % and only when the value increases.
                         // lastPercent is never reset, so a later update logs only values above the
                         // earlier maximum.
@@ -857,7 +857,7 @@ namespace LorroLio
                                                                // Management command 4 with argument 0x14, written
                                                                // once with one retry. A failure is not detected.
                                                                cmdArray[0] = (byte)'\x0004';
-                                                               cmdArray[1] = (byte)0x14; // Setting the accel resolution to full scale
+                                                               cmdArray[1] = 0x14; // Setting the accel resolution to full scale
                                                                await WriteData(this.MgmtChar, cmdArray, true, 1).ConfigureAwait(true);
 
                                                                // The handler is attached before notifications start
@@ -1237,7 +1237,7 @@ namespace LorroLio
                 return;
             }
             Log.Debug("Requesting PID " + pid.ToString("X2") + " ...");
-            byte OBD_MODE_SHOW_CURRENT_DATA = (byte)1;
+            byte OBD_MODE_SHOW_CURRENT_DATA = 1;
             // Sends mode 01 plus the PID as hex text. For example, PID 0x0C gives "010C\r\n".
             this.WriteObdData(OBD_MODE_SHOW_CURRENT_DATA.ToString("X2") + pid.ToString("X2") + "\r\n");
         }

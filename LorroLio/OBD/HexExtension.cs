@@ -6,7 +6,7 @@ namespace LorroLio.OBD
     {
         public static int GetHexVal(this char hex)
         {
-            int val = (int)hex;
+            int val = hex;
             return val - (val < 58 ? 48 : val < 97 ? 55 : 87);
         }
 
