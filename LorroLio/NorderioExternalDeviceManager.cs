@@ -101,7 +101,7 @@ namespace LorroLio
             // Each output axis is the input vector projected onto one of the orientation's basis
             // vectors: forward gives X, sideways gives Y, earth gives Z. Gyro values are rotated
             // the same way.
-            SensorData outSample = new SensorData()
+            return new SensorData()
                                    {
                                        IgnOn = inSample.IgnOn,
                                        IsOrientated = true,
@@ -155,8 +155,6 @@ namespace LorroLio
                                                     this.currentOrientation.m_earthVector.m_y,
                                                     this.currentOrientation.m_earthVector.m_z)
                                    };
-
-            return outSample;
         }
 
         /// <summary>
@@ -1221,8 +1219,7 @@ namespace LorroLio
         public virtual void RequestData<T>() where T : class, IOBDData, new()
         {
             Log.Debug("Requesting Type " + typeof(T).Name + " ...");
-            var pid = ObdDecoder.ResolvePid<T>();
-            this.RequestData(pid);
+            this.RequestData(ObdDecoder.ResolvePid<T>());
         }
 
         protected virtual void RequestData(byte pid)

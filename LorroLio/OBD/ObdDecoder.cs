@@ -40,8 +40,7 @@ namespace LorroLio.OBD
         {
             if (!PidCache.TryGetValue(typeof(T), out var pid))
             {
-                var inst = new T();
-                pid = inst.PID;
+                pid = new T().PID;
                 PidCache.Add(typeof(T), pid);
                 DataTypeCache.Add(pid, typeof(T));
             }
