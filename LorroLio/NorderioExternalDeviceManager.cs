@@ -101,7 +101,7 @@ namespace LorroLio
             // Each output axis is the input vector projected onto one of the orientation's basis
             // vectors: forward gives X, sideways gives Y, earth gives Z. Gyro values are rotated
             // the same way.
-            SensorData outSample = new SensorData()
+            return new SensorData()
                                    {
                                        IgnOn = inSample.IgnOn,
                                        IsOrientated = true,
@@ -155,8 +155,6 @@ namespace LorroLio
                                                     this.currentOrientation.m_earthVector.m_y,
                                                     this.currentOrientation.m_earthVector.m_z)
                                    };
-
-            return outSample;
         }
 
         /// <summary>
@@ -409,7 +407,7 @@ namespace LorroLio
             // Clearing the stored firmware version makes the next connection report the firmware
             // revision again.
             Settings.NorderioDongleFirmwareVersion = "";
-            UpgradeInPrgress = false;
+            UpgradeInProgress = false;
             Device.BeginInvokeOnMainThread(() => {
                 if (!e.Success)
                 {
@@ -436,7 +434,7 @@ namespace LorroLio
                 {
                     if (e.Total != 0)
                     {
-                        double Percent = Math.Round(((double)e.Index / (double)e.Total) * 100, 5);
+                        double Percent = Math.Round(((double)e.Index / e.Total) * 100, 5);
                         // Logs only at whole multiples of 10 % and only when the value increases.
                         // lastPercent is never reset, so a later update logs only values above the
                         // earlier maximum.
@@ -453,12 +451,12 @@ namespace LorroLio
             });
         }
         private static DfuController UpdateController = null;
-        private bool UpgradeInPrgress = false;
+        private bool UpgradeInProgress = false;
         public void TriggerFirmwareUpdate(Guid deviceId)
         {
             Log.Debug("TriggerFirmwareUpdate called");
 
-            if (UpgradeInPrgress || DfuController.InProgress)
+            if (UpgradeInProgress || DfuController.InProgress)
             {
                 Log.Debug("TriggerFirmwareUpdate UpgradeInPrgress");
                 return;
@@ -477,7 +475,7 @@ namespace LorroLio
                     return;
                 }
             }
-            UpgradeInPrgress = true;
+            UpgradeInProgress = true;
             try
             {
 
@@ -496,7 +494,7 @@ namespace LorroLio
             catch (Exception e)
             {
                 Log.Debug(e, "TriggerFirmwareUpdate Error with background DFU");
-                UpgradeInPrgress = false;
+                UpgradeInProgress = false;
             }
         }
 
@@ -857,7 +855,7 @@ namespace LorroLio
                                                                // Management command 4 with argument 0x14, written
                                                                // once with one retry. A failure is not detected.
                                                                cmdArray[0] = (byte)'\x0004';
-                                                               cmdArray[1] = (byte)0x14; // Setting the accel resolution to full scale
+                                                               cmdArray[1] = 0x14; // Setting the accel resolution to full scale
                                                                await WriteData(this.MgmtChar, cmdArray, true, 1).ConfigureAwait(true);
 
                                                                // The handler is attached before notifications start
@@ -878,10 +876,10 @@ namespace LorroLio
                                                                var fwRevChar = await DisService.GetCharacteristicAsync(DeviceInfoFwRevCharId).ConfigureAwait(true);
                                                                if (fwRevChar != null)
                                                                {
-                                                                   byte[] hardware = await ReadData(fwRevChar, true).ConfigureAwait(true);
-                                                                   var hardwareStr = Encoding.UTF8.GetString(hardware, 0, hardware.Length);
-                                                                   Log.Debug("NorderioBLE Firmware: " + hardwareStr);
-                                                                   this.CurrentDeviceState.FirmwareRevision = hardwareStr;
+                                                                   byte[] firmware = await ReadData(fwRevChar, true).ConfigureAwait(true);
+                                                                   var firmwareStr = Encoding.UTF8.GetString(firmware, 0, firmware.Length);
+                                                                   Log.Debug("NorderioBLE Firmware: " + firmwareStr);
+                                                                   this.CurrentDeviceState.FirmwareRevision = firmwareStr;
 
                                                                    // The backend is told only when the firmware
                                                                    // revision differs from the stored value, and then
@@ -1221,8 +1219,7 @@ namespace LorroLio
         public virtual void RequestData<T>() where T : class, IOBDData, new()
         {
             Log.Debug("Requesting Type " + typeof(T).Name + " ...");
-            var pid = ObdDecoder.ResolvePid<T>();
-            this.RequestData(pid);
+            this.RequestData(ObdDecoder.ResolvePid<T>());
         }
 
         protected virtual void RequestData(byte pid)
@@ -1237,7 +1234,7 @@ namespace LorroLio
                 return;
             }
             Log.Debug("Requesting PID " + pid.ToString("X2") + " ...");
-            byte OBD_MODE_SHOW_CURRENT_DATA = (byte)1;
+            byte OBD_MODE_SHOW_CURRENT_DATA = 1;
             // Sends mode 01 plus the PID as hex text. For example, PID 0x0C gives "010C\r\n".
             this.WriteObdData(OBD_MODE_SHOW_CURRENT_DATA.ToString("X2") + pid.ToString("X2") + "\r\n");
         }
@@ -1249,11 +1246,11 @@ namespace LorroLio
          * Decode a data message from the OBD device into lines and
          * track the command prompt.
          */
-        public void DecodeObd(object e, CharacteristicUpdatedEventArgs f)
+        public void DecodeObd(object sender, CharacteristicUpdatedEventArgs e)
          {
             // Any notification counts as liveness for the 20 s watchdog in WriteObdData.
             LastObdData = DateTime.UtcNow;
-            var characteristic = f.Characteristic;
+            var characteristic = e.Characteristic;
             Log.Debug("NorderioBLE OBD Raw String: " + characteristic.StringValue);
             int count = characteristic.Value.Count();
             for (int i = 0; i < count; i++) {
@@ -1313,11 +1310,11 @@ namespace LorroLio
          * Decode a data message from the dongle and
          * raise the internal event to notify anyone who's listening.
          */
-        public void DecodeAccelerometer(object e, CharacteristicUpdatedEventArgs f)
+        public void DecodeAccelerometer(object sender, CharacteristicUpdatedEventArgs e)
         {
             
             this.LastAccelData = DateTime.UtcNow;
-            var characteristic = f.Characteristic;
+            var characteristic = e.Characteristic;
             try
             {
 
