@@ -76,7 +76,7 @@ namespace LorroLio {
         }
 
         //***************************************************************************
-        private void CalcualteVarianceTriplet(List<Vector3D> input, ref Vector3D output) 
+        private void CalculateVarianceTriplet(List<Vector3D> input, ref Vector3D output) 
         {
             List<double> lx, ly, lz;
             lx = new List<double>();
