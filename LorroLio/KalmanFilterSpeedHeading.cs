@@ -13,7 +13,7 @@ namespace LorroLio
 		readonly double _measurementNoise;
 
 		KalmanState _speedKalmanState;
-        KalmanState _headingRoCKalmanState;
+        KalmanState _headingKalmanState;
 
 
 		public KalmanFilterSpeedHeading () {
@@ -60,8 +60,8 @@ namespace LorroLio
 				this._speedKalmanState.p = (1 - this._speedKalmanState.k) * this._speedKalmanState.p;
 			}
 
-			if (this._headingRoCKalmanState == null) {
-				this._headingRoCKalmanState = new KalmanState {
+			if (this._headingKalmanState == null) {
+				this._headingKalmanState = new KalmanState {
 					q = this._processNoise,
 					r = this._measurementNoise,
 					x = inputMovement.Heading,
@@ -69,13 +69,13 @@ namespace LorroLio
 				};
 			} else {
 				//predict
-				this._headingRoCKalmanState.p = this._headingRoCKalmanState.p + (this._headingRoCKalmanState.q * duration);
+				this._headingKalmanState.p = this._headingKalmanState.p + (this._headingKalmanState.q * duration);
 				//measurement update
-				this._headingRoCKalmanState.k = this._headingRoCKalmanState.p / (this._headingRoCKalmanState.p + this._headingRoCKalmanState.r);
+				this._headingKalmanState.k = this._headingKalmanState.p / (this._headingKalmanState.p + this._headingKalmanState.r);
 				// The heading's error is taken the short way round (359 to 1 is +2) and the
 				// estimate kept within 0..360.
-				this._headingRoCKalmanState.x = (this._headingRoCKalmanState.x + (this._headingRoCKalmanState.k * ((inputMovement.Heading - this._headingRoCKalmanState.x + 540) % 360 - 180)) + 360) % 360;
-				this._headingRoCKalmanState.p = (1 - this._headingRoCKalmanState.k) * this._headingRoCKalmanState.p;
+				this._headingKalmanState.x = (this._headingKalmanState.x + (this._headingKalmanState.k * ((inputMovement.Heading - this._headingKalmanState.x + 540) % 360 - 180)) + 360) % 360;
+				this._headingKalmanState.p = (1 - this._headingKalmanState.k) * this._headingKalmanState.p;
 			}
 
 			// Negative speed estimates are reported as 0.
@@ -85,7 +85,7 @@ namespace LorroLio
 				inputMovement.KalmanSpeedKph =       0;
 			}
 
-			inputMovement.KalmanHeading =   this._headingRoCKalmanState.x;
+			inputMovement.KalmanHeading =   this._headingKalmanState.x;
 
 			this._previousPosition = inputMovement;
 
