@@ -80,7 +80,7 @@ namespace LorroLio
 
             // X is along the car's forward axis, Y is sideways and Z is along the earth vector,
             // for both accelerometer and gyro.
-            HandsetSensorData outSample = new HandsetSensorData()
+            return new HandsetSensorData()
             {
                 IsOrientated = true,
                 Timestamp = inSample.Timestamp,
@@ -92,7 +92,6 @@ namespace LorroLio
                 GyroY = DeviceOrientation.projectVectorOntoVector(inSample.RawGyroX, inSample.RawGyroY, inSample.RawGyroZ, currentOrientation.m_sidewaysVector.m_x, currentOrientation.m_sidewaysVector.m_y, currentOrientation.m_sidewaysVector.m_z),
                 GyroZ = DeviceOrientation.projectVectorOntoVector(inSample.RawGyroX, inSample.RawGyroY, inSample.RawGyroZ, currentOrientation.m_earthVector.m_x, currentOrientation.m_earthVector.m_y, currentOrientation.m_earthVector.m_z)
             };
-            return outSample;
         }
 
         public void AddAccelerometerSample(HandsetSensorData sample, bool isStraightLine)
