@@ -488,9 +488,9 @@ namespace NordicDFU
         async Task StartDFU(IDevice peripheral, ICharacteristic dfuCharacteristicPacket, ICharacteristic dfuCharacteristicControlPoint, byte[] softdevice, byte[] bootloader, byte[] application)
         {
             byte responseValue = 0;
-            var responseReceviedEvent = new AutoResetEvent(false);
+            var responseReceivedEvent = new AutoResetEvent(false);
             var disconnectedEvent = new AutoResetEvent(false);
-            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceviedHandler = (sender, e) =>
+            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceivedHandler = (sender, e) =>
             {
                 var data = e.Characteristic.Value;
                 if (data == null)
@@ -502,7 +502,7 @@ namespace NordicDFU
                 {
                     responseValue = data[2];
                     Log.Debug("DfuController Start DFU response ({0})", responseValue);
-                    responseReceviedEvent.Set();
+                    responseReceivedEvent.Set();
                 }
             };
 
@@ -525,7 +525,7 @@ namespace NordicDFU
 
             try
             {
-                dfuCharacteristicControlPoint.ValueUpdated += notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated += notificationReceivedHandler;
 
                 IBluetoothLE ble = CrossBluetoothLE.Current;
                 ble.Adapter.DeviceConnectionLost += disconnectedHandler;
@@ -555,7 +555,7 @@ namespace NordicDFU
                 await WriteData(dfuCharacteristicPacket, data);
 
                 int index = await Task.Factory.StartNew(() => WaitHandle.WaitAny(new WaitHandle[] {
-                    responseReceviedEvent,
+                    responseReceivedEvent,
                     disconnectedEvent
                 }, startDfuTimeout),
                     CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
@@ -577,7 +577,7 @@ namespace NordicDFU
             }
             finally
             {
-                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceivedHandler;
 
                 IBluetoothLE ble = CrossBluetoothLE.Current;
                 ble.Adapter.DeviceConnectionLost -= disconnectedHandler;
@@ -686,9 +686,9 @@ namespace NordicDFU
 
         private async Task InitializeDfuParameters(IDevice peripheral, ICharacteristic dfuCharacteristicPacket, ICharacteristic dfuCharacteristicControlPoint, byte[] softdevice, byte[] bootloader, byte[] application, int dfuRevision)
         {
-            var responseReceviedEvent = new AutoResetEvent(false);
+            var responseReceivedEvent = new AutoResetEvent(false);
             byte responseValue = 0;
-            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceviedHandler = (sender, e) =>
+            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceivedHandler = (sender, e) =>
             {
                 var data = e.Characteristic.Value;
                 if (data == null)
@@ -700,7 +700,7 @@ namespace NordicDFU
                 {
                     responseValue = data[2];
                     Log.Debug("DfuController Initialize DFU parameters response ({0})", responseValue);
-                    responseReceviedEvent.Set();
+                    responseReceivedEvent.Set();
                 }
                 // Example: Receive startDFU OpCode response. Content: {16, 1, responseValue}
 
@@ -708,7 +708,7 @@ namespace NordicDFU
                 {
                     responseValue = data[2];
                     Log.Debug("DfuController DFU Start response: ({0})", responseValue);
-                    responseReceviedEvent.Set();
+                    responseReceivedEvent.Set();
                 }
             };
 
@@ -730,7 +730,7 @@ namespace NordicDFU
 
             try
             {
-                dfuCharacteristicControlPoint.ValueUpdated += notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated += notificationReceivedHandler;
 
                 // Packet transfer request ({2 (OpCode InitializeDfuParameters), 0x00}). Response expected (Example: {16, 2, 1 (request, success)}).
                 if (dfuRevision == 0 /*Nordic Apps*/)
@@ -768,7 +768,7 @@ namespace NordicDFU
                     throw new DfuFailureException(DfuFailure.NotSupported);
                 }
 
-                if (!await Task.Run(() => responseReceviedEvent.WaitOne(initializeDfuParametersTimeout)))
+                if (!await Task.Run(() => responseReceivedEvent.WaitOne(initializeDfuParametersTimeout)))
                 {
                     Log.Debug("DfuController Initialize DFU parameters not acknowledged!");
                     throw new DfuFailureException(DfuFailure.MissingAcknowledged);
@@ -776,15 +776,15 @@ namespace NordicDFU
             }
             finally
             {
-                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceivedHandler;
             }
         }
         async Task TransmitFirmware(IDevice peripheral, ICharacteristic dfuCharacteristicPacket, ICharacteristic dfuCharacteristicControlPoint, byte[] softdevice, byte[] bootloader, byte[] application, DfuOptions options)
         {
             var packetReceiptNotificationEvent = new AutoResetEvent(false);
-            var responseReceviedEvent = new AutoResetEvent(false);
+            var responseReceivedEvent = new AutoResetEvent(false);
             byte responseValue = 0;
-            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceviedHandler = (sender, e) =>
+            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceivedHandler = (sender, e) =>
             {
                 var data = e.Characteristic.Value;
                 if (data == null)
@@ -797,7 +797,7 @@ namespace NordicDFU
                     responseValue = data[2];
                     Log.Debug("DfuController Firmware receive response ({0})", responseValue);
                     packetReceiptNotificationEvent.Set();
-                    responseReceviedEvent.Set();
+                    responseReceivedEvent.Set();
                 }
                 // Packet receipt notification {17,[bytesReceived (uint32)]}
                 else if (data.Length >= 1 && data[0] == opCodePacketReceiptNotification)
@@ -815,7 +815,7 @@ namespace NordicDFU
 
             try
             {
-                dfuCharacteristicControlPoint.ValueUpdated += notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated += notificationReceivedHandler;
 
                 Log.Debug("DfuController Enable packet receive notification");
                 // Packet receipt notification request ({8 (OpCode PacketReceiptNotificationRequest), count (uint16)}).
@@ -845,7 +845,7 @@ namespace NordicDFU
                     packetCounter = await TransmitFirmwareData(dfuCharacteristicPacket, application, packetCounter, packetReceiptNotificationEvent, DfuStatus.TransmitApplication, options);
                 }
 
-                if (!await Task.Run(() => responseReceviedEvent.WaitOne(receiveFirmwareResponseTimeout)))
+                if (!await Task.Run(() => responseReceivedEvent.WaitOne(receiveFirmwareResponseTimeout)))
                 {
                     Log.Debug("DfuController Receive firmware response not received!");
                     throw new DfuFailureException(DfuFailure.MissingAcknowledged);
@@ -853,7 +853,7 @@ namespace NordicDFU
             }
             finally
             {
-                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceivedHandler;
             }
         }
 
@@ -910,9 +910,9 @@ namespace NordicDFU
         }
         private async Task ValidateFirmware(IDevice peripheral, ICharacteristic dfuCharacteristicPacket, ICharacteristic dfuCharacteristicControlPoint)
         {
-            var responseReceviedEvent = new AutoResetEvent(false);
+            var responseReceivedEvent = new AutoResetEvent(false);
             byte responseValue = 0;
-            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceviedHandler = (sender, e) =>
+            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceivedHandler = (sender, e) =>
             {
                 var data = e.Characteristic.Value;
                 if (data == null)
@@ -924,7 +924,7 @@ namespace NordicDFU
                 {
                     responseValue = data[2];
                     Log.Debug("DfuController Validate firmware response ({0})", responseValue);
-                    responseReceviedEvent.Set();
+                    responseReceivedEvent.Set();
                 }
             };
 
@@ -932,11 +932,11 @@ namespace NordicDFU
 
             try
             {
-                dfuCharacteristicControlPoint.ValueUpdated += notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated += notificationReceivedHandler;
 
                 await WriteData(dfuCharacteristicControlPoint, new byte[] { opCodeValidateFirmware }, true, 2);
 
-                if (!await Task.Run(() => responseReceviedEvent.WaitOne(validateFirmwareTimeout)))
+                if (!await Task.Run(() => responseReceivedEvent.WaitOne(validateFirmwareTimeout)))
                 {
                     Log.Debug("DfuController Validate firmware not acknowledged!");
                     throw new DfuFailureException(DfuFailure.MissingAcknowledged);
@@ -948,7 +948,7 @@ namespace NordicDFU
             }
             finally
             {
-                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceivedHandler;
             }
         }
 
