@@ -154,14 +154,14 @@ namespace NordicDFU
 
                         if (NorderioService != null)
                         {
-                            ICharacteristic _dfuTriggerChanr = await NorderioService.GetCharacteristicAsync(Guid.Parse("00001532-1212-efde-1523-785feabcd123".ToLower()));
+                            ICharacteristic dfuTriggerCharacteristic = await NorderioService.GetCharacteristicAsync(Guid.Parse("00001532-1212-efde-1523-785feabcd123".ToLower()));
 
                             Log.Debug("DfuController StartFirmwareUpdate Trigger DFU Mode");
                             if (Progress != null)
                             {
                                 Progress.Invoke(this, new DfuProgressEventArgs(DfuStatus.SetDeviceDfuMode));
                             }
-                            await WriteData(_dfuTriggerChanr, new byte[] { 0x01, 0x04 }, true);
+                            await WriteData(dfuTriggerCharacteristic, new byte[] { 0x01, 0x04 }, true);
 
                         }
                     }
@@ -222,8 +222,8 @@ namespace NordicDFU
                 var fwClient = new HttpClient();
 
                 string filename = "Firmware-" + Guid.NewGuid().ToString();
-                var twfolder = PCLStorage.FileSystem.Current.LocalStorage;
-                var folder = await twfolder.CreateFolderAsync("Firmware", CreationCollisionOption.OpenIfExists);
+                var localStorage = PCLStorage.FileSystem.Current.LocalStorage;
+                var folder = await localStorage.CreateFolderAsync("Firmware", CreationCollisionOption.OpenIfExists);
                 var file = await folder.CreateFileAsync(filename + ".zip", CreationCollisionOption.ReplaceExisting);
 
 
@@ -235,10 +235,10 @@ namespace NordicDFU
 
                     await fileHandler.WriteAsync(pulledFile, 0, pulledFile.Length);
                 }
-                using (var fexs = await file.OpenAsync(PCLStorage.FileAccess.Read))
+                using (var fileStream = await file.OpenAsync(PCLStorage.FileAccess.Read))
                 {
 
-                    ZipArchive archive = new ZipArchive(fexs);
+                    ZipArchive archive = new ZipArchive(fileStream);
                     var indexfile = archive.Entries.Where(x => x.FullName == "index.dat").FirstOrDefault();
                     if (indexfile == null)
                     {
