@@ -230,8 +230,8 @@ namespace NordicDFU
 
                 using (var fileHandler = await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))
                 {
-                    var content = await fwClient.GetAsync(pullLocation as Uri);
-                    byte[] pulledFile = await content.Content.ReadAsByteArrayAsync();
+                    var response = await fwClient.GetAsync(pullLocation as Uri);
+                    byte[] pulledFile = await response.Content.ReadAsByteArrayAsync();
 
                     await fileHandler.WriteAsync(pulledFile, 0, pulledFile.Length);
                 }
