@@ -230,7 +230,7 @@ namespace NordicDFU
 
                 using (var fileHandler = await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))
                 {
-                    var response = await fwClient.GetAsync(pullLocation as Uri);
+                    var response = await fwClient.GetAsync(pullLocation);
                     byte[] pulledFile = await response.Content.ReadAsByteArrayAsync();
 
                     await fileHandler.WriteAsync(pulledFile, 0, pulledFile.Length);
@@ -757,7 +757,7 @@ namespace NordicDFU
                     Array.Copy(BitConverter.GetBytes((UInt32)0x00000000 /*DFU_APP_VERSION*/), 0, data, 4, 4);
                     Array.Copy(BitConverter.GetBytes((UInt16)0x0001) /*SD_COUNT */, 0, data, 8, 2);
                     Array.Copy(BitConverter.GetBytes((UInt16)0xFFFE /*DFU_FW_TYPE_SOFTDEVICE */), 0, data, 10, 2);
-                    Array.Copy(BitConverter.GetBytes((UInt16)crc), 0, data, 12, 2);
+                    Array.Copy(BitConverter.GetBytes(crc), 0, data, 12, 2);
                     await WriteData(dfuCharacteristicPacket, data, true);
 
                     // Send Complete DFU Init Packet
