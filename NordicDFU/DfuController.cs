@@ -259,8 +259,7 @@ namespace NordicDFU
 
                 }
 
-                var path = file.Path;
-                return path;
+                return file.Path;
             }
             catch (Exception ex)
             {
