@@ -545,7 +545,7 @@ namespace NordicDFU
                 }
 
                 // Example: Payload transfer request ({1 (OpCode StartDfu), imageType}). Response expected (Example: {16, 1, 1 (request, success)}).
-                await WriteData(dfuCharacteristicControlPoint, new byte[] { 0x01, imageType }, true);
+                await WriteData(dfuCharacteristicControlPoint, new byte[] { opCodeStartDfu, imageType }, true);
 
                 byte[] data = new byte[12];
                 Array.Copy(BitConverter.GetBytes((uint)(softdevice != null ? softdevice.Length : 0)), 0, data, 0, 4);
@@ -644,7 +644,7 @@ namespace NordicDFU
                 }
 
                 // Example: Payload transfer request ({1 (OpCode StartDfu), imageType}). Response expected (Example: {16, 1, 1 (request, success)}).
-                WriteData(dfuCharacteristicControlPoint, new byte[] { 0x01, imageType }, true);
+                WriteData(dfuCharacteristicControlPoint, new byte[] { opCodeStartDfu, imageType }, true);
 
                 // Wait until device enters bootloader
                 int index = await Task.Factory.StartNew(() => WaitHandle.WaitAny(new WaitHandle[] {
