@@ -34,7 +34,7 @@ namespace NordicDFU
             // lines all parse alike.
             var dataArrayAsString = Encoding.UTF8.GetString(data, 0, data.Length);
             var lines = dataArrayAsString.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(hexLineTest => new HexFileLine(hexLineTest)).ToList();
+                .Select(hexLineText => new HexFileLine(hexLineText)).ToList();
             // ExtractData sizes its buffer from Size, so ExtractAddressAndSize must run first.
             this.ExtractAddressAndSize(lines);
             this.ExtractData(lines);
