@@ -154,14 +154,14 @@ namespace NordicDFU
 
                         if (NorderioService != null)
                         {
-                            ICharacteristic _dfuTriggerChanr = await NorderioService.GetCharacteristicAsync(Guid.Parse("00001532-1212-efde-1523-785feabcd123".ToLower()));
+                            ICharacteristic dfuTriggerCharacteristic = await NorderioService.GetCharacteristicAsync(Guid.Parse("00001532-1212-efde-1523-785feabcd123".ToLower()));
 
                             Log.Debug("DfuController StartFirmwareUpdate Trigger DFU Mode");
                             if (Progress != null)
                             {
                                 Progress.Invoke(this, new DfuProgressEventArgs(DfuStatus.SetDeviceDfuMode));
                             }
-                            await WriteData(_dfuTriggerChanr, new byte[] { 0x01, 0x04 }, true);
+                            await WriteData(dfuTriggerCharacteristic, new byte[] { 0x01, 0x04 }, true);
 
                         }
                     }
@@ -222,23 +222,23 @@ namespace NordicDFU
                 var fwClient = new HttpClient();
 
                 string filename = "Firmware-" + Guid.NewGuid().ToString();
-                var twfolder = PCLStorage.FileSystem.Current.LocalStorage;
-                var folder = await twfolder.CreateFolderAsync("Firmware", CreationCollisionOption.OpenIfExists);
+                var localStorage = PCLStorage.FileSystem.Current.LocalStorage;
+                var folder = await localStorage.CreateFolderAsync("Firmware", CreationCollisionOption.OpenIfExists);
                 var file = await folder.CreateFileAsync(filename + ".zip", CreationCollisionOption.ReplaceExisting);
 
 
 
                 using (var fileHandler = await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))
                 {
-                    var content = await fwClient.GetAsync(pullLocation as Uri);
-                    byte[] pulledFile = await content.Content.ReadAsByteArrayAsync();
+                    var response = await fwClient.GetAsync(pullLocation);
+                    byte[] pulledFile = await response.Content.ReadAsByteArrayAsync();
 
                     await fileHandler.WriteAsync(pulledFile, 0, pulledFile.Length);
                 }
-                using (var fexs = await file.OpenAsync(PCLStorage.FileAccess.Read))
+                using (var fileStream = await file.OpenAsync(PCLStorage.FileAccess.Read))
                 {
 
-                    ZipArchive archive = new ZipArchive(fexs);
+                    ZipArchive archive = new ZipArchive(fileStream);
                     var indexfile = archive.Entries.Where(x => x.FullName == "index.dat").FirstOrDefault();
                     if (indexfile == null)
                     {
@@ -259,8 +259,7 @@ namespace NordicDFU
 
                 }
 
-                var path = file.Path;
-                return path;
+                return file.Path;
             }
             catch (Exception ex)
             {
@@ -488,9 +487,9 @@ namespace NordicDFU
         async Task StartDFU(IDevice peripheral, ICharacteristic dfuCharacteristicPacket, ICharacteristic dfuCharacteristicControlPoint, byte[] softdevice, byte[] bootloader, byte[] application)
         {
             byte responseValue = 0;
-            var responseReceviedEvent = new AutoResetEvent(false);
+            var responseReceivedEvent = new AutoResetEvent(false);
             var disconnectedEvent = new AutoResetEvent(false);
-            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceviedHandler = (sender, e) =>
+            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceivedHandler = (sender, e) =>
             {
                 var data = e.Characteristic.Value;
                 if (data == null)
@@ -502,7 +501,7 @@ namespace NordicDFU
                 {
                     responseValue = data[2];
                     Log.Debug("DfuController Start DFU response ({0})", responseValue);
-                    responseReceviedEvent.Set();
+                    responseReceivedEvent.Set();
                 }
             };
 
@@ -525,7 +524,7 @@ namespace NordicDFU
 
             try
             {
-                dfuCharacteristicControlPoint.ValueUpdated += notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated += notificationReceivedHandler;
 
                 IBluetoothLE ble = CrossBluetoothLE.Current;
                 ble.Adapter.DeviceConnectionLost += disconnectedHandler;
@@ -546,7 +545,7 @@ namespace NordicDFU
                 }
 
                 // Example: Payload transfer request ({1 (OpCode StartDfu), imageType}). Response expected (Example: {16, 1, 1 (request, success)}).
-                await WriteData(dfuCharacteristicControlPoint, new byte[] { 0x01, imageType }, true);
+                await WriteData(dfuCharacteristicControlPoint, new byte[] { opCodeStartDfu, imageType }, true);
 
                 byte[] data = new byte[12];
                 Array.Copy(BitConverter.GetBytes((uint)(softdevice != null ? softdevice.Length : 0)), 0, data, 0, 4);
@@ -555,7 +554,7 @@ namespace NordicDFU
                 await WriteData(dfuCharacteristicPacket, data);
 
                 int index = await Task.Factory.StartNew(() => WaitHandle.WaitAny(new WaitHandle[] {
-                    responseReceviedEvent,
+                    responseReceivedEvent,
                     disconnectedEvent
                 }, startDfuTimeout),
                     CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
@@ -577,7 +576,7 @@ namespace NordicDFU
             }
             finally
             {
-                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceivedHandler;
 
                 IBluetoothLE ble = CrossBluetoothLE.Current;
                 ble.Adapter.DeviceConnectionLost -= disconnectedHandler;
@@ -645,7 +644,7 @@ namespace NordicDFU
                 }
 
                 // Example: Payload transfer request ({1 (OpCode StartDfu), imageType}). Response expected (Example: {16, 1, 1 (request, success)}).
-                WriteData(dfuCharacteristicControlPoint, new byte[] { 0x01, imageType }, true);
+                WriteData(dfuCharacteristicControlPoint, new byte[] { opCodeStartDfu, imageType }, true);
 
                 // Wait until device enters bootloader
                 int index = await Task.Factory.StartNew(() => WaitHandle.WaitAny(new WaitHandle[] {
@@ -686,9 +685,9 @@ namespace NordicDFU
 
         private async Task InitializeDfuParameters(IDevice peripheral, ICharacteristic dfuCharacteristicPacket, ICharacteristic dfuCharacteristicControlPoint, byte[] softdevice, byte[] bootloader, byte[] application, int dfuRevision)
         {
-            var responseReceviedEvent = new AutoResetEvent(false);
+            var responseReceivedEvent = new AutoResetEvent(false);
             byte responseValue = 0;
-            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceviedHandler = (sender, e) =>
+            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceivedHandler = (sender, e) =>
             {
                 var data = e.Characteristic.Value;
                 if (data == null)
@@ -700,7 +699,7 @@ namespace NordicDFU
                 {
                     responseValue = data[2];
                     Log.Debug("DfuController Initialize DFU parameters response ({0})", responseValue);
-                    responseReceviedEvent.Set();
+                    responseReceivedEvent.Set();
                 }
                 // Example: Receive startDFU OpCode response. Content: {16, 1, responseValue}
 
@@ -708,7 +707,7 @@ namespace NordicDFU
                 {
                     responseValue = data[2];
                     Log.Debug("DfuController DFU Start response: ({0})", responseValue);
-                    responseReceviedEvent.Set();
+                    responseReceivedEvent.Set();
                 }
             };
 
@@ -730,7 +729,7 @@ namespace NordicDFU
 
             try
             {
-                dfuCharacteristicControlPoint.ValueUpdated += notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated += notificationReceivedHandler;
 
                 // Packet transfer request ({2 (OpCode InitializeDfuParameters), 0x00}). Response expected (Example: {16, 2, 1 (request, success)}).
                 if (dfuRevision == 0 /*Nordic Apps*/)
@@ -757,7 +756,7 @@ namespace NordicDFU
                     Array.Copy(BitConverter.GetBytes((UInt32)0x00000000 /*DFU_APP_VERSION*/), 0, data, 4, 4);
                     Array.Copy(BitConverter.GetBytes((UInt16)0x0001) /*SD_COUNT */, 0, data, 8, 2);
                     Array.Copy(BitConverter.GetBytes((UInt16)0xFFFE /*DFU_FW_TYPE_SOFTDEVICE */), 0, data, 10, 2);
-                    Array.Copy(BitConverter.GetBytes((UInt16)crc), 0, data, 12, 2);
+                    Array.Copy(BitConverter.GetBytes(crc), 0, data, 12, 2);
                     await WriteData(dfuCharacteristicPacket, data, true);
 
                     // Send Complete DFU Init Packet
@@ -768,7 +767,7 @@ namespace NordicDFU
                     throw new DfuFailureException(DfuFailure.NotSupported);
                 }
 
-                if (!await Task.Run(() => responseReceviedEvent.WaitOne(initializeDfuParametersTimeout)))
+                if (!await Task.Run(() => responseReceivedEvent.WaitOne(initializeDfuParametersTimeout)))
                 {
                     Log.Debug("DfuController Initialize DFU parameters not acknowledged!");
                     throw new DfuFailureException(DfuFailure.MissingAcknowledged);
@@ -776,15 +775,15 @@ namespace NordicDFU
             }
             finally
             {
-                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceivedHandler;
             }
         }
         async Task TransmitFirmware(IDevice peripheral, ICharacteristic dfuCharacteristicPacket, ICharacteristic dfuCharacteristicControlPoint, byte[] softdevice, byte[] bootloader, byte[] application, DfuOptions options)
         {
             var packetReceiptNotificationEvent = new AutoResetEvent(false);
-            var responseReceviedEvent = new AutoResetEvent(false);
+            var responseReceivedEvent = new AutoResetEvent(false);
             byte responseValue = 0;
-            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceviedHandler = (sender, e) =>
+            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceivedHandler = (sender, e) =>
             {
                 var data = e.Characteristic.Value;
                 if (data == null)
@@ -797,7 +796,7 @@ namespace NordicDFU
                     responseValue = data[2];
                     Log.Debug("DfuController Firmware receive response ({0})", responseValue);
                     packetReceiptNotificationEvent.Set();
-                    responseReceviedEvent.Set();
+                    responseReceivedEvent.Set();
                 }
                 // Packet receipt notification {17,[bytesReceived (uint32)]}
                 else if (data.Length >= 1 && data[0] == opCodePacketReceiptNotification)
@@ -815,7 +814,7 @@ namespace NordicDFU
 
             try
             {
-                dfuCharacteristicControlPoint.ValueUpdated += notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated += notificationReceivedHandler;
 
                 Log.Debug("DfuController Enable packet receive notification");
                 // Packet receipt notification request ({8 (OpCode PacketReceiptNotificationRequest), count (uint16)}).
@@ -845,7 +844,7 @@ namespace NordicDFU
                     packetCounter = await TransmitFirmwareData(dfuCharacteristicPacket, application, packetCounter, packetReceiptNotificationEvent, DfuStatus.TransmitApplication, options);
                 }
 
-                if (!await Task.Run(() => responseReceviedEvent.WaitOne(receiveFirmwareResponseTimeout)))
+                if (!await Task.Run(() => responseReceivedEvent.WaitOne(receiveFirmwareResponseTimeout)))
                 {
                     Log.Debug("DfuController Receive firmware response not received!");
                     throw new DfuFailureException(DfuFailure.MissingAcknowledged);
@@ -853,7 +852,7 @@ namespace NordicDFU
             }
             finally
             {
-                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceivedHandler;
             }
         }
 
@@ -910,9 +909,9 @@ namespace NordicDFU
         }
         private async Task ValidateFirmware(IDevice peripheral, ICharacteristic dfuCharacteristicPacket, ICharacteristic dfuCharacteristicControlPoint)
         {
-            var responseReceviedEvent = new AutoResetEvent(false);
+            var responseReceivedEvent = new AutoResetEvent(false);
             byte responseValue = 0;
-            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceviedHandler = (sender, e) =>
+            EventHandler<Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs> notificationReceivedHandler = (sender, e) =>
             {
                 var data = e.Characteristic.Value;
                 if (data == null)
@@ -924,7 +923,7 @@ namespace NordicDFU
                 {
                     responseValue = data[2];
                     Log.Debug("DfuController Validate firmware response ({0})", responseValue);
-                    responseReceviedEvent.Set();
+                    responseReceivedEvent.Set();
                 }
             };
 
@@ -932,11 +931,11 @@ namespace NordicDFU
 
             try
             {
-                dfuCharacteristicControlPoint.ValueUpdated += notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated += notificationReceivedHandler;
 
                 await WriteData(dfuCharacteristicControlPoint, new byte[] { opCodeValidateFirmware }, true, 2);
 
-                if (!await Task.Run(() => responseReceviedEvent.WaitOne(validateFirmwareTimeout)))
+                if (!await Task.Run(() => responseReceivedEvent.WaitOne(validateFirmwareTimeout)))
                 {
                     Log.Debug("DfuController Validate firmware not acknowledged!");
                     throw new DfuFailureException(DfuFailure.MissingAcknowledged);
@@ -948,7 +947,7 @@ namespace NordicDFU
             }
             finally
             {
-                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceviedHandler;
+                dfuCharacteristicControlPoint.ValueUpdated -= notificationReceivedHandler;
             }
         }
 
