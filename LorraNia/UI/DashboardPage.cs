@@ -641,7 +641,7 @@ namespace LorraNia.UI
         private ContentView CreateDeviceOverview()
         {
 
-            FontAwesomeIcon TripScore = new FontAwesomeIcon
+            FontAwesomeIcon TimeIcon = new FontAwesomeIcon
             {
                 VerticalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
@@ -649,14 +649,14 @@ namespace LorraNia.UI
                 FontSize = 45
             };
 
-            Label TripScoreBottomLabel = new Label
+            Label TimeBottomLabel = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
                 Style = AppStyle.SettingSwitchInstructionStyle
             };
 
-            Label TripScoreMiddleLabel = new Label
+            Label TimeMiddleLabel = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
@@ -664,22 +664,22 @@ namespace LorraNia.UI
             };
 
             // The icon and caption are fixed text. Only the middle label is bound.
-            TripScore.Text = FontAwesomeIcon.Icon.FAClockO;
-            TripScoreBottomLabel.Text = "Time";
+            TimeIcon.Text = FontAwesomeIcon.Icon.FAClockO;
+            TimeBottomLabel.Text = "Time";
 
-            TripScoreMiddleLabel.BindingContext = this.pageViewModel;
+            TimeMiddleLabel.BindingContext = this.pageViewModel;
             // Shows the readable span built by the view-model getter, not raw minutes.
-            TripScoreMiddleLabel.SetBinding(Label.TextProperty, "DeviceStatsTotalValidDurationMinutes");
+            TimeMiddleLabel.SetBinding(Label.TextProperty, "DeviceStatsTotalValidDurationMinutes");
 
-            StackLayout scoreStack = new StackLayout()
+            StackLayout timeStack = new StackLayout()
             {
                 Spacing = 0,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                Children = {TripScore, TripScoreBottomLabel, TripScoreMiddleLabel}
+                Children = {TimeIcon, TimeBottomLabel, TimeMiddleLabel}
             };
 
 
-            FontAwesomeIcon TripBrakeScore = new FontAwesomeIcon
+            FontAwesomeIcon DistanceIcon = new FontAwesomeIcon
             {
                 VerticalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
@@ -687,35 +687,35 @@ namespace LorraNia.UI
                 FontSize = 45
             };
 
-            Label TripBrakeScoreBottomLabel = new Label
+            Label DistanceBottomLabel = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
                 Style = AppStyle.SettingSwitchInstructionStyle
             };
 
-            Label TripBrakeScoreMiddleLabel = new Label
+            Label DistanceMiddleLabel = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
                 Style = AppStyle.SettingSwitchLabelStyle
             };
 
-            TripBrakeScore.Text = FontAwesomeIcon.Icon.FAArrowsH;
-            TripBrakeScoreBottomLabel.Text = "Distance";
+            DistanceIcon.Text = FontAwesomeIcon.Icon.FAArrowsH;
+            DistanceBottomLabel.Text = "Distance";
 
-            TripBrakeScoreMiddleLabel.BindingContext = this.pageViewModel;
-            TripBrakeScoreMiddleLabel.SetBinding(Label.TextProperty, "DeviceStatsTotalValidDistanceKm");
+            DistanceMiddleLabel.BindingContext = this.pageViewModel;
+            DistanceMiddleLabel.SetBinding(Label.TextProperty, "DeviceStatsTotalValidDistanceKm");
 
-            StackLayout brakestack = new StackLayout()
+            StackLayout distanceStack = new StackLayout()
             {
                 Spacing = 0,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                Children = { TripBrakeScore, TripBrakeScoreBottomLabel, TripBrakeScoreMiddleLabel }
+                Children = { DistanceIcon, DistanceBottomLabel, DistanceMiddleLabel }
             };
 
 
-            FontAwesomeIcon TripSpeedScore = new FontAwesomeIcon
+            FontAwesomeIcon TripCountIcon = new FontAwesomeIcon
             {
                 VerticalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
@@ -723,33 +723,33 @@ namespace LorraNia.UI
                 FontSize = 45
             };
 
-            Label TripSpeedScoreBottomLabel = new Label
+            Label TripCountBottomLabel = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
                 Style = AppStyle.SettingSwitchInstructionStyle
             };
 
-            Label TripSpeedScoreMiddleLabel = new Label
+            Label TripCountMiddleLabel = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
                 Style = AppStyle.SettingSwitchLabelStyle
             };
 
-            TripSpeedScore.Text = FontAwesomeIcon.Icon.FAMapMarker;
-            TripSpeedScoreBottomLabel.Text = "Trips";
+            TripCountIcon.Text = FontAwesomeIcon.Icon.FAMapMarker;
+            TripCountBottomLabel.Text = "Trips";
 
-            TripSpeedScoreMiddleLabel.BindingContext = this.pageViewModel;
+            TripCountMiddleLabel.BindingContext = this.pageViewModel;
             // The count is an int, and the binding converts it to text.
-            TripSpeedScoreMiddleLabel.SetBinding(Label.TextProperty, "DeviceStatsTotalValidTripCount");
+            TripCountMiddleLabel.SetBinding(Label.TextProperty, "DeviceStatsTotalValidTripCount");
 
-            StackLayout speedstack = new StackLayout()
+            StackLayout tripCountStack = new StackLayout()
             {
                 Spacing = 0,
                 Orientation = StackOrientation.Vertical,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                Children = { TripSpeedScore, TripSpeedScoreBottomLabel, TripSpeedScoreMiddleLabel }
+                Children = { TripCountIcon, TripCountBottomLabel, TripCountMiddleLabel }
             };
 
 
@@ -794,11 +794,11 @@ namespace LorraNia.UI
             statsLabel.Padding = new Thickness(14, 8);
 
 
-            // From left to right, the columns are distance, time and trips. The variable names do
-            // not match what each stack shows.
-            BackgroundBorder.Children.Add(brakestack, 0, 1);
-            BackgroundBorder.Children.Add(scoreStack, 1, 1);
-            BackgroundBorder.Children.Add(speedstack, 2, 1);
+            // From left to right, the columns are distance, time and trips, each stack named for
+            // what it shows.
+            BackgroundBorder.Children.Add(distanceStack, 0, 1);
+            BackgroundBorder.Children.Add(timeStack, 1, 1);
+            BackgroundBorder.Children.Add(tripCountStack, 2, 1);
 
             return new ContentView
             {
