@@ -452,16 +452,16 @@ namespace LorraNia.UI
         /// </summary>
         private ContentView LatestTripOverview()
         {
-            Label tripScore = new Label
+            Label tripDate = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 Style = AppStyle.SettingSwitchInstructionStyle,
                 TextColor = Color.White
             };
 
-            tripScore.BindingContext = this.pageViewModel;
+            tripDate.BindingContext = this.pageViewModel;
             // This label sits in the header beside "Latest Trip", in white on the header colour.
-            tripScore.SetBinding(Label.TextProperty, "LatestTrip.PrettyStartDateAndRejectReason");
+            tripDate.SetBinding(Label.TextProperty, "LatestTrip.PrettyStartDateAndRejectReason");
 
             Label tripDistance = new Label
             {
@@ -495,7 +495,7 @@ namespace LorraNia.UI
             tripStatus.BindingContext = this.pageViewModel;
             tripStatus.SetBinding(Label.TextProperty, "LatestTrip.PrettyStatus");
 
-            Label tripStartEndDateAndTime = new Label
+            Label tripScore = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 Style = AppStyle.SettingSwitchInstructionStyle,
@@ -503,9 +503,9 @@ namespace LorraNia.UI
                 FontSize = AppStyle.PageTitleFontSize
             };
 
-            tripStartEndDateAndTime.BindingContext = this.pageViewModel;
+            tripScore.BindingContext = this.pageViewModel;
             // Bound to PrettyScore and placed in the narrow right-hand column of the header row.
-            tripStartEndDateAndTime.SetBinding(Label.TextProperty, "LatestTrip.PrettyScore");
+            tripScore.SetBinding(Label.TextProperty, "LatestTrip.PrettyScore");
 
             Label StartLocation = new Label
             {
@@ -544,7 +544,7 @@ namespace LorraNia.UI
                         TextColor = Color.White,
 
                     }, 
-                    tripScore,
+                    tripDate,
                 }
             };
 
@@ -558,7 +558,7 @@ namespace LorraNia.UI
             // The recognizer fires only on a double tap, and only on the header text label.
             tripOverviewDoubleClick.NumberOfTapsRequired = 2;
 
-            tripScore.GestureRecognizers.Add(tripOverviewDoubleClick);
+            tripDate.GestureRecognizers.Add(tripOverviewDoubleClick);
 
             Grid LatestTripOverviewStack = new Grid
             {
@@ -593,15 +593,15 @@ namespace LorraNia.UI
             LatestTripOverviewStack.Children.Add(LineBackground, 0, 2);
             Grid.SetColumnSpan(LineBackground, 3);
 
-            var tripStartStack = ImageSource.FromFile("trip_start_dot.png");
-            var tripLineStack = ImageSource.FromFile("trip_line.png");
-            var tripEndStack = ImageSource.FromFile("trip_end_dot.png");
+            var tripStartSource = ImageSource.FromFile("trip_start_dot.png");
+            var tripLineSource = ImageSource.FromFile("trip_line.png");
+            var tripEndSource = ImageSource.FromFile("trip_end_dot.png");
 
-            Image tripStart = new Image() { Source = tripStartStack, Margin = new Thickness(15, 5, 0, 0), HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.Center, HeightRequest = 10 };
+            Image tripStart = new Image() { Source = tripStartSource, Margin = new Thickness(15, 5, 0, 0), HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.Center, HeightRequest = 10 };
             // The line height of 32 plus the two 10-high dots fits inside the 65 location row,
             // next to the start and end labels.
-            Image tripLine = new Image() { Source = tripLineStack, Margin = new Thickness(15, 0, 0, 0), HorizontalOptions = LayoutOptions.CenterAndExpand, HeightRequest = 32 };
-            Image tripEnd = new Image() { Source = tripEndStack, Margin = new Thickness(15, 0, 0, 0), HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.Center, HeightRequest = 10 };
+            Image tripLine = new Image() { Source = tripLineSource, Margin = new Thickness(15, 0, 0, 0), HorizontalOptions = LayoutOptions.CenterAndExpand, HeightRequest = 32 };
+            Image tripEnd = new Image() { Source = tripEndSource, Margin = new Thickness(15, 0, 0, 0), HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.Center, HeightRequest = 10 };
 
             LatestTripOverviewStack.Children.Add(tripControls, 0, 0);
             // The title spans two columns, leaving column 2 of the header free for the score
@@ -609,7 +609,7 @@ namespace LorraNia.UI
             Grid.SetColumnSpan(tripControls, 2);
             tripControls.Padding = new Thickness(14, 8);
 
-            LatestTripOverviewStack.Children.Add(tripStartEndDateAndTime, 2, 0);
+            LatestTripOverviewStack.Children.Add(tripScore, 2, 0);
 
             LatestTripOverviewStack.Children.Add(new StackLayout() { HorizontalOptions = LayoutOptions.StartAndExpand, Spacing = 0, Children = { tripStart, tripLine, tripEnd } }, 0, 1);
 
