@@ -296,11 +296,11 @@ namespace LorraNia.UI
 
             // Starts a manual trip when idle and stops the current one otherwise.
             tripDetection.PubStartStopButton.Clicked += delegate {
-                var x = NorderioCoreLocation.Instance;
-                if(!x.InTrip) {
-                    x.StartTrip(LorroLio.Services.AutoStartReason.Manual);                    
+                var loc = NorderioCoreLocation.Instance;
+                if(!loc.InTrip) {
+                    loc.StartTrip(LorroLio.Services.AutoStartReason.Manual);                    
                 } else {
-                    x.ManualStopTrip();
+                    loc.ManualStopTrip();
                 }
                 // The button stays disabled until the next UpdateUI re-enables it. This keeps a
                 // second tap from issuing another start or stop before the trip state has been
@@ -344,7 +344,7 @@ namespace LorraNia.UI
             base.OnAppearing();
 
             // request a new status
-            MessagingCenter.Send((object)new object(), "GPS_UPDATE");
+            MessagingCenter.Send(new object(), "GPS_UPDATE");
 
             // Any failure from the permission check is swallowed so that showing the page never
             // fails.
