@@ -56,7 +56,7 @@ namespace LorroLio.UI {
 			tripListButton.Clicked += DoTripList;
 			var achButton = new MainMenuButton ("Achievements", FontAwesomeIcon.Icon.FATrophy);
 			var settButton = new MainMenuButton ("Settings", FontAwesomeIcon.Icon.FACog);
-			settButton.Clicked += FS;
+			settButton.Clicked += DoSettings;
 			var feedbackButton = new MainMenuButton ("Feedback", FontAwesomeIcon.Icon.FAMicrophone);
 
 
@@ -126,9 +126,9 @@ namespace LorroLio.UI {
 					// TripOdo is divided by 1000 and rounded to two places, so 12345 becomes
 					// "12.35 KM".
 					tripOdo.Text = Math.Round ((loc.TripOdo / 1000.0), 2).ToString () + " KM";
-					TimeSpan tag = (DateTime.UtcNow - loc.startedAt);
+					TimeSpan runDur = (DateTime.UtcNow - loc.startedAt);
 					// The hh format wraps at 24 hours, so a 25-hour trip shows 01:00:00.
-					tripDuration.Text = tag.ToString(@"hh\:mm\:ss");
+					tripDuration.Text = runDur.ToString(@"hh\:mm\:ss");
 				} else {
 					startStopButton.Text = "START";
 					startStopButton.BackgroundColor = Color.Green;
@@ -166,7 +166,7 @@ namespace LorroLio.UI {
 		private void DoTripList (object sender, EventArgs e) {
 			Navigation.PushAsync(new TripListPage());
 		}
-		void FS(object sender, EventArgs e){
+		void DoSettings(object sender, EventArgs e){
 			Navigation.PushAsync (new SettingsPage ());
 		}
 
