@@ -98,13 +98,13 @@ namespace LorroLio.UI
 
             for (int i = 0; i < achievements.Count; i++)
             {
-                // Grid.Children.Add takes column then row, so the value named row is the column (0
-                // or 1) and i / 2 + 1 the row. For example, i = 5 goes to column 1, row 3.
-                int row = i % 2;
-                int column = (int)Math.Floor((float)i / 2);
+                // Grid.Children.Add takes column then row, so the column is i % 2 (0 or 1) and
+                // i / 2 + 1 the row. For example, i = 5 goes to column 1, row 3.
+                int column = i % 2;
+                int row = (int)Math.Floor((float)i / 2);
                 AchievementRecord ach = achievements[i];
 
-                grid.Children.Add(BuildTile(ach), row, column+1);
+                grid.Children.Add(BuildTile(ach), column, row+1);
             }
 
             return grid;
