@@ -19,7 +19,7 @@ namespace LorroLio.UI
     class AchievementsListPage: ContentPage
     {
         ILoggingService _logger = Xamarin.Forms.DependencyService.Get<ILoggingService>();
-        Dictionary<string, List<AchievementRecord>> dictObj = new Dictionary<string, List<AchievementRecord>>();
+        Dictionary<string, List<AchievementRecord>> allAch = new Dictionary<string, List<AchievementRecord>>();
         List<AchievementRecord> obtainedAch = new List<AchievementRecord>();
 
         public AchievementsListPage()
@@ -36,7 +36,7 @@ namespace LorroLio.UI
                 // allAch.txt must be a JSON object mapping section name to a record array, while
                 // obtainedAch.txt is a flat array.
                 JObject json = JObject.Parse(allAchString);
-                dictObj = json.ToObject<Dictionary<string, List<AchievementRecord>>>();
+                allAch = json.ToObject<Dictionary<string, List<AchievementRecord>>>();
 
                 var obtainedJson = JArray.Parse(obtainedAchString);
                 obtainedAch = obtainedJson.ToObject<List<AchievementRecord>>();
@@ -50,7 +50,7 @@ namespace LorroLio.UI
             var stack = new StackLayout
             {
             };
-            foreach (KeyValuePair<String, List<AchievementRecord>> kvp in dictObj)
+            foreach (KeyValuePair<String, List<AchievementRecord>> kvp in allAch)
             {
                 stack.Children.Add(AchievementSection(kvp.Key, kvp.Value));
             }
