@@ -17,8 +17,7 @@ namespace LorroLio.UI {
 
 		}
 		void LoadContent () {
-			var data = LorroLio.DataAccess.TripManagement.GetDriverFeedbackMagicKey ();
-			var magicKey = data.Result;
+			var magicKey = LorroLio.DataAccess.TripManagement.GetDriverFeedbackMagicKey ().Result;
 
 			// Content must be set on the UI thread; this lambda runs on a worker thread.
 			Device.BeginInvokeOnMainThread (() => {
