@@ -23,9 +23,9 @@ namespace LorroLio.UI {
 			Device.BeginInvokeOnMainThread (() => {
 				// A null or empty key shows only an error label and never loads the web view.
 				if (string.IsNullOrEmpty (magicKey)) {
-					Label errorLayout = new Label { Text = "Error Loading Data" };
+					Label errorLabel = new Label { Text = "Error Loading Data" };
 					StackLayout stackLayout = new StackLayout ();
-					stackLayout.Children.Add (errorLayout);
+					stackLayout.Children.Add (errorLabel);
 					Content = stackLayout;
 				} else {
 
