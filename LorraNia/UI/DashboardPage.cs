@@ -296,11 +296,11 @@ namespace LorraNia.UI
 
             // Starts a manual trip when idle and stops the current one otherwise.
             tripDetection.PubStartStopButton.Clicked += delegate {
-                var x = NorderioCoreLocation.Instance;
-                if(!x.InTrip) {
-                    x.StartTrip(LorroLio.Services.AutoStartReason.Manual);                    
+                var loc = NorderioCoreLocation.Instance;
+                if(!loc.InTrip) {
+                    loc.StartTrip(LorroLio.Services.AutoStartReason.Manual);                    
                 } else {
-                    x.ManualStopTrip();
+                    loc.ManualStopTrip();
                 }
                 // The button stays disabled until the next UpdateUI re-enables it. This keeps a
                 // second tap from issuing another start or stop before the trip state has been
@@ -344,7 +344,7 @@ namespace LorraNia.UI
             base.OnAppearing();
 
             // request a new status
-            MessagingCenter.Send((object)new object(), "GPS_UPDATE");
+            MessagingCenter.Send(new object(), "GPS_UPDATE");
 
             // Any failure from the permission check is swallowed so that showing the page never
             // fails.
@@ -452,16 +452,16 @@ namespace LorraNia.UI
         /// </summary>
         private ContentView LatestTripOverview()
         {
-            Label tripScore = new Label
+            Label tripDate = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 Style = AppStyle.SettingSwitchInstructionStyle,
                 TextColor = Color.White
             };
 
-            tripScore.BindingContext = this.pageViewModel;
+            tripDate.BindingContext = this.pageViewModel;
             // This label sits in the header beside "Latest Trip", in white on the header colour.
-            tripScore.SetBinding(Label.TextProperty, "LatestTrip.PrettyStartDateAndRejectReason");
+            tripDate.SetBinding(Label.TextProperty, "LatestTrip.PrettyStartDateAndRejectReason");
 
             Label tripDistance = new Label
             {
@@ -495,7 +495,7 @@ namespace LorraNia.UI
             tripStatus.BindingContext = this.pageViewModel;
             tripStatus.SetBinding(Label.TextProperty, "LatestTrip.PrettyStatus");
 
-            Label tripStartEndDateAndTime = new Label
+            Label tripScore = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 Style = AppStyle.SettingSwitchInstructionStyle,
@@ -503,9 +503,9 @@ namespace LorraNia.UI
                 FontSize = AppStyle.PageTitleFontSize
             };
 
-            tripStartEndDateAndTime.BindingContext = this.pageViewModel;
+            tripScore.BindingContext = this.pageViewModel;
             // Bound to PrettyScore and placed in the narrow right-hand column of the header row.
-            tripStartEndDateAndTime.SetBinding(Label.TextProperty, "LatestTrip.PrettyScore");
+            tripScore.SetBinding(Label.TextProperty, "LatestTrip.PrettyScore");
 
             Label StartLocation = new Label
             {
@@ -544,7 +544,7 @@ namespace LorraNia.UI
                         TextColor = Color.White,
 
                     }, 
-                    tripScore,
+                    tripDate,
                 }
             };
 
@@ -558,7 +558,7 @@ namespace LorraNia.UI
             // The recognizer fires only on a double tap, and only on the header text label.
             tripOverviewDoubleClick.NumberOfTapsRequired = 2;
 
-            tripScore.GestureRecognizers.Add(tripOverviewDoubleClick);
+            tripDate.GestureRecognizers.Add(tripOverviewDoubleClick);
 
             Grid LatestTripOverviewStack = new Grid
             {
@@ -593,15 +593,15 @@ namespace LorraNia.UI
             LatestTripOverviewStack.Children.Add(LineBackground, 0, 2);
             Grid.SetColumnSpan(LineBackground, 3);
 
-            var tripStartStack = ImageSource.FromFile("trip_start_dot.png");
-            var tripLineStack = ImageSource.FromFile("trip_line.png");
-            var tripEndStack = ImageSource.FromFile("trip_end_dot.png");
+            var tripStartSource = ImageSource.FromFile("trip_start_dot.png");
+            var tripLineSource = ImageSource.FromFile("trip_line.png");
+            var tripEndSource = ImageSource.FromFile("trip_end_dot.png");
 
-            Image tripStart = new Image() { Source = tripStartStack, Margin = new Thickness(15, 5, 0, 0), HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.Center, HeightRequest = 10 };
+            Image tripStart = new Image() { Source = tripStartSource, Margin = new Thickness(15, 5, 0, 0), HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.Center, HeightRequest = 10 };
             // The line height of 32 plus the two 10-high dots fits inside the 65 location row,
             // next to the start and end labels.
-            Image tripLine = new Image() { Source = tripLineStack, Margin = new Thickness(15, 0, 0, 0), HorizontalOptions = LayoutOptions.CenterAndExpand, HeightRequest = 32 };
-            Image tripEnd = new Image() { Source = tripEndStack, Margin = new Thickness(15, 0, 0, 0), HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.Center, HeightRequest = 10 };
+            Image tripLine = new Image() { Source = tripLineSource, Margin = new Thickness(15, 0, 0, 0), HorizontalOptions = LayoutOptions.CenterAndExpand, HeightRequest = 32 };
+            Image tripEnd = new Image() { Source = tripEndSource, Margin = new Thickness(15, 0, 0, 0), HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.Center, HeightRequest = 10 };
 
             LatestTripOverviewStack.Children.Add(tripControls, 0, 0);
             // The title spans two columns, leaving column 2 of the header free for the score
@@ -609,7 +609,7 @@ namespace LorraNia.UI
             Grid.SetColumnSpan(tripControls, 2);
             tripControls.Padding = new Thickness(14, 8);
 
-            LatestTripOverviewStack.Children.Add(tripStartEndDateAndTime, 2, 0);
+            LatestTripOverviewStack.Children.Add(tripScore, 2, 0);
 
             LatestTripOverviewStack.Children.Add(new StackLayout() { HorizontalOptions = LayoutOptions.StartAndExpand, Spacing = 0, Children = { tripStart, tripLine, tripEnd } }, 0, 1);
 
@@ -641,7 +641,7 @@ namespace LorraNia.UI
         private ContentView CreateDeviceOverview()
         {
 
-            FontAwesomeIcon TripScore = new FontAwesomeIcon
+            FontAwesomeIcon TimeIcon = new FontAwesomeIcon
             {
                 VerticalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
@@ -649,14 +649,14 @@ namespace LorraNia.UI
                 FontSize = 45
             };
 
-            Label TripScoreBottomLabel = new Label
+            Label TimeBottomLabel = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
                 Style = AppStyle.SettingSwitchInstructionStyle
             };
 
-            Label TripScoreMiddleLabel = new Label
+            Label TimeMiddleLabel = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
@@ -664,22 +664,22 @@ namespace LorraNia.UI
             };
 
             // The icon and caption are fixed text. Only the middle label is bound.
-            TripScore.Text = FontAwesomeIcon.Icon.FAClockO;
-            TripScoreBottomLabel.Text = "Time";
+            TimeIcon.Text = FontAwesomeIcon.Icon.FAClockO;
+            TimeBottomLabel.Text = "Time";
 
-            TripScoreMiddleLabel.BindingContext = this.pageViewModel;
+            TimeMiddleLabel.BindingContext = this.pageViewModel;
             // Shows the readable span built by the view-model getter, not raw minutes.
-            TripScoreMiddleLabel.SetBinding(Label.TextProperty, "DeviceStatsTotalValidDurationMinutes");
+            TimeMiddleLabel.SetBinding(Label.TextProperty, "DeviceStatsTotalValidDurationMinutes");
 
-            StackLayout scoreStack = new StackLayout()
+            StackLayout timeStack = new StackLayout()
             {
                 Spacing = 0,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                Children = {TripScore, TripScoreBottomLabel, TripScoreMiddleLabel}
+                Children = {TimeIcon, TimeBottomLabel, TimeMiddleLabel}
             };
 
 
-            FontAwesomeIcon TripBrakeScore = new FontAwesomeIcon
+            FontAwesomeIcon DistanceIcon = new FontAwesomeIcon
             {
                 VerticalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
@@ -687,35 +687,35 @@ namespace LorraNia.UI
                 FontSize = 45
             };
 
-            Label TripBrakeScoreBottomLabel = new Label
+            Label DistanceBottomLabel = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
                 Style = AppStyle.SettingSwitchInstructionStyle
             };
 
-            Label TripBrakeScoreMiddleLabel = new Label
+            Label DistanceMiddleLabel = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
                 Style = AppStyle.SettingSwitchLabelStyle
             };
 
-            TripBrakeScore.Text = FontAwesomeIcon.Icon.FAArrowsH;
-            TripBrakeScoreBottomLabel.Text = "Distance";
+            DistanceIcon.Text = FontAwesomeIcon.Icon.FAArrowsH;
+            DistanceBottomLabel.Text = "Distance";
 
-            TripBrakeScoreMiddleLabel.BindingContext = this.pageViewModel;
-            TripBrakeScoreMiddleLabel.SetBinding(Label.TextProperty, "DeviceStatsTotalValidDistanceKm");
+            DistanceMiddleLabel.BindingContext = this.pageViewModel;
+            DistanceMiddleLabel.SetBinding(Label.TextProperty, "DeviceStatsTotalValidDistanceKm");
 
-            StackLayout brakestack = new StackLayout()
+            StackLayout distanceStack = new StackLayout()
             {
                 Spacing = 0,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                Children = { TripBrakeScore, TripBrakeScoreBottomLabel, TripBrakeScoreMiddleLabel }
+                Children = { DistanceIcon, DistanceBottomLabel, DistanceMiddleLabel }
             };
 
 
-            FontAwesomeIcon TripSpeedScore = new FontAwesomeIcon
+            FontAwesomeIcon TripCountIcon = new FontAwesomeIcon
             {
                 VerticalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
@@ -723,33 +723,33 @@ namespace LorraNia.UI
                 FontSize = 45
             };
 
-            Label TripSpeedScoreBottomLabel = new Label
+            Label TripCountBottomLabel = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
                 Style = AppStyle.SettingSwitchInstructionStyle
             };
 
-            Label TripSpeedScoreMiddleLabel = new Label
+            Label TripCountMiddleLabel = new Label
             {
                 HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Color.Black,
                 Style = AppStyle.SettingSwitchLabelStyle
             };
 
-            TripSpeedScore.Text = FontAwesomeIcon.Icon.FAMapMarker;
-            TripSpeedScoreBottomLabel.Text = "Trips";
+            TripCountIcon.Text = FontAwesomeIcon.Icon.FAMapMarker;
+            TripCountBottomLabel.Text = "Trips";
 
-            TripSpeedScoreMiddleLabel.BindingContext = this.pageViewModel;
+            TripCountMiddleLabel.BindingContext = this.pageViewModel;
             // The count is an int, and the binding converts it to text.
-            TripSpeedScoreMiddleLabel.SetBinding(Label.TextProperty, "DeviceStatsTotalValidTripCount");
+            TripCountMiddleLabel.SetBinding(Label.TextProperty, "DeviceStatsTotalValidTripCount");
 
-            StackLayout speedstack = new StackLayout()
+            StackLayout tripCountStack = new StackLayout()
             {
                 Spacing = 0,
                 Orientation = StackOrientation.Vertical,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                Children = { TripSpeedScore, TripSpeedScoreBottomLabel, TripSpeedScoreMiddleLabel }
+                Children = { TripCountIcon, TripCountBottomLabel, TripCountMiddleLabel }
             };
 
 
@@ -794,11 +794,11 @@ namespace LorraNia.UI
             statsLabel.Padding = new Thickness(14, 8);
 
 
-            // From left to right, the columns are distance, time and trips. The variable names do
-            // not match what each stack shows.
-            BackgroundBorder.Children.Add(brakestack, 0, 1);
-            BackgroundBorder.Children.Add(scoreStack, 1, 1);
-            BackgroundBorder.Children.Add(speedstack, 2, 1);
+            // From left to right, the columns are distance, time and trips, each stack named for
+            // what it shows.
+            BackgroundBorder.Children.Add(distanceStack, 0, 1);
+            BackgroundBorder.Children.Add(timeStack, 1, 1);
+            BackgroundBorder.Children.Add(tripCountStack, 2, 1);
 
             return new ContentView
             {

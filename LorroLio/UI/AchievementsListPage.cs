@@ -19,7 +19,7 @@ namespace LorroLio.UI
     class AchievementsListPage: ContentPage
     {
         ILoggingService _logger = Xamarin.Forms.DependencyService.Get<ILoggingService>();
-        Dictionary<string, List<AchievementRecord>> dictObj = new Dictionary<string, List<AchievementRecord>>();
+        Dictionary<string, List<AchievementRecord>> allAch = new Dictionary<string, List<AchievementRecord>>();
         List<AchievementRecord> obtainedAch = new List<AchievementRecord>();
 
         public AchievementsListPage()
@@ -36,7 +36,7 @@ namespace LorroLio.UI
                 // allAch.txt must be a JSON object mapping section name to a record array, while
                 // obtainedAch.txt is a flat array.
                 JObject json = JObject.Parse(allAchString);
-                dictObj = json.ToObject<Dictionary<string, List<AchievementRecord>>>();
+                allAch = json.ToObject<Dictionary<string, List<AchievementRecord>>>();
 
                 var obtainedJson = JArray.Parse(obtainedAchString);
                 obtainedAch = obtainedJson.ToObject<List<AchievementRecord>>();
@@ -50,7 +50,7 @@ namespace LorroLio.UI
             var stack = new StackLayout
             {
             };
-            foreach (KeyValuePair<String, List<AchievementRecord>> kvp in dictObj)
+            foreach (KeyValuePair<String, List<AchievementRecord>> kvp in allAch)
             {
                 stack.Children.Add(AchievementSection(kvp.Key, kvp.Value));
             }
@@ -98,13 +98,13 @@ namespace LorroLio.UI
 
             for (int i = 0; i < achievements.Count; i++)
             {
-                // Grid.Children.Add takes column then row, so the value named row is the column (0
-                // or 1) and i / 2 + 1 the row. For example, i = 5 goes to column 1, row 3.
-                int row = i % 2;
-                int column = (int)Math.Floor((float)i / 2);
+                // Grid.Children.Add takes column then row, so the column is i % 2 (0 or 1) and
+                // i / 2 + 1 the row. For example, i = 5 goes to column 1, row 3.
+                int column = i % 2;
+                int row = (int)Math.Floor((float)i / 2);
                 AchievementRecord ach = achievements[i];
 
-                grid.Children.Add(BuildTile(ach), row, column+1);
+                grid.Children.Add(BuildTile(ach), column, row+1);
             }
 
             return grid;

@@ -17,16 +17,15 @@ namespace LorroLio.UI {
 
 		}
 		void LoadContent () {
-			var data = LorroLio.DataAccess.TripManagement.GetDriverFeedbackMagicKey ();
-			var magicKey = data.Result;
+			var magicKey = LorroLio.DataAccess.TripManagement.GetDriverFeedbackMagicKey ().Result;
 
 			// Content must be set on the UI thread; this lambda runs on a worker thread.
 			Device.BeginInvokeOnMainThread (() => {
 				// A null or empty key shows only an error label and never loads the web view.
 				if (string.IsNullOrEmpty (magicKey)) {
-					Label errorLayout = new Label { Text = "Error Loading Data" };
+					Label errorLabel = new Label { Text = "Error Loading Data" };
 					StackLayout stackLayout = new StackLayout ();
-					stackLayout.Children.Add (errorLayout);
+					stackLayout.Children.Add (errorLabel);
 					Content = stackLayout;
 				} else {
 
