@@ -124,13 +124,13 @@ namespace LorroLio.UI
             devMgr.StartDiscoveringDevices();
             // Results are read once, 5 seconds after discovery starts; devices found later appear
             // only after another search.
-            Device.StartTimer(TimeSpan.FromSeconds(5), dp);
+            Device.StartTimer(TimeSpan.FromSeconds(5), ListDiscoveredDevices);
         }
 
 
        
 
-        private bool dp()
+        private bool ListDiscoveredDevices()
         {
             // The keys are copied to a list so the discovery dictionary can change while this loop
             // runs.
