@@ -32,7 +32,7 @@ namespace LorroLio.UI
             // Finish.
             NorderioCoreLocation.Instance.StartTrip(AutoStartReason.NorderioBeaconTap);
 
-            Frame invalidCredentialsDescriptionLabelFrame = new Frame
+            Frame labelFrame = new Frame
             {
                 Style = AppStyle.PageTitleLabelFrameStyle,
                 Content = new Label
@@ -41,7 +41,7 @@ namespace LorroLio.UI
                     Style = AppStyle.PageTitleLabelStyle
                 }
             };
-            Frame invalidCredentialsDescriptionLabelValueFrame = new Frame
+            Frame textLabelFrame = new Frame
             {
                 Style = AppStyle.PageTitleLabelFrameStyle,
                 Content = new Label
@@ -65,7 +65,7 @@ namespace LorroLio.UI
             {
                 Children =
                 {
-                    invalidCredentialsDescriptionLabelFrame, invalidCredentialsDescriptionLabelValueFrame,acceptButton
+                    labelFrame, textLabelFrame,acceptButton
                 }
             };
 
