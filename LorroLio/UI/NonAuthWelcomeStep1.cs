@@ -51,14 +51,14 @@ namespace LorroLio.UI
                 Navigation.PushAsync(new NonAuthWelcomeStep2(activationCode));
             };
 
-            Button skipButton2 = new Button
+            Button declineButton = new Button
             {
                 Text = "No Thanks",
                 Style = AppStyle.SecondaryButton
             };
             // Declining neither navigates nor closes the app. It only shows the alert, so the user
             // stays on this page.
-            skipButton2.Clicked += (sender, e) =>
+            declineButton.Clicked += (sender, e) =>
             {
                 DisplayAlert("Alert", "You must accept the terms and conditions before you can use the app.", "OK");
             };
@@ -78,7 +78,7 @@ namespace LorroLio.UI
                             }
                         },
                         acceptButton,
-                        skipButton2
+                        declineButton
                 }
             };
 
