@@ -30,14 +30,14 @@ namespace LorroLio.UI{
 			// Registration runs off the UI thread so the constructor returns at once; its result
 			// reaches the screen only through bindings.
 			Task.Run(async () => {
-				await SomeLongRunningTaskAsync();
+				await RegisterAfterDelayAsync();
 			});
 
 		}
 
 		private ActivityPageViewModel ViewModel { get; set; }
 
-		private async Task SomeLongRunningTaskAsync()
+		private async Task RegisterAfterDelayAsync()
 		{
 
 			ViewModel.IsBusy = true;
