@@ -176,7 +176,7 @@ namespace LorroLio.UI.Components
         {
             for (int i = 0; i < StarImages.Count; i++)
             {
-                StarImages[i].Source = GetStarFileName(i);
+                StarImages[i].Source = GetStarSource(i);
             }
         }
 
@@ -186,7 +186,7 @@ namespace LorroLio.UI.Components
         /// 7), and star five blank. Values above 10 show five full stars, and zero or negative
         /// values show all blank.
         /// </summary>
-        private ImageSource GetStarFileName(int position)
+        private ImageSource GetStarSource(int position)
         {
             int count = (position + 1) * 2;
             if (this.Rating >= count)
