@@ -120,7 +120,7 @@ namespace LorroLio.UI.Components
             };
 
             // Date above a two-column grid holding distance and duration side by side.
-            StackLayout distanceDurationSeatBeltLayout = new StackLayout
+            StackLayout dateDistanceDurationLayout = new StackLayout
             {
                 HorizontalOptions = LayoutOptions.StartAndExpand,
                 Margin = new Thickness(5, 5, 0, 0),
@@ -174,9 +174,9 @@ namespace LorroLio.UI.Components
 
 
             // Span across and add it to the layout
-            backgroundImageGrid.Children.Add(distanceDurationSeatBeltLayout, 0, 0);
+            backgroundImageGrid.Children.Add(dateDistanceDurationLayout, 0, 0);
             // Spanning columns 0 and 1 keeps the score column free for the trip score.
-            Grid.SetColumnSpan(distanceDurationSeatBeltLayout, 2);
+            Grid.SetColumnSpan(dateDistanceDurationLayout, 2);
 
             //Trip rating in far right column
             backgroundImageGrid.Children.Add(labelTripScore, 2, 0);
