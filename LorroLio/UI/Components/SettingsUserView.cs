@@ -24,7 +24,7 @@ namespace LorroLio.UI.Components
                 Spacing = 5,
                 Orientation = StackOrientation.Horizontal,
                 Children = {
-                    new FontAwesomeIcon((string)null)
+                    new FontAwesomeIcon(null)
                     {
                         // The null constructor argument is replaced here, so the icon shown is
                         // always the user glyph.
