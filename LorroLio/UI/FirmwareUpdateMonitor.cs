@@ -101,7 +101,7 @@ namespace LorroLio.UI
                     // bar.
                     if (e.Total!=0)
                     {
-                        var percentProgress = Math.Round((double)e.Index / (double)e.Total * 100, 5);
+                        var percentProgress = Math.Round((double)e.Index / e.Total * 100, 5);
                         // Logs only the first time a rounded multiple of 10 is reached. With Index
                         // 47 of 470, 10% is logged once; 10.2% rounds to 10, is not above
                         // lastPercent, and is skipped. Because lastPercent starts at 0, 0% is
