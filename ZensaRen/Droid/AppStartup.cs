@@ -79,7 +79,7 @@ namespace ZensaRen.Droid
         #endregion
 
         //Only run once, called in our "MainActivity"
-        public async void MainActiviyOnCreate(Context context, Activity activity,
+        public async void MainActivityOnCreate(Context context, Activity activity,
             string crittercismId, string fcMessagingId, string appName,
             int appIcon, EventHandler<TripStartingEventArgs> tripStartIntercept,
             EventHandler<IBeaconFoundEventArgs> beaconFoundIntercept)
@@ -260,9 +260,9 @@ namespace ZensaRen.Droid
             if (Settings.LastServerComms.AddHours(1) < DateTime.UtcNow)
             {
                 Log.Verbose("AppStartup-TryServerComms");
-                var sucess = await TripManagement.PerformServerComms(false, source);
+                var success = await TripManagement.PerformServerComms(false, source);
                 // PerformServerComms returns true whenever a sync ran; one that failed leaves MinValue.
-                if (sucess && Settings.LastServerComms != DateTime.MinValue)
+                if (success && Settings.LastServerComms != DateTime.MinValue)
                 {
                     Settings.LastServerComms = DateTime.UtcNow;
                 }

@@ -31,7 +31,7 @@ namespace ZensaRen.Droid
                 LoadApplication(new App());
                 var startup = new AppStartup();
                 startup.SetCulture();
-                startup.MainActiviyOnCreate(this, this, "", FirebaseSenderId, AppName, Android.Resource.Drawable.SymDefAppIcon, null, null);
+                startup.MainActivityOnCreate(this, this, "", FirebaseSenderId, AppName, Android.Resource.Drawable.SymDefAppIcon, null, null);
             });
         }
     }
