@@ -221,11 +221,10 @@ namespace ZensaRen.Droid
                     if (Settings.LastServerComms.AddMinutes(10) <
                         DateTime.UtcNow)
                     {
-                        var t = TripManagement.PerformServerComms(false, "AppStartup-ConnectivityChanged");
                         // Awaited, so the connectivity callback does not block its thread on the sync.
                         // A sync that ran returns true, and one that failed leaves the timestamp at
                         // MinValue so that the next trigger retries.
-                        var result = await t;
+                        var result = await TripManagement.PerformServerComms(false, "AppStartup-ConnectivityChanged");
                         if (result && Settings.LastServerComms != DateTime.MinValue)
                             Settings.LastServerComms = DateTime.UtcNow;
                     }
