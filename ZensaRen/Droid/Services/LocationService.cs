@@ -57,7 +57,7 @@ namespace ZensaRen.Droid.Services
 		private LorroLio.DataAccess.GpsPosition LatestLocation;
 		private static DateTime LastKnownTime = DateTime.MinValue;
 		private static bool _isInBeacon = false;
-		private static int _CurrentActivity = (int)DetectedActivity.Still;
+		private static int _CurrentActivity = DetectedActivity.Still;
         private static DateTime _CurrentActivityChangedTime = DateTime.MinValue;
 
 		private bool GpsIsOnOneShot;
@@ -219,7 +219,7 @@ namespace ZensaRen.Droid.Services
 				// at 10:00:00, a reschedule at 10:02:01 uses 60 seconds.
 				long triggerTime = 30000; //Enable scanning every 30 seconds
 
-				if ((_CurrentActivity == (int)DetectedActivity.Unknown || _CurrentActivity == (int)DetectedActivity.Still)
+				if ((_CurrentActivity == DetectedActivity.Unknown || _CurrentActivity == DetectedActivity.Still)
 					&& _CurrentActivityChangedTime.AddSeconds(120) < DateTime.UtcNow)
 				{
 					triggerTime = 60000;  //request user stationary after 2 minutes
@@ -566,13 +566,13 @@ namespace ZensaRen.Droid.Services
 
                     // In-vehicle tries to start a trip, and on-foot, walking or running tries to
                     // stop it. Other activities only update the stored state.
-                    if (result.MostProbableActivity.Type == (int) DetectedActivity.InVehicle)
+                    if (result.MostProbableActivity.Type == DetectedActivity.InVehicle)
                     {
                         LorroLio.NorderioCoreLocation coreLocMgr = LorroLio.NorderioCoreLocation.Instance;
                         coreLocMgr.AttemptAutoStart(AutoStartReason.VehicleActivityDetected);
 
                     }
-                    if (result.MostProbableActivity.Type == (int) DetectedActivity.OnFoot || result.MostProbableActivity.Type == (int)DetectedActivity.Walking || result.MostProbableActivity.Type == (int)DetectedActivity.Running)
+                    if (result.MostProbableActivity.Type == DetectedActivity.OnFoot || result.MostProbableActivity.Type == DetectedActivity.Walking || result.MostProbableActivity.Type == DetectedActivity.Running)
                     {
                         LorroLio.NorderioCoreLocation coreLocMgr = LorroLio.NorderioCoreLocation.Instance;
                         coreLocMgr.AttemptStop(AutoStopReason.StepCounterTrigger);
@@ -765,7 +765,7 @@ namespace ZensaRen.Droid.Services
 				{
 					if (mGoogleApiClient.IsConnected)
 					{
-						if (LorroLio.Helpers.Settings.RequireVehicleActivityForGpsStart && _CurrentActivity != (int)DetectedActivity.InVehicle)
+						if (LorroLio.Helpers.Settings.RequireVehicleActivityForGpsStart && _CurrentActivity != DetectedActivity.InVehicle)
 						{
 							Log.Verbose("StartLocationUpdate ForceStartOnBeacon RequireVehicleActivityForGpsStart: true");
 							abortAutoStart = true;
