@@ -205,8 +205,7 @@ namespace ZensaRen.Droid.Services
 
 			if (ConfigSetting_UseBackgroundBleScan)
 			{
-				var alarmService = "alarm";
-				AlarmManager manager = (AlarmManager)(Android.App.Application.Context.GetSystemService(alarmService));
+				AlarmManager manager = (AlarmManager)(Android.App.Application.Context.GetSystemService("alarm"));
 				// The alarm, activity recognition and geofence PendingIntents all target this
 				// service with request code 0. Android treats intents that differ only in extras
 				// as the same PendingIntent, so UpdateCurrent replaces the extras and HandleIntent
@@ -399,8 +398,7 @@ namespace ZensaRen.Droid.Services
 
             if (cbAdvertData == null || cbAdvertData.Data == null || cbAdvertData.Data.Length < 25) return null;
 
-            byte[] adData = cbAdvertData.Data;            
-            byte[] data = adData.Skip(2).ToArray();
+            byte[] data = cbAdvertData.Data.Skip(2).ToArray();
 
             byte type = data[0];
             byte restOfLength = data[1];
