@@ -435,8 +435,8 @@ namespace ZensaRen.Droid.Services
                 Array.Reverse(minorB);
             var minor = BitConverter.ToUInt16(minorB, 0);
 
-            //RSSI
-            sbyte rssi = (sbyte)data[22];
+            //TX POWER
+            sbyte txPower = (sbyte)data[22];
 
             return new IBeacon()
             {
