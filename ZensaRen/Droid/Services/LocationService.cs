@@ -1316,7 +1316,7 @@ namespace ZensaRen.Droid.Services
                 List<IGeofence> myGeoFencesList = new List<IGeofence>();
                 myGeoFencesList.Add(new Android.Gms.Location.GeofenceBuilder()
                             .SetRequestId("Norderio-LastKnownLocation")
-                            .SetCircularRegion(pos.Latitude, pos.Longitude, 300) //300 meter radius
+                            .SetCircularRegion(pos.Latitude, pos.Longitude, LorroLio.Helpers.Settings.GeoFenceRadius) //300 meter radius
                             .SetExpirationDuration(-1) //infinite
                             .SetTransitionTypes(Android.Gms.Location.Geofence.GeofenceTransitionExit | Android.Gms.Location.Geofence.GeofenceTransitionEnter)
                             .Build());
