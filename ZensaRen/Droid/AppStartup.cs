@@ -79,7 +79,7 @@ namespace ZensaRen.Droid
         #endregion
 
         //Only run once, called in our "MainActivity"
-        public async void MainActiviyOnCreate(Context context, Activity activity,
+        public async void MainActivityOnCreate(Context context, Activity activity,
             string crittercismId, string fcMessagingId, string appName,
             int appIcon, EventHandler<TripStartingEventArgs> tripStartIntercept,
             EventHandler<IBeaconFoundEventArgs> beaconFoundIntercept)
@@ -221,11 +221,10 @@ namespace ZensaRen.Droid
                     if (Settings.LastServerComms.AddMinutes(10) <
                         DateTime.UtcNow)
                     {
-                        var t = TripManagement.PerformServerComms(false, "AppStartup-ConnectivityChanged");
                         // Awaited, so the connectivity callback does not block its thread on the sync.
                         // A sync that ran returns true, and one that failed leaves the timestamp at
                         // MinValue so that the next trigger retries.
-                        var result = await t;
+                        var result = await TripManagement.PerformServerComms(false, "AppStartup-ConnectivityChanged");
                         if (result && Settings.LastServerComms != DateTime.MinValue)
                             Settings.LastServerComms = DateTime.UtcNow;
                     }
@@ -260,9 +259,9 @@ namespace ZensaRen.Droid
             if (Settings.LastServerComms.AddHours(1) < DateTime.UtcNow)
             {
                 Log.Verbose("AppStartup-TryServerComms");
-                var sucess = await TripManagement.PerformServerComms(false, source);
+                var success = await TripManagement.PerformServerComms(false, source);
                 // PerformServerComms returns true whenever a sync ran; one that failed leaves MinValue.
-                if (sucess && Settings.LastServerComms != DateTime.MinValue)
+                if (success && Settings.LastServerComms != DateTime.MinValue)
                 {
                     Settings.LastServerComms = DateTime.UtcNow;
                 }

@@ -57,7 +57,7 @@ namespace ZensaRen.Droid.Services
 		private LorroLio.DataAccess.GpsPosition LatestLocation;
 		private static DateTime LastKnownTime = DateTime.MinValue;
 		private static bool _isInBeacon = false;
-		private static int _CurrentActivity = (int)DetectedActivity.Still;
+		private static int _CurrentActivity = DetectedActivity.Still;
         private static DateTime _CurrentActivityChangedTime = DateTime.MinValue;
 
 		private bool GpsIsOnOneShot;
@@ -205,8 +205,7 @@ namespace ZensaRen.Droid.Services
 
 			if (ConfigSetting_UseBackgroundBleScan)
 			{
-				var alarmService = "alarm";
-				AlarmManager manager = (AlarmManager)(Android.App.Application.Context.GetSystemService(alarmService));
+				AlarmManager manager = (AlarmManager)(Android.App.Application.Context.GetSystemService("alarm"));
 				// The alarm, activity recognition and geofence PendingIntents all target this
 				// service with request code 0. Android treats intents that differ only in extras
 				// as the same PendingIntent, so UpdateCurrent replaces the extras and HandleIntent
@@ -219,7 +218,7 @@ namespace ZensaRen.Droid.Services
 				// at 10:00:00, a reschedule at 10:02:01 uses 60 seconds.
 				long triggerTime = 30000; //Enable scanning every 30 seconds
 
-				if ((_CurrentActivity == (int)DetectedActivity.Unknown || _CurrentActivity == (int)DetectedActivity.Still)
+				if ((_CurrentActivity == DetectedActivity.Unknown || _CurrentActivity == DetectedActivity.Still)
 					&& _CurrentActivityChangedTime.AddSeconds(120) < DateTime.UtcNow)
 				{
 					triggerTime = 60000;  //request user stationary after 2 minutes
@@ -399,8 +398,7 @@ namespace ZensaRen.Droid.Services
 
             if (cbAdvertData == null || cbAdvertData.Data == null || cbAdvertData.Data.Length < 25) return null;
 
-            byte[] adData = cbAdvertData.Data;            
-            byte[] data = adData.Skip(2).ToArray();
+            byte[] data = cbAdvertData.Data.Skip(2).ToArray();
 
             byte type = data[0];
             byte restOfLength = data[1];
@@ -437,8 +435,8 @@ namespace ZensaRen.Droid.Services
                 Array.Reverse(minorB);
             var minor = BitConverter.ToUInt16(minorB, 0);
 
-            //RSSI
-            sbyte rssi = (sbyte)data[22];
+            //TX POWER
+            sbyte txPower = (sbyte)data[22];
 
             return new IBeacon()
             {
@@ -566,13 +564,13 @@ namespace ZensaRen.Droid.Services
 
                     // In-vehicle tries to start a trip, and on-foot, walking or running tries to
                     // stop it. Other activities only update the stored state.
-                    if (result.MostProbableActivity.Type == (int) DetectedActivity.InVehicle)
+                    if (result.MostProbableActivity.Type == DetectedActivity.InVehicle)
                     {
                         LorroLio.NorderioCoreLocation coreLocMgr = LorroLio.NorderioCoreLocation.Instance;
                         coreLocMgr.AttemptAutoStart(AutoStartReason.VehicleActivityDetected);
 
                     }
-                    if (result.MostProbableActivity.Type == (int) DetectedActivity.OnFoot || result.MostProbableActivity.Type == (int)DetectedActivity.Walking || result.MostProbableActivity.Type == (int)DetectedActivity.Running)
+                    if (result.MostProbableActivity.Type == DetectedActivity.OnFoot || result.MostProbableActivity.Type == DetectedActivity.Walking || result.MostProbableActivity.Type == DetectedActivity.Running)
                     {
                         LorroLio.NorderioCoreLocation coreLocMgr = LorroLio.NorderioCoreLocation.Instance;
                         coreLocMgr.AttemptStop(AutoStopReason.StepCounterTrigger);
@@ -765,7 +763,7 @@ namespace ZensaRen.Droid.Services
 				{
 					if (mGoogleApiClient.IsConnected)
 					{
-						if (LorroLio.Helpers.Settings.RequireVehicleActivityForGpsStart && _CurrentActivity != (int)DetectedActivity.InVehicle)
+						if (LorroLio.Helpers.Settings.RequireVehicleActivityForGpsStart && _CurrentActivity != DetectedActivity.InVehicle)
 						{
 							Log.Verbose("StartLocationUpdate ForceStartOnBeacon RequireVehicleActivityForGpsStart: true");
 							abortAutoStart = true;
@@ -1318,7 +1316,7 @@ namespace ZensaRen.Droid.Services
                 List<IGeofence> myGeoFencesList = new List<IGeofence>();
                 myGeoFencesList.Add(new Android.Gms.Location.GeofenceBuilder()
                             .SetRequestId("Norderio-LastKnownLocation")
-                            .SetCircularRegion(pos.Latitude, pos.Longitude, 300) //300 meter radius
+                            .SetCircularRegion(pos.Latitude, pos.Longitude, LorroLio.Helpers.Settings.GeoFenceRadius) //300 meter radius
                             .SetExpirationDuration(-1) //infinite
                             .SetTransitionTypes(Android.Gms.Location.Geofence.GeofenceTransitionExit | Android.Gms.Location.Geofence.GeofenceTransitionEnter)
                             .Build());
