@@ -381,7 +381,7 @@ namespace NordicDFU
 
                 int index = await Task.Factory.StartNew(() => WaitHandle.WaitAny(new WaitHandle[] { connectionEvent }, startDfuTimeout),
                     CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
-                if (index == 258)
+                if (index == WaitHandle.WaitTimeout)
                 {
                     Log.Debug("DfuController Start DFU not acknowledged!");
                     throw new DfuFailureException(DfuFailure.MissingAcknowledged);
@@ -558,7 +558,7 @@ namespace NordicDFU
                     disconnectedEvent
                 }, startDfuTimeout),
                     CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
-                if (index == 258)
+                if (index == WaitHandle.WaitTimeout)
                 {
                     Log.Debug("DfuController Start DFU not acknowledged!");
                     throw new DfuFailureException(DfuFailure.MissingAcknowledged);
@@ -651,7 +651,7 @@ namespace NordicDFU
                     disconnectedEvent
                 }, startDfuTimeout),
                     CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
-                if (index == 258)
+                if (index == WaitHandle.WaitTimeout)
                 {
                     Log.Debug("DfuController Unable to enter bootloader!");
                     throw new DfuFailureException(DfuFailure.InvalidResponse);
