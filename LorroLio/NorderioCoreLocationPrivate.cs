@@ -52,7 +52,7 @@ namespace LorroLio
         public event EventHandler<TripStartingEventArgs> tripStarting;
 
         private NorderioExternalDeviceManager _devMgr = null;
-        private HandsetHandsetSensorDataManager _handsetSensorMgr = HandsetHandsetSensorDataManager.Instance;
+        private HandsetSensorDataManager _handsetSensorMgr = HandsetSensorDataManager.Instance;
         private List<SensorData> lastAccels = new List<SensorData>();
         private List<HandsetSensorData> handsetLastAccels = new List<HandsetSensorData>();
         private DateTime lastSensorSave = DateTime.MinValue;

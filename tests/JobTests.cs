@@ -237,7 +237,7 @@ namespace LorroLio.Tests
             }
             finally
             {
-                HandsetHandsetSensorDataManager.Instance.ResetOrientation();
+                HandsetSensorDataManager.Instance.ResetOrientation();
                 await TheApp.NoTrip();
             }
         }

@@ -20,7 +20,7 @@ namespace LorroLio
     /// for everything. Once both are full it asks DirectionFromAcceleration for the phone's
     /// orientation, and later samples are projected onto the car's axes.
     /// </summary>
-    public class HandsetHandsetSensorDataManager
+    public class HandsetSensorDataManager
     {
         private const int SAMPLES_PER_SECOND = 5;
         private const int ORIENTATION_SAMPLE_COUNT_STRAIGHTLINE = 75;
@@ -33,14 +33,14 @@ namespace LorroLio
         /// <summary>
         /// Singleton accessor
         /// </summary>        
-        private static HandsetHandsetSensorDataManager instance;
-        public static HandsetHandsetSensorDataManager Instance
+        private static HandsetSensorDataManager instance;
+        public static HandsetSensorDataManager Instance
         {
             get
             {
                 if (instance == null)
                 {
-                    instance = new HandsetHandsetSensorDataManager();
+                    instance = new HandsetSensorDataManager();
                 }
                 return instance;
             }
@@ -60,7 +60,7 @@ namespace LorroLio
         DirectionFromAcceleration orientationManager = new DirectionFromAcceleration();
         DeviceOrientation currentOrientation = new DeviceOrientation();
 
-        public HandsetHandsetSensorDataManager()
+        public HandsetSensorDataManager()
         {
             // The constructor also takes over the singleton, so Instance returns the most recently
             // built manager.
